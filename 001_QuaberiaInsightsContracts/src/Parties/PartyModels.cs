@@ -1,0 +1,1 @@
+namespace Quaberia.Insights.Contracts.Parties;

@@ -1,0 +1,18 @@
+namespace Quaberia.Insights.Contracts;
+
+/// <summary>
+/// One entry of the curated catalogue (implementation Notes §C.7).  Declares everything the
+/// orchestrator layer needs about a tool: the stable <c>tool_id</c> from §3.4, its group, its
+/// status, and its row / byte / time bounds.  The orchestrator layer builds its own
+/// <c>ToolFunctionDeclaration</c> / system-instruction text from these entries (the description text
+/// emitted for the model comes from this same definition, so the catalogue and the prompt no
+/// longer drift apart).
+/// </summary>
+public sealed record ToolDefinition(
+    string ToolId,
+    string ToolGroup,
+    ToolStatus Status,
+    int MaxRows,
+    int MaxResultBytes,
+    TimeSpan InteractiveDeadline,
+    string Description);

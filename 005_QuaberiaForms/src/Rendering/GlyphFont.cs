@@ -1,0 +1,127 @@
+namespace Quaberia.Forms.Rendering;
+
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Text;
+using System.Windows.Forms;
+
+/// <summary>
+/// Glifos de iconos del sistema (Segoe Fluent Icons / Segoe MDL2 Assets) y helper para dibujarlos.
+/// </summary>
+public static class GlyphFont
+{
+    /// <summary>Chrome del sistema (minimizar/maximizar/cerrar de una ventana).</summary>
+    public const string ChromeMinimize = "\uE921";
+
+    public const string ChromeMaximize = "\uE922";
+    public const string ChromeRestore = "\uE923";
+    public const string ChromeClose = "\uE8BB";
+
+    // Flechas y estados
+    public const string ChevronDown = "\uE70D";
+    public const string ChevronUp = "\uE70E";
+    public const string ChevronRight = "\uE76C";
+    public const string ChevronLeft = "\uE76B";
+    public const string CheckMark = "\uE73E";
+    public const string IndeterminateMark = "\uE73C";
+    public const string Info = "\uE946";
+    public const string Success = "\uE930";
+    public const string Warning = "\uE7BA";
+    public const string Error = "\uEA39";
+
+    // App shell
+    public const string Calendar = "\uE787";
+
+    public const string Search = "\uE721";
+    public const string Settings = "\uE713";
+    public const string More = "\uE712";
+    public const string NavMenu = "\uE700";
+    public const string Library = "\uE8F1";
+    public const string Link = "\uE71B";
+    public const string Switch = "\uE8AB";
+    public const string Globe = "\uE774";
+    public const string Recent = "\uE823";
+
+    public const string Contact = "\uE77B";
+
+    // Acciones comunes
+    public const string Play = "\uE768";
+
+    public const string Stop = "\uE71A";
+    public const string Save = "\uE74E";
+    public const string Add = "\uE710";
+    public const string OpenFile = "\uE8E5";
+    public const string Copy = "\uE8C8";
+    public const string Delete = "\uE74D";
+    public const string Up = "\uE74A";
+    public const string Down = "\uE74B";
+    public const string Help = "\uE897";
+    public const string BulletedList = "\uE8FD";
+    /// <summary>
+    /// Code points are the same in both icon fonts, so the constants above work whichever family
+    /// Detect picks.
+    /// </summary>
+    private static string? _familyName;
+    /// <summary>
+    /// Cached fonts are kept for the life of the process and never disposed.
+    /// </summary>
+    private static readonly Dictionary<int, Font> Cache = new();
+
+    /// <summary>Familia de glyphs disponible en el OS: Segoe Fluent Icons si está instalada, si no
+    /// Segoe MDL2 Assets. Detectada una vez y cacheada.</summary>
+    public static string FamilyName => _familyName ??= Detect();
+
+    private static string Detect()
+    {
+        try
+        {
+            using var installed = new InstalledFontCollection();
+            foreach (FontFamily family in installed.Families)
+            {
+                if (string.Equals(family.Name, "Segoe Fluent Icons", StringComparison.OrdinalIgnoreCase))
+                {
+                    return "Segoe Fluent Icons";
+                }
+            }
+        }
+        catch
+        {
+            // Enumerar fonts instalados puede fallar en entornos sin fonts válidos; caer al
+            // fallback sin bloquear el renderizado.
+        }
+
+        // Chosen without checking it is installed; it is also the result when enumeration throws.
+        return "Segoe MDL2 Assets";
+    }
+
+    /// <summary>Font de glyphs a <paramref name="sizePt"/> puntos. Cacheado por tamaño: un glyph
+    /// se dibuja en cada pintado y recrear el Font sería costoso.</summary>
+    public static Font Get(float sizePt)
+    {
+        // Keyed to hundredths of a point: 10.004 and 10.001 share a key, while 10.5 and 10 do not.
+        int key = (int)Math.Round(sizePt * 100f);
+        if (!Cache.TryGetValue(key, out Font? font))
+        {
+            // Created with the size as given, so the first request within a key decides that key's
+            // exact size.
+            font = new Font(FamilyName, sizePt);
+            Cache.Add(key, font);
+        }
+
+        return font;
+    }
+
+    /// <summary>Dibuja <paramref name="glyph"/> (un solo carácter, p. ej. una constante de
+    /// esta clase) centrado en <paramref name="bounds"/>.</summary>
+    public static void Draw(Graphics g, string glyph, float sizePt, Rectangle bounds, Color color)
+    {
+        TextRenderer.DrawText(
+            g,
+            glyph,
+            Get(sizePt),
+            bounds,
+            color,
+            TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding);
+    }
+}

@@ -1,0 +1,81 @@
+namespace Quaberia.Forms.Theming;
+
+using System;
+using System.Runtime.InteropServices;
+using System.Windows.Forms;
+using Microsoft.Win32;
+
+/// <summary>
+/// Vigila cambios del tema de Windows (claro/oscuro/contraste alto/acento) con una ventana
+/// de mensajes oculta (WM_SETTINGCHANGE y WM_DWMCOLORIZATIONCOLORCHANGED).
+/// </summary>
+internal sealed class SystemThemeWatcher : NativeWindow
+{
+    private const int WM_SETTINGCHANGE = 0x001A;
+    private const int WM_DWMCOLORIZATIONCOLORCHANGED = 0x0320;
+
+    /// <summary>
+    /// One watcher per process; Start returns early once it exists, so repeated calls never create
+    /// a second hidden window.
+    /// </summary>
+    private static SystemThemeWatcher? _instance;
+
+    /// <summary>Idempotente: arranca el watcher si todavía no existe.</summary>
+    public static void Start()
+    {
+        if (_instance is not null)
+        {
+            return;
+        }
+
+        _instance = new SystemThemeWatcher();
+        // The window is never shown; it exists only so the process receives broadcast setting
+        // messages.
+        _instance.CreateHandle(new CreateParams()); // ventana de mensajes oculta: sin dueño visual.
+    }
+
+    /// <summary>AppsUseLightTheme de HKCU. Cae a claro si el valor no existe o no se puede leer.</summary>
+    public static bool SystemUsesLightTheme()
+    {
+        try
+        {
+            using RegistryKey? key = Registry.CurrentUser.OpenSubKey(
+                @"Software\Microsoft\Windows\CurrentVersion\Themes\Personalize");
+            // A missing key or a non-DWORD value yields null, which is not equal to 0, so both
+            // read as light; only an explicit 0 means dark.
+            return (key?.GetValue("AppsUseLightTheme") as int?) != 0;
+        }
+        catch
+        {
+            return true; // tema claro es el default de Windows: asumirlo es el fail-safe correcto.
+        }
+    }
+
+    protected override void WndProc(ref Message m)
+    {
+        switch (m.Msg)
+        {
+            case WM_SETTINGCHANGE:
+                // lParam apunta al área que cambió. Solo disparar con "ImmersiveColorSet": ignora
+                // el resto del ruido de settings change que no cambia el tema.
+                if (string.Equals(
+                        m.LParam != IntPtr.Zero ? Marshal.PtrToStringUni(m.LParam) : null,
+                        "ImmersiveColorSet",
+                        StringComparison.OrdinalIgnoreCase))
+                {
+                    QuaberiaTheme.HandleSystemChange();
+                }
+                break;
+
+            // Accent changes arrive here without an area string, so this always forwards;
+            // HandleSystemChange decides whether anything reacts.
+            case WM_DWMCOLORIZATIONCOLORCHANGED:
+                QuaberiaTheme.HandleSystemChange();
+                break;
+        }
+
+        // Always passes the message on, including the ones handled above, so default processing
+        // still runs.
+        base.WndProc(ref m);
+    }
+}

@@ -1,0 +1,20 @@
+using Quaberia.Insights.Connectors.Sdk.Documents;
+
+namespace Quaberia.Insights.Connectors.Sdk.Catalog;
+
+// The per-connector backend counterpart to the vendor's plugin query handler — direct vendor SQL, no agent
+// lane. What the real extraction SQL (the old stack's 011_OutgoingPriceChanges proc + 011_Prices
+// settings, 2026-09-08) plugs into; the transport tests use an in-memory mock. "Full refresh" is just a null
+// watermark — same code path.
+public interface ICatalogDataSource
+{
+    /// <summary>
+    /// A null watermark means a full refresh; any other value returns only records modified after
+    /// it.
+    /// </summary>
+    IAsyncEnumerable<ProductProjection> GetProductsModifiedSinceAsync(DateTime? watermarkUtc, CancellationToken ct);
+    /// <summary>
+    /// Price changes follow the same watermark rule as products but advance on their own cursor.
+    /// </summary>
+    IAsyncEnumerable<PriceProjection> GetPricesModifiedSinceAsync(DateTime? watermarkUtc, CancellationToken ct);
+}
