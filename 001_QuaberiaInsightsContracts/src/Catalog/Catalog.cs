@@ -67,9 +67,9 @@ public static class CatalogToolGroup
     /// <summary>Contract tool definitions for the catalog group.</summary>
     public static readonly IReadOnlyList<ToolDefinition> Definitions =
     [
-        new(Tools.ListProducts, Name, ToolStatus.Implemented, MaximumRecordsPerPage: 200, MaximumPayloadBytes: 1024 * 1024, DefaultDeadline: TimeSpan.FromSeconds(30), Description: Descriptions.ListProducts),
-        new(Tools.GetProduct, Name, ToolStatus.Implemented, MaximumRecordsPerPage: 1, MaximumPayloadBytes: 64 * 1024, DefaultDeadline: TimeSpan.FromSeconds(30), Description: Descriptions.GetProduct),
-        new(Tools.ListVariants, Name, ToolStatus.Implemented, MaximumRecordsPerPage: 200, MaximumPayloadBytes: 1024 * 1024, DefaultDeadline: TimeSpan.FromSeconds(30), Description: Descriptions.ListVariants),
-        new(Tools.ListPrices, Name, ToolStatus.Implemented, MaximumRecordsPerPage: 200, MaximumPayloadBytes: 1024 * 1024, DefaultDeadline: TimeSpan.FromSeconds(30), Description: Descriptions.ListPrices)
+        new(Tools.ListProducts, Name, ToolStatus.Implemented, MaxRows: 200, MaxResultBytes: 1024 * 1024, InteractiveDeadline: TimeSpan.FromSeconds(30), Description: Descriptions.ListProducts),
+        new(Tools.GetProduct, Name, ToolStatus.Implemented, MaxRows: 1, MaxResultBytes: 64 * 1024, InteractiveDeadline: TimeSpan.FromSeconds(30), Description: Descriptions.GetProduct),
+        new(Tools.ListVariants, Name, ToolStatus.Implemented, MaxRows: 200, MaxResultBytes: 1024 * 1024, InteractiveDeadline: TimeSpan.FromSeconds(30), Description: Descriptions.ListVariants),
+        new(Tools.ListPrices, Name, ToolStatus.Implemented, MaxRows: 200, MaxResultBytes: 1024 * 1024, InteractiveDeadline: TimeSpan.FromSeconds(30), Description: Descriptions.ListPrices)
     ];
 }

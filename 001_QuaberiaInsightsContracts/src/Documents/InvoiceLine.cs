@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using Quaberia.Insights.Contracts.Common;
 
 namespace Quaberia.Insights.Contracts.Documents;
 

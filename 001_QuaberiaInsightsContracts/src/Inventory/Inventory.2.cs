@@ -1,7 +1,6 @@
 namespace Quaberia.Insights.Contracts.Inventory;
 
 using System.Text.Json.Serialization;
-using Quaberia.Insights.Contracts.Common;
 using Quaberia.Insights.Contracts.Documents;
 
 /// <summary>Inventory lot or serial record.</summary>

@@ -90,8 +90,8 @@ public static class InventoryToolGroup
             Name,
             ToolStatus.Implemented,
             MaxRows: 200,
-            MaxPayloadBytes: 1_048_576,
-            Timeout: TimeSpan.FromSeconds(30),
+            MaxResultBytes: 1_048_576,
+            InteractiveDeadline: TimeSpan.FromSeconds(30),
             Description: Descriptions.ListStockLevels),
 
         new ToolDefinition(
@@ -99,8 +99,8 @@ public static class InventoryToolGroup
             Name,
             ToolStatus.Implemented,
             MaxRows: 200,
-            MaxPayloadBytes: 1_048_576,
-            Timeout: TimeSpan.FromSeconds(30),
+            MaxResultBytes: 1_048_576,
+            InteractiveDeadline: TimeSpan.FromSeconds(30),
             Description: Descriptions.ListStockMovements),
 
         new ToolDefinition(
@@ -108,8 +108,8 @@ public static class InventoryToolGroup
             Name,
             ToolStatus.Implemented,
             MaxRows: 200,
-            MaxPayloadBytes: 1_048_576,
-            Timeout: TimeSpan.FromSeconds(30),
+            MaxResultBytes: 1_048_576,
+            InteractiveDeadline: TimeSpan.FromSeconds(30),
             Description: Descriptions.ListLots),
 
         new ToolDefinition(
@@ -117,8 +117,8 @@ public static class InventoryToolGroup
             Name,
             ToolStatus.Implemented,
             MaxRows: 200,
-            MaxPayloadBytes: 1_048_576,
-            Timeout: TimeSpan.FromSeconds(30),
+            MaxResultBytes: 1_048_576,
+            InteractiveDeadline: TimeSpan.FromSeconds(30),
             Description: Descriptions.GetValuation),
 
         new ToolDefinition(
@@ -126,8 +126,8 @@ public static class InventoryToolGroup
             Name,
             ToolStatus.Implemented,
             MaxRows: 200,
-            MaxPayloadBytes: 1_048_576,
-            Timeout: TimeSpan.FromSeconds(30),
+            MaxResultBytes: 1_048_576,
+            InteractiveDeadline: TimeSpan.FromSeconds(30),
             Description: Descriptions.GetReorderCandidates),
 
         new ToolDefinition(
@@ -135,8 +135,8 @@ public static class InventoryToolGroup
             Name,
             ToolStatus.Implemented,
             MaxRows: 200,
-            MaxPayloadBytes: 1_048_576,
-            Timeout: TimeSpan.FromSeconds(30),
+            MaxResultBytes: 1_048_576,
+            InteractiveDeadline: TimeSpan.FromSeconds(30),
             Description: Descriptions.GetStockCover),
 
         new ToolDefinition(
@@ -144,8 +144,8 @@ public static class InventoryToolGroup
             Name,
             ToolStatus.Implemented,
             MaxRows: 200,
-            MaxPayloadBytes: 1_048_576,
-            Timeout: TimeSpan.FromSeconds(30),
+            MaxResultBytes: 1_048_576,
+            InteractiveDeadline: TimeSpan.FromSeconds(30),
             Description: Descriptions.GetStockAgeing),
     ];
 }
