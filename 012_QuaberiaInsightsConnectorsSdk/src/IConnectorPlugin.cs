@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Quaberia.Insights.Contracts;
-using Quaberia.Insights.Contracts.Modules;
 
 namespace Quaberia.Insights.Connectors.Sdk;
 

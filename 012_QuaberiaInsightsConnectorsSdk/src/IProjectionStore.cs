@@ -1,5 +1,4 @@
 using Quaberia.Insights.Contracts;
-using Quaberia.Insights.Contracts.Modules;
 
 namespace Quaberia.Insights.Connectors.Sdk;
 

@@ -12,4 +12,4 @@ namespace Quaberia.Insights.Contracts.Documents;
 public sealed record DimensionValue(
     [property: JsonPropertyName("code")] string Code,
     [property: JsonPropertyName("value")] string Value,
-    [property: JsonPropertyName("label")] string Label);
+    [property: JsonPropertyName("label")] string? Label = null);

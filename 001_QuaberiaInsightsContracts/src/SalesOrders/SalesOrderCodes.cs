@@ -7,6 +7,8 @@ public static class SalesOrderEntityTypes
     /// Shares the string "order" with DocumentEntityTypes.Order.
     /// </summary>
     public const string Order = "order";
+    public const string Party = "party";
+    public const string Product = "product";
 }
 
 /// <summary>Selected order <c>payment_status</c> enum values. <c>other</c>: the connected system

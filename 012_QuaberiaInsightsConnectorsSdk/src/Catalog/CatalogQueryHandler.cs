@@ -177,7 +177,7 @@ public static class CatalogQueryHandler
         return new C.Product(
             Id: p.Id,
             Source: new Contracts.SourceRef(connectionId, p.EntityType, p.SourceId),
-            UpdatedUtc: p.UpdatedUtc,
+            UpdatedAt: p.UpdatedUtc,
             Sku: p.Sku,
             Name: p.Name,
             ProductType: p.ProductType,
@@ -207,7 +207,7 @@ public static class CatalogQueryHandler
         return new C.Price(
             Id: p.Id,
             Source: new Contracts.SourceRef(connectionId, p.EntityType, p.SourceId),
-            UpdatedUtc: p.UpdatedUtc,
+            UpdatedAt: p.UpdatedUtc,
             Product: product,
             PriceList: priceList,
             UnitPrice: Contracts.Money.Of(p.UnitPrice, p.Currency),

@@ -1,5 +1,4 @@
 using System;
-using Quaberia.Insights.Connectors.Sdk.Projections;
 
 namespace Quaberia.Insights.Connectors.Sdk.Documents
 {

@@ -31,9 +31,9 @@ public sealed class LiveDocumentsProjectionReader : IDocumentsProjectionReader
         CancellationToken ct)
     {
         var rows = new List<DocumentProjection>();
-        // A null modifiedSince reads every document, and the direction filter runs in memory
+        // A null watermarkUtc reads every document, and the direction filter runs in memory
         // afterwards; the hint is not passed to the source or applied here.
-        await foreach (var d in _source.GetDocumentsModifiedSinceAsync(modifiedSince: null, ct))
+        await foreach (var d in _source.GetDocumentsModifiedSinceAsync(watermarkUtc: null, ct))
         {
             // Direction is compared with ordinal, case-sensitive string equality, so a value
             // differing only in case matches nothing.
@@ -55,7 +55,7 @@ public sealed class LiveDocumentsProjectionReader : IDocumentsProjectionReader
         var rows = new List<DocumentLineProjection>();
         // The documentIds argument is not applied, so lines for every document in the requested
         // direction are returned.
-        await foreach (var l in _source.GetDocumentLinesModifiedSinceAsync(modifiedSince: null, ct))
+        await foreach (var l in _source.GetDocumentLinesModifiedSinceAsync(watermarkUtc: null, ct))
         {
             if (l.Direction == direction)
             {
@@ -75,7 +75,7 @@ public sealed class LiveDocumentsProjectionReader : IDocumentsProjectionReader
         var rows = new List<AllocationProjection>();
         // As with documents, the full allocation stream is read on every call and the hint is not
         // used.
-        await foreach (var a in _source.GetAllocationsModifiedSinceAsync(modifiedSince: null, ct))
+        await foreach (var a in _source.GetAllocationsModifiedSinceAsync(watermarkUtc: null, ct))
         {
             if (a.Direction == direction)
             {

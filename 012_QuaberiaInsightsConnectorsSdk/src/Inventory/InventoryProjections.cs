@@ -1,5 +1,3 @@
-using Quaberia.Insights.Connectors.Sdk.Contracts;
-
 namespace Quaberia.Insights.Connectors.Sdk.Inventory;
 
 /// <summary>

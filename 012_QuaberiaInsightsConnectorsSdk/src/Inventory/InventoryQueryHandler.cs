@@ -169,11 +169,11 @@ public static class InventoryQueryHandler
             var quantity = g.Sum(s => s.OnHand);
             var value = MoneyRounding.Round(g.Sum(s => s.Value!.Value));
             return (
-                order: $"{g.Key.Key}|{g.Key.Unit}|{g.Key.ValuationMethod}",
+                Order: $"{g.Key.Key}|{g.Key.Unit}|{g.Key.ValuationMethod}",
                 quantity, value,
                 productLabel: groupBy.Contains("product") ? first.ProductLabel ?? first.ProductId : "",
                 warehouseLabel: groupBy.Contains("warehouse") ? first.WarehouseLabel ?? first.WarehouseId ?? "" : "",
-                row: new ValuationRow(
+                Row: new ValuationRow(
                     null, null, ValuationDimensions(groupBy, first),
                     groupBy.Contains("product") ? Product(first.ProductId, first.ProductLabel) : null,
                     groupBy.Contains("warehouse") ? Warehouse(first.WarehouseId, first.WarehouseLabel) : null,
@@ -205,14 +205,14 @@ public static class InventoryQueryHandler
     {
         var orderBy = QueryArgs.OptionalEnum(args, "order_by", "dimension_key", ReorderOrderBys);
         var sortDirection = ReferencePaging.SortDirection(args);
-        var includeOnOrder = QueryArgs.OptionalBool(args, "include_on_order", defaultValue: true);
+        var includeOnOrder = QueryArgs.OptionalBool(args, "include_on_order", fallback: true);
         var candidates = Filter(await reader.GetStockItemsAsync(ct), args)
             .Where(s => s.ReorderPoint is > 0m &&
                         (includeOnOrder ? Projected(s) : Available(s)) < s.ReorderPoint.Value)
             .Select(s =>
             {
                 var item = ItemKey(s);
-                return (item, s, row: new ReorderCandidateRow(
+                return (Item: item, S: s, Row: new ReorderCandidateRow(
                     null, null, ItemDimensions(s),
                     Product(s.ProductId, s.ProductLabel), Warehouse(s.WarehouseId, s.WarehouseLabel),
                     Quantity.Of(Available(s), s.Unit), Optional(s.OnOrder, s.Unit),
@@ -276,7 +276,7 @@ public static class InventoryQueryHandler
                 var daysCover = total == 0m
                     ? (decimal?)null
                     : Math.Round(Available(s) * lookback / total, 2, MidpointRounding.AwayFromZero);
-                return (item: ItemKey(s), s, averageDailyDemand, daysCover, row: new StockCoverRow(
+                return (Item: ItemKey(s), S: s, averageDailyDemand, daysCover, Row: new StockCoverRow(
                     ReferencePaging.Iso(start), ReferencePaging.Iso(end), ItemDimensions(s),
                     Product(s.ProductId, s.ProductLabel), Warehouse(s.WarehouseId, s.WarehouseLabel),
                     Quantity.Of(Available(s), s.Unit), Quantity.Of(averageDailyDemand, s.Unit),

@@ -19,7 +19,7 @@ public sealed class LivePartiesProjectionReader : IPartiesProjectionReader
     public async Task<IReadOnlyList<PartyProjection>> GetPartiesAsync(CancellationToken ct)
     {
         var rows = new List<PartyProjection>();
-        await foreach (var row in source.GetPartiesModifiedSinceAsync(since: null, ct))
+        await foreach (var row in source.GetPartiesModifiedSinceAsync(watermarkUtc: null, ct))
             rows.Add(row);
         return rows;
     }
@@ -32,7 +32,7 @@ public sealed class LivePartiesProjectionReader : IPartiesProjectionReader
         CancellationToken ct)
     {
         var rows = new List<ActivityProjection>();
-        await foreach (var row in source.GetActivitiesModifiedSinceAsync(since: null, ct))
+        await foreach (var row in source.GetActivitiesModifiedSinceAsync(watermarkUtc: null, ct))
             rows.Add(row);
         return rows;
     }

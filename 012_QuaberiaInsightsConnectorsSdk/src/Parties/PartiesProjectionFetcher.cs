@@ -54,7 +54,7 @@ public sealed class PartiesProjectionFetcher : IProjectionFetcher
 
         // Every row is buffered and returned as exactly one batch.
         yield return new ProjectionBatch(
-            ProjectionFamily: projectionFamily,
+            Family: projectionFamily,
             Rows: rows,
             NextCursor: nextCursor);
     }

@@ -53,7 +53,7 @@ public static class PartiesQueryHandler
             p => p.UpdatedUtc);
 
         var items = new List<Party>();
-        items.AddRange(sorted.Items.Select(p => ToParty(connectionId, p)));
+        items.AddRange(sorted.Rows.Select(p => ToParty(connectionId, p)));
         return new PartyList(items, sorted.Page);
     }
 
@@ -93,7 +93,7 @@ public static class PartiesQueryHandler
             x => x.Party.UpdatedUtc);
 
         var items = new List<Contact>();
-        items.AddRange(sorted.Items.Select(x => ToContact(connectionId, x.Party, x.Contact)));
+        items.AddRange(sorted.Rows.Select(x => ToContact(connectionId, x.Party, x.Contact)));
         return new ContactList(items, sorted.Page);
     }
 
@@ -156,7 +156,7 @@ public static class PartiesQueryHandler
             periodElement);
 
         var items = new List<Activity>();
-        items.AddRange(sorted.Items.Select(a => ToActivity(connectionId, a, parties)));
+        items.AddRange(sorted.Rows.Select(a => ToActivity(connectionId, a, parties)));
         return new ActivityList(items, sorted.Page);
     }
 

@@ -185,7 +185,7 @@ public static class ProcurementQueryHandler
                         Outstanding: outstanding,
                         Committed: committedNet,
                         Row: new PurchaseCommitmentRow(
-                            Grain: null, Period: null, Dimensions: dims,
+                            PeriodStart: null, PeriodEndExclusive: null, Dimensions: dims,
                             Supplier: new EntityRef(g.Key.SupplierId, "party", by.Order.SupplierName),
                             Currency: g.Key.Currency, BaseCurrency: by.Order.BaseCurrency,
                             OutstandingQuantity: Quantity.Of(outstanding, g.Key.Unit),
@@ -339,7 +339,7 @@ public static class ProcurementQueryHandler
             Currency: o.Currency, BaseCurrency: o.BaseCurrency,
             ExchangeRate: ReferencePaging.Rate(o.ExchangeRate),
             Net: DualAmount.Of(o.Net, o.NetBase), Tax: DualAmount.Of(o.Tax, o.TaxBase),
-            Total: DualAmount.Of(o.Net + o.Tax, o.NetBase + o.TaxBase),
+            Gross: DualAmount.Of(o.Net + o.Tax, o.NetBase + o.TaxBase),
             LineCount: o.LineCount);
 
     private static PurchaseOrderLine ToLine(

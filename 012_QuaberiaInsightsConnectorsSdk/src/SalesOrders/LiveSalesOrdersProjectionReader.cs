@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Quaberia.Insights.Connectors.Sdk.Errors;
 
 namespace Quaberia.Insights.Connectors.Sdk.SalesOrders;
 
@@ -19,13 +18,13 @@ public sealed class LiveSalesOrdersProjectionReader : ISalesOrdersProjectionRead
     }
 
     /// <summary>
-    /// Passing since: null reads every sales order. The whole enumeration is buffered in memory
+    /// Passing watermarkUtc: null reads every sales order. The whole enumeration is buffered in memory
     /// before returning, and an empty source gives an empty list.
     /// </summary>
     public async Task<IReadOnlyList<SalesOrderProjection>> GetSalesOrdersAsync(CancellationToken ct)
     {
         var rows = new List<SalesOrderProjection>();
-        await foreach (var row in _source.GetSalesOrdersModifiedSinceAsync(since: null, ct))
+        await foreach (var row in _source.GetSalesOrdersModifiedSinceAsync(watermarkUtc: null, ct))
         {
             rows.Add(row);
         }
@@ -36,7 +35,7 @@ public sealed class LiveSalesOrdersProjectionReader : ISalesOrdersProjectionRead
     public async Task<IReadOnlyList<SalesOrderLineProjection>> GetSalesOrderLinesAsync(CancellationToken ct)
     {
         var rows = new List<SalesOrderLineProjection>();
-        await foreach (var row in _source.GetSalesOrderLinesModifiedSinceAsync(since: null, ct))
+        await foreach (var row in _source.GetSalesOrderLinesModifiedSinceAsync(watermarkUtc: null, ct))
         {
             rows.Add(row);
         }
@@ -45,14 +44,14 @@ public sealed class LiveSalesOrdersProjectionReader : ISalesOrdersProjectionRead
     }
 
     /// <summary>
-    /// The since: null read returns every quote, and the rows are buffered into one list before it
+    /// The watermarkUtc: null read returns every quote, and the rows are buffered into one list before it
     /// is returned.
     /// </summary>
     public async Task<IReadOnlyList<QuoteProjection>> GetQuotesAsync(
         DateOnly? from, DateOnly? toExclusive, CancellationToken ct)
     {
         var rows = new List<QuoteProjection>();
-        await foreach (var row in _source.GetQuotesModifiedSinceAsync(since: null, ct))
+        await foreach (var row in _source.GetQuotesModifiedSinceAsync(watermarkUtc: null, ct))
         {
             rows.Add(row);
         }

@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
-using Quaberia.Insights.Connectors.Sdk.Errors;
 
 namespace Quaberia.Insights.Connectors.Sdk.SalesOrders;
 

@@ -1,8 +1,8 @@
 using System.Text.Json;
 using Quaberia.Insights.Contracts;
 using Quaberia.Insights.Contracts.Documents;
-using Quaberia.Insights.Contracts.Reporting;
 using Quaberia.Insights.Contracts.SalesOrders;
+using SalesOrdersCatalog = Quaberia.Insights.Contracts.SalesOrders.SalesOrdersToolGroup.Tools;
 
 namespace Quaberia.Insights.Connectors.Sdk.SalesOrders;
 
