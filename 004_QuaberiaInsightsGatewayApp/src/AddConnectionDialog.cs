@@ -53,7 +53,7 @@ internal sealed class AddConnectionDialog : QuaberiaDialog
        header.Controls.Add(new QuaberiaLabel
        {
            Text = "Add connection",
-           TextStyle = QuaberiaTextStyle.Subheading,
+           TextStyle = QuaberiaTextStyle.Subtitle,
            AutoSize = true,
            Location = new Point(24, 16)
        });

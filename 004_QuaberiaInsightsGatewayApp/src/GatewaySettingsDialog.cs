@@ -18,7 +18,7 @@ internal sealed class GatewaySettingsDialog : QuaberiaDialog
     // Word-wrapped status row under the refresh row; shows load and save errors.
     private readonly QuaberiaLabel _status = new()
     {
-        TextStyle = QuaberiaTextStyle.Muted,
+        TextStyle = QuaberiaTextStyle.Secondary,
         AutoSize = true,
         MaximumSize = new Size(392, 0),
         Location = new Point(24, 96),
@@ -33,11 +33,11 @@ internal sealed class GatewaySettingsDialog : QuaberiaDialog
         ClientSize = new Size(440, 310);
 
         var header = new Panel { Dock = DockStyle.Top, Size = new Size(440, 88) };
-        header.Controls.Add(new QuaberiaLabel { Text = "Gateway Settings", TextStyle = QuaberiaTextStyle.Heading, AutoSize = true, Location = new Point(24, 16) });
+        header.Controls.Add(new QuaberiaLabel { Text = "Gateway Settings", TextStyle = QuaberiaTextStyle.Title, AutoSize = true, Location = new Point(24, 16) });
         header.Controls.Add(new QuaberiaLabel
         {
             Text = "Default projection refresh for connections without an override.",
-            TextStyle = QuaberiaTextStyle.Muted,
+            TextStyle = QuaberiaTextStyle.Secondary,
             AutoSize = true,
             Location = new Point(26, 52),
         });

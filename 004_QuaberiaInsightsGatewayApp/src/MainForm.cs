@@ -129,9 +129,9 @@ internal sealed class MainForm : QuaberiaForm
         _errorHost.Controls.Add(_errorBar);
 
         _header.Subtitle = "Contacting the gateway service...";
-        _enrolButton = new QuaberiaButton { Text = "Enrol...", Variant = QuaberiaButtonVariant.Accent, Visible = false };
+        _enrolButton = new QuaberiaButton { Text = "Enrol...", Variant = QuaberiaButtonVariant.Primary, Visible = false };
         _enrolButton.Click += (_, _) => ShowWizard();
-        _addButton = new QuaberiaButton { Text = "New", Variant = QuaberiaButtonVariant.Accent, Visible = false };
+        _addButton = new QuaberiaButton { Text = "New", Variant = QuaberiaButtonVariant.Primary, Visible = false };
         _addButton.Click += OnAddConnection;
         _configureButton = new QuaberiaButton { Text = "Configure", Enabled = false };
         _configureButton.Click += OnConfigure;

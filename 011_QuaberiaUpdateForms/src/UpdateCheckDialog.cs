@@ -91,7 +91,7 @@ public sealed class UpdateCheckDialog : QuaberiaDialog
         _bar = new QuaberiaProgressBar
         {
             Bounds = new(24, 44, 392, 4),
-            Style  = QuaberiaProgressBarStyle.Indeterminate,
+            Style  = QuaberiaProgressBarStyle.Marquee,
         };
         _result = new QuaberiaInfoBar
         {
@@ -203,7 +203,7 @@ public sealed class UpdateCheckDialog : QuaberiaDialog
     private void SetStatus(string text, bool marquee)
     {
         _status.Text = text;
-        var style = marquee ? QuaberiaProgressBarStyle.Indeterminate : QuaberiaProgressBarStyle.Determinate;
+        var style = marquee ? QuaberiaProgressBarStyle.Marquee : QuaberiaProgressBarStyle.Continuous;
         // Reassigning the same style on every report could restart the marquee animation, so it is
         // set only on change.
         if (_bar.Style != style) _bar.Style = style;
