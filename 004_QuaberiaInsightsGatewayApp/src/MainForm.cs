@@ -249,7 +249,7 @@ internal sealed class MainForm : QuaberiaForm
                 SetServiceState(false, "Contacting the gateway service...");
                 _header.Subtitle = "Contacting the gateway service...";
                 return;
-            case IpcConnectionState.Disconnected:
+            case IpcConnectionState.Faulted:
                 // A protocol mismatch or a failed server identity check cannot be recovered by
                 // reconnecting, so the form closes instead of waiting.
                 if (e.Error is IpcProtocolMismatchException mismatch)
@@ -271,7 +271,7 @@ internal sealed class MainForm : QuaberiaForm
                 }
                 break;
         }
-        // Connecting returns early. A Disconnected state without a fatal error, and any other
+        // Connecting returns early. A Faulted state without a fatal error, and any other
         // state, falls through to here and clears the proxy and the enrolled state. Every action
         // that uses Admin then fails with the "Could not reach" message until the next connect.
         _admin = null;
