@@ -1,5 +1,14 @@
 namespace Quaberia.Ipc.Client;
 
+/// <summary>Where an <see cref="IpcConnection"/> stands, reported through its StateChanged event.</summary>
+public enum IpcConnectionState
+{
+    Disconnected,
+    Connecting,
+    Connected,
+    Faulted
+}
+
 /// <summary>
 /// The server failed identity verification.
 ///
@@ -29,4 +38,11 @@ public sealed class IpcProtocolMismatchException : Exception
     public int Expected { get; }
 
     public int Actual { get; }
+
+    public IpcProtocolMismatchException(int expected, int actual)
+        : base($"The client speaks IPC protocol v{expected} but the server speaks v{actual}.")
+    {
+        Expected = expected;
+        Actual = actual;
+    }
 }

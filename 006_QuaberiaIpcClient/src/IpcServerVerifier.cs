@@ -63,19 +63,20 @@ internal static class IpcServerVerifier
                     $"'{expectedName}' was expected. This may be an attempt to impersonate the service.");
             }
 
-            if (requirements.RequireServiceSession && process.SessionId != 0)
+            var sessionId = NativeMethods.SessionId(process);
+            if (requirements.RequireServiceSession && sessionId != 0)
             {
                 // The boundary that holds. See RequireServiceSession: everything else on
                 // this object is about naming; this is about where the process is allowed
                 // to be at all.
                 throw new IpcServerVerificationException(
-                    $"The pipe is owned by a process in session {process.SessionId}, but the " +
+                    $"The pipe is owned by a process in session {sessionId}, but the " +
                     "service must run in session 0. A server in an interactive session is not our service.");
             }
 
             logger.LogDebug(
                 "IPC server verified: {ProcessName} PID {Pid} session {Session}.",
-                process.ProcessName, serverPid, process.SessionId);
+                process.ProcessName, serverPid, sessionId);
         }
 
         // The signature check reads the configured file path, not the running process, so it runs

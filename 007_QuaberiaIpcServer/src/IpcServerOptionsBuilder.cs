@@ -107,6 +107,13 @@ public sealed class IpcServerOptionsBuilder
         // The flag is set before the SID is added; both are recorded together so the options can
         // report this broad grant.
         _allLocalUsers = true;
+        // Off Windows there are no SIDs: the listener opens the pipe's socket file to every local
+        // user instead.
+        if (!OperatingSystem.IsWindows())
+        {
+            return this;
+        }
+
         return AllowClientSid(
             new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),
             "Authenticated Users (all local users)");
@@ -158,7 +165,7 @@ public sealed class IpcServerOptionsBuilder
         }
 
         // Checked after the name and version, so the first missing setting is the one reported.
-        if (_sids.Count == 0)
+        if (_sids.Count == 0 && !_allLocalUsers)
         {
             throw new IpcConfigurationException(
                 "No IPC clients are permitted. Call AllowClientGroup(\"<group>\") to grant the group your " +

@@ -8,7 +8,7 @@ namespace Quaberia.Ipc.Server;
 /// Raw StreamJsonRpc detail goes to the SERVER log with a correlation ID; the response carries
 /// only that ID - no stack traces, no payload fields.
 /// </summary>
-internal sealed class SanitisingJsonRpc : JsonRpc
+internal class SanitisingJsonRpc : JsonRpc
 {
     private readonly ILogger _logger;
 

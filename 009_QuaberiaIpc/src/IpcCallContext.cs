@@ -18,6 +18,11 @@ public sealed class IpcCallContext
     NamedPipeServerStream? _pipe;
 
     /// <summary>
+    /// Off Windows: the caller's user id from the kernel's peer credentials, which stands in for the SID.
+    /// </summary>
+    uint? _callerUnixUserId;
+
+    /// <summary>
     /// The caller's account name, or <c>&lt;unknown&gt;</c> when the platform cannot say.
     /// For operator audit lines only; not a trust decision.
     /// </summary>
@@ -43,7 +48,7 @@ public sealed class IpcCallContext
     /// <summary>
     /// Whether the channel carried an identity at all.
     /// </summary>
-    public bool IsAuthenticated => CallerSid is not null;
+    public bool IsAuthenticated => CallerSid is not null || _callerUnixUserId is not null;
 
     /// <summary>
     /// Whether the caller is a member of the well-known group named by <paramref name="type"/> — e.g.
@@ -147,12 +152,14 @@ public sealed class IpcCallContext
         string callerUserName,
         SecurityIdentifier? callerSid,
         IReadOnlyCollection<SecurityIdentifier> callerGroupSids,
-        TokenImpersonationLevel callerImpersonationLevel)
+        TokenImpersonationLevel callerImpersonationLevel,
+        uint? callerUnixUserId = null)
     {
         _pipe = pipe;
         CallerUserName = callerUserName;
         CallerSid = callerSid;
         CallerGroupSids = callerGroupSids;
         CallerImpersonationLevel = callerImpersonationLevel;
+        _callerUnixUserId = callerUnixUserId;
     }
 }
