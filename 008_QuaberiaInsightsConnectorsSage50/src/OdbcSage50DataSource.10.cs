@@ -77,8 +77,9 @@ public sealed partial class OdbcSage50DataSource :
             // Account and date come from the first line in GRN_NUMBER, ITEM_NUMBER order.
             var account = group.First().account;
             var lineItems = new List<GoodsReceiptLineProjection>();
-            lineItems.AddRange(group.Select(r =>
-                new GoodsReceiptLineProjection(r.orderItem.ToString(CultureInfo.InvariantCulture), r.stockCode, r.qty, null)));
+            // Each line is tied to its order line, "po:<order>:<item>", so the line's own due date and
+            // unit come with it.
+            lineItems.AddRange(group.Select(new GoodsReceiptMapper { lines = lines }.MapGoodsReceiptLine));
             receipts.Add(Receipt(
                 $"grn:{grnNo}", "grn_item", grnNo, grnNo, resolved, account,
                 group.First().date,

@@ -21,11 +21,7 @@ public sealed partial class OdbcSage50DataSource
         var currency = await GetBaseCurrencyAsync(ct);
         // The watermark filter is spliced into the WHERE clause before ORDER BY. Rows come out
         // ordered by stock code, and the stock code is trimmed before use as the identifier.
-        foreach (var p in await QueryAsync(ct, $"SELECT STOCK_CODE, DESCRIPTION, IGNORE_STK_LVL_FLAG, HAS_BOM, STOCK_CAT_NAME, BARCODE, UNIT_OF_SALE, TAX_CODE, SALES_PRICE, AVERAGE_COST_PRICE, INACTIVE_FLAG, RECORD_MODIFY_DATE FROM STOCK WHERE RECORD_DELETED = 0{ModifiedSince(watermarkUtc)} ORDER BY STOCK_CODE", r => new ProductProjection(
-            r.GetString(0).Trim(), r.GetString(0).Trim(), Str(r, 1) ?? r.GetString(0).Trim(), string.Empty, r.GetBoolean(2), Bool(r, 3),
-            Str(r, 4) is { } cat ? Regex.Replace(cat, @"^\F", string.Empty) : null, Str(r, 5), Str(r, 6) ?? "each",
-            Str(r, 7) is null ? null : new TaxClassificationProjection(Str(r, 7)!, null, null),
-            Money(r, 8), Money(r, 9), currency, !r.GetBoolean(10), r.GetDateTime(11)))) yield return p;
+        foreach (var p in await QueryAsync(ct, $"SELECT STOCK_CODE, DESCRIPTION, IGNORE_STK_LVL_FLAG, HAS_BOM, STOCK_CAT_NAME, BARCODE, UNIT_OF_SALE, TAX_CODE, SALES_PRICE, AVERAGE_COST_PRICE, INACTIVE_FLAG, RECORD_MODIFY_DATE FROM STOCK WHERE RECORD_DELETED = 0{ModifiedSince(watermarkUtc)} ORDER BY STOCK_CODE", new ProductLookups { currency = currency }.ReadProduct)) yield return p;
     }
 
     /// <summary>
@@ -53,7 +49,7 @@ public sealed partial class OdbcSage50DataSource
         foreach (var s in await QueryAsync(ct, $"SELECT STOCK_CODE, SALES_PRICE, RECORD_MODIFY_DATE FROM STOCK WHERE RECORD_DELETED = 0 AND SALES_PRICE IS NOT NULL{ModifiedSince(watermarkUtc)} ORDER BY STOCK_CODE",
             r => new PriceProjection(
                 $"{r.GetString(0).Trim()}:SALES_PRICE", "price", $"SALES_PRICE:{r.GetString(0).Trim()}", r.GetString(0).Trim(), "SALES_PRICE",
-                "Sales price", Money(r, 1), currency, 1m,
+                "Sales price", Money(r.GetDouble(1)), currency, 1m,
                 units.GetValueOrDefault(r.GetString(0).Trim()) ?? "each", null, null, true, r.IsDBNull(2) ? (DateTime?)null : ToUtc(r.GetDateTime(2)))))
             yield return s;
         // Only list prices with a non-null reference are kept, keyed by that reference. A PRICE
@@ -64,8 +60,8 @@ public sealed partial class OdbcSage50DataSource
             .Where(l => l.Ref is not null).ToDictionary(l => l.Ref!, StringComparer.Ordinal);
         // list-price path only (CALC_METHOD = 0): discount-derived items are percentage off another list and have
         // no single price, so they stay unmodelled.
-        foreach (var t in await QueryAsync(ct, $"SELECT PRICING_REF, STOCK_CODE, STORED_PRICE, RECORD_MODIFY_DATE FROM PRICE WHERE TYPE = 'P' AND CALC_METHOD = 0 AND RECORD_DELETED = 0{ModifiedSince(watermarkUtc)} ORDER BY PRICING_REF, STOCK_CODE",
-            r => (PriceListCode: Str(r, 0), ProductCode: Str(r, 1), StoredPrice: r.IsDBNull(2) ? (double?)null : r.GetDouble(2), Modified: r.IsDBNull(3) ? (DateTime?)null : ToUtc(r.GetDateTime(3))))
+        foreach (var t in (await QueryAsync(ct, $"SELECT PRICING_REF, STOCK_CODE, STORED_PRICE, RECORD_MODIFY_DATE FROM PRICE WHERE TYPE = 'P' AND CALC_METHOD = 0 AND RECORD_DELETED = 0{ModifiedSince(watermarkUtc)} ORDER BY PRICING_REF, STOCK_CODE",
+            r => (PriceListCode: Str(r, 0), ProductCode: Str(r, 1), StoredPrice: r.IsDBNull(2) ? (double?)null : r.GetDouble(2), Modified: r.IsDBNull(3) ? (DateTime?)null : ToUtc(r.GetDateTime(3)))))
                     .Where(p => p.PriceListCode is not null && p.ProductCode is not null && p.StoredPrice is not null)
                     .Where(p => levels.TryGetValue(p.PriceListCode!, out _)))
             yield return new(

@@ -25,7 +25,7 @@ public sealed partial class OdbcSage50DataSource : ICompanyDataSource, IPartiesD
         {
             yield break;
         }
-        var (orders, _) = await FetchSalesOrdersAsync(ct);
+        var (orders, _) = await GetSalesOrders(ct);
         var byNumber = orders.ToDictionary(o => o.SourceId, StringComparer.Ordinal);
         // Ordering by order then item keeps each order's lines contiguous and in item order for
         // the grouping and numbering below.
@@ -117,7 +117,7 @@ public sealed partial class OdbcSage50DataSource : ICompanyDataSource, IPartiesD
         }
         // Quotes held as sales orders and quotes held as invoices are merged into one stream,
         // which is why either table changing triggers a read.
-        var (_, salesOrderQuotes) = await FetchSalesOrdersAsync(ct);
+        var (_, salesOrderQuotes) = await GetSalesOrders(ct);
         var invoiceQuotes = await FetchInvoiceQuotesAsync(ct);
         foreach (var item in salesOrderQuotes.Concat(invoiceQuotes))
         {

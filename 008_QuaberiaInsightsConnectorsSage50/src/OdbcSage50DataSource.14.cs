@@ -35,7 +35,7 @@ namespace Quaberia.Insights.Connectors.Sage50UK.DataSource
                 yield break; // nothing under SALES_ORDER has moved — skip the read
 
             // The quotes half of the fetch is not streamed here; only orders are yielded.
-            var (orders, quotes) = await FetchSalesOrdersAsync(ct);
+            var (orders, quotes) = await GetSalesOrders(ct);
 
             foreach (var order in orders)
             {
@@ -88,7 +88,7 @@ namespace Quaberia.Insights.Connectors.Sage50UK.DataSource
                 + dateFilter
                 + ModifiedSince(modifiedSinceUtc)
                 + " ORDER BY TRAN_NUMBER",
-                context.MapMovement);
+                context.ReadMovement);
 
             foreach (var movement in movements)
             {

@@ -156,10 +156,8 @@ public sealed partial class OdbcSage50DataSource : ICompanyDataSource, IPartiesD
         });
     }
 
-    public async IAsyncEnumerable<StockMovementProjection> GetStockMovementsAsync(DateOnly? from, DateOnly? toExclusive, DateTime? modifiedSinceUtc, [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken ct)
-    {
-        yield break;
-    }
+    public IAsyncEnumerable<StockMovementProjection> GetStockMovementsAsync(DateOnly? from, DateOnly? toExclusive, DateTime? modifiedSinceUtc, CancellationToken ct)
+        => StreamStockMovementsAsync(from, toExclusive, modifiedSinceUtc, ct);
 
     public Task<IReadOnlyList<LotProjection>> GetLotsAsync(CancellationToken ct) => throw new PluginQueryException("query_not_supported", "Sage 50 does not record stock lots.");
 

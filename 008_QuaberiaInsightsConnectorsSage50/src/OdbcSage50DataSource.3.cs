@@ -118,47 +118,16 @@ public sealed partial class OdbcSage50DataSource
     }
 
     public IAsyncEnumerable<PurchaseOrderProjection> GetPurchaseOrdersModifiedSinceAsync(DateTime? watermarkUtc, CancellationToken ct)
-        => ProjectFullScan(watermarkUtc, FetchPurchaseOrdersAsync, o => o.UpdatedUtc);
+        => ReadPurchaseOrdersAsync(watermarkUtc, ct);
 
     /// <summary>
-    /// Only the header is kept for each order line, so the line's id matches the "po:" id from
-    /// FetchPurchaseOrdersAsync.
+    /// The lines keep the "po:" id of their header from FetchPurchaseOrdersAsync.
     /// </summary>
     public IAsyncEnumerable<PurchaseOrderLineProjection> GetPurchaseOrderLinesModifiedSinceAsync(DateTime? watermarkUtc, CancellationToken ct)
-        => ProjectFromRows(watermarkUtc, ct,
-            "SELECT ORDER_NUMBER, LINE, STOCK_CODE, DESCRIPTION, QTY, NUM_RETURNED, UNIT_PRICE, DISCOUNT_RATE, NOMINAL_REF, DEPT, TAX_CODE, UNIT, RECORD_MODIFY_DATE FROM POP_ITEM WHERE RECORD_DELETED = 0",
-            reader => new
-            {
-                Order = reader.GetInt32(0),
-                Line = reader.GetInt32(1),
-                Stock = Str(reader, 2),
-                Description = Str(reader, 3),
-                Qty = Dec(reader, 4),
-                Received = Dec(reader, 5),
-                UnitPrice = Dec(reader, 6),
-                Discount = Dec(reader, 7),
-                Nominal = Str(reader, 8),
-                Dept = ReadInt(reader, 9),
-                TaxCode = ReadInt(reader, 10),
-                Unit = Str(reader, 11),
-                Modified = reader.IsDBNull(12) ? (DateTime?)null : ToUtc(reader.GetDateTime(12))
-            },
-            header: r => [r.Order],
-            project: r =>
-            {
-                var header = $"po:{r.Order.ToString(CultureInfo.InvariantCulture)}";
-                // Every line is "open" whatever its order's state. NUM_RETURNED is sent in the
-                // received-quantity slot, and a department of zero or less is sent as null.
-                return new PurchaseOrderLineProjection(
-                    $"{header}:{r.Line.ToString(CultureInfo.InvariantCulture)}", "purchase_line",
-                    r.Line.ToString(CultureInfo.InvariantCulture), header, r.Line, r.Stock ?? "",
-                    r.Description ?? "", r.Qty, null, r.Unit, null, "open", r.Received,
-                    r.UnitPrice, null, r.Discount, null,
-                    r.Nominal, null, r.Dept > 0 ? r.Dept.ToString(CultureInfo.InvariantCulture) : null, null, r.TaxCode, r.Modified);
-            });
+        => ReadPurchaseOrderLinesAsync(watermarkUtc, ct);
 
     public IAsyncEnumerable<GoodsReceiptProjection> GetGoodsReceiptsModifiedSinceAsync(DateTime? watermarkUtc, CancellationToken ct)
-        => ProjectFullScan(watermarkUtc, FetchGoodsReceiptsAsync, r => r.UpdatedUtc);
+        => FetchGoodsReceiptsAsync(watermarkUtc, ct);
 
     /// <summary>
     /// The receipt time is midnight of the receipt date passed through ToUtc. With no matching

@@ -168,7 +168,7 @@ public sealed partial class OdbcSage50DataSource : ICompanyDataSource, IPartiesD
             return new PartyProjection(
                 id, entityType, code, "organisation",
                 reader.GetString(1).Trim(),
-                new SingleItemList<string>(role),
+                [role],
                 inactive ? "inactive" : onHold ? "other" : "active",
                 Str(reader, 19),
                 Str(reader, 8),
@@ -209,7 +209,9 @@ public sealed partial class OdbcSage50DataSource : ICompanyDataSource, IPartiesD
                 ToUtc(reader.GetDateTime(4)),
                 reader.IsDBNull(8) ? null : ToUtc(reader.GetDateTime(8)),
                 "completed",
-                outcomes.GetValueOrDefault(ReadInt(reader, 7)),
+                // Sage comboindexes sit one below the row value, so OUTCOME is shifted by one as
+                // OUTCOME_TYPE is where the outcome dictionary is built.
+                outcomes.GetValueOrDefault(ReadInt(reader, 7) + 1),
                 notes.Length > 0 ? notes : contact == null ? null : "Contact: " + contact,
                 reader.IsDBNull(13) ? null : ToUtc(reader.GetDateTime(13)));
         }

@@ -129,41 +129,14 @@ public sealed partial class OdbcSage50DataSource : ICompanyDataSource, IPartiesD
                 r => (ReadInt(r, 0) + 1, Str(r, 1))))
             .Where(o => o.Item2 != null)
             .ToDictionary(o => o.Item1, o => o.Item2);
+        var mapper = new ActivityRowMapper { outcomes = outcomes };
         // The watermark filter narrows to modified rows. Ordering by UNIQUE_ID keeps the output
         // stable across runs.
         foreach (var a in await QueryAsync(ct,
             "SELECT UNIQUE_ID, SAL_PUR, REFN, CONTACT_TYPE, CONTACT_DATE, CONTACT, USERNAME, "
             + "OUTCOME, FOLLOW_UP_DATE, SUBJECT, NOTES1, NOTES2, NOTES3, RECORD_MODIFY_DATE "
             + "FROM CONTACT_HISTORY WHERE RECORD_DELETED = 0" + ModifiedSince(watermarkUtc) + " ORDER BY UNIQUE_ID",
-            reader => {
-                var uniqueId = ReadInt(reader, 0);
-                var partyType = ReadInt(reader, 1);
-                var externalRef = Str(reader, 2);
-                var type = ReadInt(reader, 3);
-                var occurredAt = reader.GetDateTime(4);
-                var contact = Str(reader, 5);
-                var owner = Str(reader, 6);
-                // Shifting by one here must match the +1 applied to OUTCOME_TYPE when the outcome
-                // dictionary is built. Changing only one side breaks every description lookup.
-                var outcome = ReadInt(reader, 7) + 1; // Sage comboindexes sit one below the row value
-                var followUp = reader.IsDBNull(8) ? (DateTime?)null : reader.GetDateTime(8);
-                var subject = Str(reader, 9);
-                // The three note columns are joined without separators. A NULL column adds
-                // nothing, and all-empty notes become null.
-                var notes = $"{Str(reader, 10)}{Str(reader, 11)}{Str(reader, 12)}";
-                var modified = reader.IsDBNull(13) ? (DateTime?)null : ToUtc(reader.GetDateTime(13));
-                // Type 16 is treated as a Holiday entry. It then sets neither of the two
-                // type-derived flags, which pass false and null instead of comparing type with 0
-                // and 1.
-                var review = type switch { 16 => "Holiday", _ => null };
-                return new ActivityProjection(
-                    uniqueId.ToString(), partyType == 1 ? "supplier" : "customer", externalRef,
-                    review is null && type == 0, review is null ? type == 1 : null, null,
-                    ToUtc(occurredAt), contact, owner, subject, review,
-                    outcomes.GetValueOrDefault(outcome), null,
-                    followUp is {} f ? ToUtc(f) : null, null,
-                    notes.Length == 0 ? null : notes, modified);
-            }))
+            mapper.ReadActivity))
             yield return a;
     }
 }

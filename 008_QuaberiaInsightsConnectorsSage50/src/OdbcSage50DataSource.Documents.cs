@@ -130,25 +130,25 @@ public sealed partial class OdbcSage50DataSource
 
             yield return new AllocationProjection(
                 Id: $"u:{row.Id}",
-                SourceTable: "audit_usage",
+                EntityType: "audit_usage",
                 SourceId: row.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                DocumentDirection: document.Direction,
-                SourceIndex: sourceIndex,
-                SourceDocumentType: sourceDocumentType,
-                SourceDocumentNumber: sourceDocumentNumber,
-                BillDocumentId: document.Id,
-                BillDocumentType: document.DocumentType == "credit_note"
+                Direction: document.Direction,
+                PaymentId: sourceIndex,
+                PaymentEntityType: sourceDocumentType,
+                PaymentLabel: sourceDocumentNumber,
+                DocumentId: document.Id,
+                DocumentEntityType: document.DocumentType == "credit_note"
                     ? "credit_note"
                     : "invoice",
-                BillDocumentNumber: document.Number,
-                EventDate: row.Date,
-                DocumentCurrency: currencyCodes.GetValueOrDefault(source.Currency) ?? document.Currency,
-                CompanyCurrency: currency,
-                CurrencyRate: rate,
-                ForeignAmount: row.Amount,
-                Amount: row.Payout,
-                Deleted: row.Deleted,
-                Modified: row.Modified);
+                DocumentLabel: document.Number,
+                AllocationDate: row.Date,
+                Currency: currencyCodes.GetValueOrDefault(source.Currency) ?? document.Currency,
+                BaseCurrency: currency,
+                ExchangeRate: rate,
+                Amount: row.Amount,
+                AmountBase: row.Payout,
+                Reversed: row.Deleted,
+                UpdatedUtc: row.Modified);
         }
     }
 }

@@ -8,11 +8,11 @@ public sealed partial class OdbcSage50DataSource
 {
     // SDD §5.2 table bindings: customers from SALES_LEDGER, suppliers from
     // PURCHASE_LEDGER.
-    async IAsyncEnumerable<PartyProjection> IPartiesDataSource.GetPartiesAsync(
+    private async IAsyncEnumerable<PartyProjection> GetPartiesAsync(
         DateTime? watermarkUtc, [EnumeratorCancellation] CancellationToken ct)
     {
         // One query per ledger table (customers, then suppliers).
-        var currencies = await GetCurrencyCodesAsync(ct);
+        var currencies = new CurrencyLookup { currencies = await GetCurrencyCodesAsync(ct) };
 
         foreach (var (table, prefix, entityType, role) in new[]
         {
@@ -20,6 +20,7 @@ public sealed partial class OdbcSage50DataSource
             ("PURCHASE_LEDGER", "s", "supplier", "supplier"),
         })
         {
+            var ledger = new LedgerSource { table = table, prefix = prefix, entityType = entityType, role = role, Currencies = currencies };
             // The watermark filter, when present, is appended after the deleted-row filter, and
             // ordering by ACCOUNT_REF keeps each ledger's output stable between runs.
             var parties = await QueryAsync(ct,
@@ -30,49 +31,7 @@ public sealed partial class OdbcSage50DataSource
                 $"FROM {table} WHERE RECORD_DELETED = 0" +
                 ModifiedSince(watermarkUtc) +
                 $" ORDER BY ACCOUNT_REF",
-                r =>
-                {
-                    // Currency is stored as a numeric code and mapped through the lookup loaded
-                    // before the loop; a null or unknown code yields a null CurrencyIso rather
-                    // than failing the row.
-                    var currencyCode = ReadInt(r, 13);
-                    // A party counts as active only when neither the on-hold flag nor the inactive
-                    // flag is set; a null flag reads as false, so an account with both flags null
-                    // is active.
-                    var isActive = !(ReadBool(r, 16) ?? false) && !(ReadBool(r, 17) ?? false);
-                    var statusText = ReadString(r, 19);
-                    // Town, Region and PostCode reuse address columns by position, so they overlap
-                    // with Address1 to Address5; a missing country code defaults to "GB".
-                    return new PartyProjection(
-                        PartyRef: ReadString(r, 0),
-                        EntityType: entityType,
-                        Name: ReadString(r, 1),
-                        AddressText: null,
-                        Address1: ReadString(r, 2),
-                        Address2: ReadString(r, 3),
-                        Address3: ReadString(r, 4),
-                        Address4: ReadString(r, 5),
-                        Address5: ReadString(r, 6),
-                        Town: ReadString(r, 2) ?? ReadString(r, 3),  // best effort
-                        Region: ReadString(r, 4),
-                        PostCode: ReadString(r, 5),
-                        CountryIso: ReadString(r, 7) ?? "GB",
-                        Email: ReadString(r, 8),
-                        Phone: ReadString(r, 9),
-                        ContactName: ReadString(r, 10),
-                        Contact: ReadString(r, 11),
-                        Telephone2: ReadString(r, 12),
-                        Website: null,
-                        CurrencyIso: (currencyCode.HasValue && currencies.TryGetValue(currencyCode.Value, out var c)) ? c : null,
-                        CreditLimit: ReadMoney(r, 14),
-                        PaymentDueDays: ReadInt(r, 15),
-                        AccountOnHold: ReadBool(r, 16),
-                        IsActive: isActive,
-                        StatusText: HumanizeSage50StatusText(statusText),
-                        PaymentTermsDescription: null,
-                        PaymentDueFrom: HumanizeSage50StatusText(statusText is not null && statusText.Contains("Invoice date", StringComparison.OrdinalIgnoreCase) ? "Invoice date" : null),
-                        ModifiedAt: ReadLocalDateTime(r, 18));
-                });
+                ledger.ReadParty);
 
             // Each ledger is fully read into memory before its rows are yielded, so customers are
             // always returned before suppliers.

@@ -84,47 +84,12 @@ public sealed partial class OdbcSage50DataSource(Sage50Settings settings) : ICom
 
     // --- Parties ---------------------------------------------------------
 
-    public async IAsyncEnumerable<PartyProjection> GetPartiesModifiedSinceAsync(
-        DateTime? watermarkUtc, [EnumeratorCancellation] CancellationToken ct)
-    {
-        const string partySql = @"SELECT REFERENCE, NAME, ADDRESS_1, ADDRESS_2, ADDRESS_3, ADDRESS_4, ADDRESS_5,
-                                      POSTCODE, COUNTRY_CODE, PHONE, FAX, EMAIL, EMAIL_2, WEBSITE, COMPANY_NUMBER,
-                                      VAT_NUMBER, INACTIVE, RECORD_CREATE_DATE, RECORD_MODIFY_DATE, CUSTOMER, SUPPLIER,
-                                      CONTACT_NAME, CURRENCY_CODE, PAY_TERMS, THIRD_PARTY_EXPORT_CODE, IMPORT_ID
-                              FROM CUSTOMER_SUPPLIER
-                              WHERE DELETED_FLAG = 0";
-        foreach (var party in await QueryAsync(ct, partySql + ModifiedSince(watermarkUtc), ReadParty))
-        {
-            ct.ThrowIfCancellationRequested();
-            yield return party;
-        }
-    }
+    // Customers and suppliers come from the two ledgers, activities from CONTACT_HISTORY.
+    public IAsyncEnumerable<PartyProjection> GetPartiesModifiedSinceAsync(DateTime? watermarkUtc, CancellationToken ct)
+        => GetPartiesAsync(watermarkUtc, ct);
 
-    public async IAsyncEnumerable<ActivityProjection> GetActivitiesModifiedSinceAsync(
-        DateTime? watermarkUtc, [EnumeratorCancellation] CancellationToken ct)
-    {
-        // Sage 50 keeps one contact-history table per customer, named CONTACT_<party id>.
-        IReadOnlyList<string> tables = await QueryAsync(ct,
-            "SELECT NAME FROM SYS.SYSTEM_TABLES WHERE NAME LIKE 'CONTACT\\_%' ESCAPE '\\'", r => Str(r, 0));
-        foreach (string table in tables)
-        {
-            // Only a suffix that parses as an integer is accepted. The table name is then rebuilt
-            // from that integer, so the generated SQL contains digits only.
-            if (!int.TryParse(table["CONTACT_".Length..], NumberStyles.Integer, CultureInfo.InvariantCulture, out int id))
-            {
-                continue; // not a customer history table
-            }
-
-            string sql = $"SELECT HOUR, DATE, REASON_CODE, USER_CODE, TIME_TAKEN FROM CONTACT_{id}" +
-                         " WHERE DELETED_FLAG = 0" + ModifiedSince(watermarkUtc);
-            // Each table's id is passed through so every activity can be tied to its owning party.
-            foreach (ActivityProjection activity in await QueryAsync(ct, sql, r => ReadActivity(r, id)))
-            {
-                ct.ThrowIfCancellationRequested();
-                yield return activity;
-            }
-        }
-    }
+    public IAsyncEnumerable<ActivityProjection> GetActivitiesModifiedSinceAsync(DateTime? watermarkUtc, CancellationToken ct)
+        => GetActivities(watermarkUtc, ct);
 
     /// <summary>
     /// Codes not listed here fall to "other" rather than failing.
@@ -160,72 +125,12 @@ public sealed partial class OdbcSage50DataSource(Sage50Settings settings) : ICom
         }
     }
 
-    public async IAsyncEnumerable<ProductProjection> GetProductsModifiedSinceAsync(
-        DateTime? watermarkUtc, [EnumeratorCancellation] CancellationToken ct)
-    {
-        const string itemSql = @"SELECT CODE, DESCRIPTION, DESCRIPTION_2, TYPE, COST_TYPE, SALES_TAX_TYPE,
-                                     PURCHASE_TAX_TYPE, COST, COST_PRICE_1, UNIT_QTY1, UNIT_DESC1,
-                                     STOCK_QTY, STOCK_VALUE, REORDER_LEVEL, DISCONTINUED,
-                                     RECORD_CREATE_DATE, RECORD_MODIFY_DATE, VAT_RATE_CODE, DEFAULT_PURCHASE_VAT_RATE_CODE,
-                                     COMMODITY_CODE, WEIGHT, VOLUME, STATS1, FILE_ID1, IMPORT_ID
-                              FROM STOCK_ITEM
-                              WHERE DELETED_FLAG = 0 AND USER_IDENTIFIER_1 NOT LIKE 'KIT%'";
-        string sql = itemSql + ModifiedSince(watermarkUtc);
+    // Products and prices come from STOCK, PRICE and PRICE_LIST.
+    public IAsyncEnumerable<ProductProjection> GetProductsModifiedSinceAsync(DateTime? watermarkUtc, CancellationToken ct)
+        => GetProductsAsync(watermarkUtc, ct);
 
-        foreach (ProductProjection projection in await QueryAsync(ct, sql, ReadProduct))
-        {
-            ct.ThrowIfCancellationRequested();
-            yield return projection;
-        }
-    }
-
-    public async IAsyncEnumerable<PriceProjection> GetPricesModifiedSinceAsync(
-        DateTime? watermarkUtc, [EnumeratorCancellation] CancellationToken ct)
-    {
-        IReadOnlyDictionary<int, string> currencyCodes = await GetCurrencyCodesAsync(ct);
-        const string itemSql = @"SELECT CODE, RECORD_CREATE_DATE, RECORD_MODIFY_DATE, SALES_TAX_FLAG,
-                                     SALES_TAX_TYPE, SALES_PRICE1, SELL_PRICE_ENTERED, SELL_FOREIGN_PRICE_1,
-                                     SELL_CURRENCY_1, SELL_QTY_PRICE1, SELL_QTY_PRICE2, SELL_QTY_PRICE3,
-                                     SELL_QTY_PRICE4, SELL_QTY_PRICE5, SELL_QTY_PRICE6, SELL_QTY_PRICE7,
-                                     SELL_QTY_PRICE8, SELL_QTY_PRICE9, SELL_QTY_BREAK1, SELL_QTY_BREAK2,
-                                     SELL_QTY_BREAK3, SELL_QTY_BREAK4, SELL_QTY_BREAK5, SELL_QTY_BREAK6,
-                                     SELL_QTY_BREAK7, SELL_QTY_BREAK8, SELL_QTY_BREAK9
-                              FROM STOCK_ITEM
-                              WHERE DELETED_FLAG = 0 AND USER_IDENTIFIER_1 NOT LIKE 'KIT%'";
-        string sql = itemSql + ModifiedSince(watermarkUtc);
-
-        // The currency map is loaded once and shared by every price row of this call.
-        foreach (PriceProjection projection in await QueryAsync(ct, sql, r => ReadPrice(r, currencyCodes)))
-        {
-            ct.ThrowIfCancellationRequested();
-            yield return projection;
-        }
-
-        // Prices come from three sources in order: stock items, then alternatives, then
-        // cost-counter prices. The watermark applies to the first two only.
-        const string altSql = @"SELECT PRODUCT_CODE, TYPE, SELLING_FORMULA, SELLING_PRICE, SELLING_QTY_1,
-                                    SELLING_QTY_2, SELLING_QTY_3, SELLING_QTY_4, SELLING_QTY_5,
-                                    RECORD_CREATE_DATE, RECORD_MODIFY_DATE
-                               FROM STOCK_ALTERNATIVE
-                               WHERE 1=1";
-        string altWatermark = ModifiedSince(watermarkUtc);
-        foreach (PriceProjection? projection in await QueryAsync(ct, altSql + altWatermark, r => ReadAltPrice(r, currencyCodes, null)))
-        {
-            ct.ThrowIfCancellationRequested();
-            // ReadAltPrice returns null for rows it does not turn into a price, and those rows are
-            // skipped.
-            if (projection is not null)
-            {
-                yield return projection;
-            }
-        }
-
-        foreach (PriceProjection projection in await CostCounterPriceProjectionsAsync(ct))
-        {
-            ct.ThrowIfCancellationRequested();
-            yield return projection;
-        }
-    }
+    public IAsyncEnumerable<PriceProjection> GetPricesModifiedSinceAsync(DateTime? watermarkUtc, CancellationToken ct)
+        => GetPricesAsync(watermarkUtc, ct);
 
     /// <summary>
     /// Unknown type flags map to "other".
@@ -343,84 +248,15 @@ public sealed partial class OdbcSage50DataSource(Sage50Settings settings) : ICom
 
     // --- Documents / procurement / sales orders ------------------------
 
-    public async IAsyncEnumerable<DocumentProjection> GetDocumentsModifiedSinceAsync(
-        DateTime? watermarkUtc, [EnumeratorCancellation] CancellationToken ct)
-    {
-        Dictionary<(string Type, string Account, string Ref), AuditMatch> audit =
-            await FetchSalesAuditAsync(ct);
-        const string rawSql = @"SELECT DOC_INVOICE, REF, ACCOUNT_REF, SOP_CREDIT_FLAG, DOC_DATE, GROSS_VALUE,
-                                     OUTSTANDING_VALUE, ORDER_VALUE, ORDER_REF, DOC_DELIVERY_CODER_ADDRESS,
-                                     CUSTOMER_ADDRESS, DELETED_FLAG, RECORD_MODIFY_DATE, DUE_DATE, GROSS_AMOUNT,
-                                     GROSS_AMOUNT_BASE_CURRENCY, OUTSTANDING_AMOUNT_BASE_CURRENCY, INCLUDING_TAX,
-                                     NET_AMOUNT, NET_AMOUNT_BASE_CURRENCY, TAX_AMOUNT, TAX_AMOUNT_BASE_CURRENCY,
-                                     SETTLEMENT_DISCOUNT_DUE, REFERENCE, PO_NUMBER, INCOTERMS1, INCOTERMS2,
-                                     PORT_LOADING, PORT_DISCHARGE, DESTINATION, COUNTRY_OF_ORIGIN,
-                                     PROCESS_STATE_FLAG, PROFORMA_POSTED, IMPORT_ID, SHIP_DATE,
-                                     SIP_INVOICE_PRINTED, BASE_SETTLEMENT_DISCOUNT_DUE, ORDER_BASE,
-                                     EC_SERVICES_CODE, CIS_O_DATA_FORMAT, CIS_EMPLOYEE_CONTRACTOR, NEW_VAT_SCHEME_FLAG,
-                                     STATEMENT_DATE, STATEMENT_DONE, UNIQUE_STATEMENT_NUMBER, VAT_POINTING,
-                                     POSTPONE_VAT, POSTPONED_VAT_REFERENCE, REMIT_PAY_ADVICE_PRINTED,
-                                     ALL_STOCK_DELIVERED, EC_DOCUMENT_TYPE, SUPPLEMENTARY_UNITS, VAT_CASH_TRADER_TYPE
-                              FROM SALES_INVOICE
-                              WHERE RECORD_MAJOR_TYPE = 1";
-        string sql = rawSql + InvoiceScope + ModifiedSince(watermarkUtc);
+    // The SDK's document members run the invoicing-module and audit-trail readers.
+    public IAsyncEnumerable<DocumentProjection> GetDocumentsModifiedSinceAsync(DateTime? watermarkUtc, CancellationToken ct)
+        => GetDocumentsAsync(watermarkUtc, ct);
 
-        IReadOnlyList<DocumentProjection> raw = await QueryAsync(ct, sql,
-            r => ReadDocument(r, _baseCurrency ?? "GBP"));
-        // With no audit rows at all, every document is passed through. Once any exist, only
-        // documents with a matching SI/SC audit entry are returned.
-        bool hasAudit = audit.Count > 0;
-        foreach (DocumentProjection projection in raw.Select(Sage50Resolve))
-        {
-            ct.ThrowIfCancellationRequested();
-            if (hasAudit && !audit.ContainsKey(AuditKey(projection)))
-            {
-                continue;
-            }
-            yield return projection;
-        }
-    }
+    public IAsyncEnumerable<DocumentLineProjection> GetDocumentLinesModifiedSinceAsync(DateTime? watermarkUtc, CancellationToken ct)
+        => GetDocumentLinesAsync(watermarkUtc, ct);
 
-    public async IAsyncEnumerable<DocumentLineProjection> GetDocumentLinesModifiedSinceAsync(
-        DateTime? watermarkUtc, [EnumeratorCancellation] CancellationToken ct)
-    {
-        const string rawSql = @"SELECT REFERENCE, LINE_NUMBER, STOCK_CODE, ITEM_DESCRIPTION, UNIT_QUANTITY,
-                                     QUANTITY_DESPATCHED, NET_VALUE, TAX_VALUE, PRICE, RECORD_MODIFY_DATE,
-                                     NOMINAL_REF, DEPOSIT_FLAG, BUDGET, CIS_ROUTE, TAX_CODE, JOB_REF, DISCOUNT,
-                                     QTY_RETURNED, EXTRA_TEXT_1, EXTRA_TEXT_2, UPDATE_PRICE, ALTERNATIVE_UNIT,
-                                     CC_DEPT_CODE, OTHER_INFORMATION,
-                                     DESCRIPTION_IS_NON_EDITABLE, NEW_EXTRA_TEXT_1, NEW_EXTRA_TEXT_2, NEW_EXTRA_TEXT_3,
-                                     LINE_ITEM_TYPE, CLIENT_SUPPLIED_PROCESSES, ALTERNATIVE_SUPPLIER_CODE, PURCHASE_LINE_NUMBER,
-                                     WHOLESALE_PRICE, MARGIN_PERCENT, MARGIN_PRICE, LIST_PRICE
-                              FROM SALES_LINE";
-        string sql = rawSql + " WHERE 1=1" + ModifiedSince(watermarkUtc);
-        // The secret is read once and reused for every line's returns URL.
-        byte[] secret = settings.ReturnsUrlSecretBytes();
-        foreach (DocumentLineProjection line in await QueryAsync(ct, sql, ReadLine))
-        {
-            ct.ThrowIfCancellationRequested();
-            yield return line with
-            {
-                ReturnsReferenceUrl = FormatReturnsUrl(settings, "SIL", Sage50Resolve(line.DocumentId),
-                    ((int)(line.SourceLineNumber ?? 0)).ToString(), secret),
-                DocumentId = Sage50Resolve(line.DocumentId)
-            };
-        }
-    }
-
-    public async IAsyncEnumerable<AllocationProjection> GetAllocationsModifiedSinceAsync(
-        DateTime? watermarkUtc, [EnumeratorCancellation] CancellationToken ct)
-    {
-        const string sql = @"SELECT ALLOCATIONS_REF, CUSTOMER_SUPPLIER_CODE, TOTAL_PAYMENT_AMOUNT, TOTAL_ALLOCATED_AMOUNT,
-                                     TOTAL_DISCOUNT_AMOUNT, ALLOCATION_METHOD, IN_FURTHER_BALANCE, AGED, SOP_FLAG,
-                                     DATE, RECORD_MODIFY_DATE, SIMS_REF, LINK_ALLOCATION_REF_2, BASE_CURRENCY_AMOUNT
-                              FROM ALLOCATIONS WHERE DELETED_FLAG = 0";
-        foreach (AllocationProjection projection in await QueryAsync(ct, sql + ModifiedSince(watermarkUtc), ReadAllocation))
-        {
-            ct.ThrowIfCancellationRequested();
-            yield return projection;
-        }
-    }
+    public IAsyncEnumerable<AllocationProjection> GetAllocationsModifiedSinceAsync(DateTime? watermarkUtc, CancellationToken ct)
+        => EnumerateAllocationsAsync(watermarkUtc, ct);
 
     private async Task<Dictionary<(string Type, string Account, string Ref), AuditMatch>> FetchSalesAuditAsync(CancellationToken ct) =>
         GroupSalesAudit(await QueryAsync(ct,

@@ -66,15 +66,15 @@ public sealed class Sage50UkPlugin : IGatewayConnectorPlugin
   /// <summary>Company settings live on the connection, not at install time. Every supported tool except variants
   /// and lots is offered, plus the data-health check; every projection family except lots is synced.</summary>
   public static ConnectorManifest Definition { get; } = new(
-    Type: Type,
-    Name: Name,
-    Version: "1.0.0",
-    Families: [
+    ConnectorType: Type,
+    DisplayName: Name,
+    ConnectorVersion: "1.0.0",
+    ToolGroups: [
       "inventory", "parties", "catalog",
       "receivables", "payables", "sales_orders",
       "procurement",
     ],
-    ToolGroups: [
+    SupportedQueries: [
       .. ToolCatalogue.SupportedQueries.Where(q => q != "catalog_list_variants" && q != "inventory_list_lots"),
       "platform_get_data_health",
     ],
@@ -137,7 +137,7 @@ public sealed class Sage50UkPlugin : IGatewayConnectorPlugin
                useProjection
                  ? _projections!.GetReader(config.ConnectionId)
                  : new LiveDocumentsProjectionReader(RequireDocuments(source)), cancellationToken,
-               liveWarnings: liveWarnings), baseCurrency,
+               warnings: liveWarnings), baseCurrency,
              [
                .. liveWarnings,
                .. request.QueryId switch
