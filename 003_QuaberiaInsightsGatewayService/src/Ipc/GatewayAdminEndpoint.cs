@@ -3,7 +3,6 @@ using Microsoft.Extensions.Logging;
 using StreamJsonRpc;
 using Quaberia.Insights.Connectors.Sdk;
 using Quaberia.Insights.Contracts;
-using Quaberia.Insights.Gateway.Connectors;
 using Quaberia.Insights.Gateway.Contracts;
 using Quaberia.Insights.Gateway.Service.Config;
 using Quaberia.Insights.Gateway.Service.Enrolment;
@@ -16,7 +15,24 @@ using Quaberia.Update;
 namespace Quaberia.Insights.Gateway.Service.Ipc;
 
 /// <summary>The gateway's local control surface for Desktop.</summary>
-internal sealed class GatewayAdminEndpoint(
+internal sealed class GatewayAdminEndpoint : IGatewayAdmin, IIpcEndpoint, IUpdateListener, IDisposable
+{
+    private readonly DeviceIdentityStore identity;
+    private readonly DeviceTokenClient tokens;
+    private readonly IDesktopTransport transport;
+    private readonly GatewayState state;
+    private readonly SyncScheduler scheduler;
+    private readonly ProjectionStore store;
+    private readonly ConnectionSettingsFiles settingsFiles;
+    private readonly SyncSettingsStore syncSettings;
+    private readonly PluginRegistry plugins;
+    private readonly GatewayCloudClient cloud;
+    private readonly UpdateCoordinator updates;
+    private readonly UpdateMonitor monitor;
+    private readonly ILogger<GatewayAdminEndpoint> logger;
+    private readonly IDisposable updateRegistration;
+
+    public GatewayAdminEndpoint(
     DeviceIdentityStore identity,
     DeviceTokenClient tokens,
     IDesktopTransport transport,
@@ -30,12 +46,23 @@ internal sealed class GatewayAdminEndpoint(
     UpdateCoordinator updates,
     UpdateMonitor monitor,
     ILogger<GatewayAdminEndpoint> logger)
-    : IGatewayAdmin, IIpcEndpoint, IUpdateListener, IDisposable
-{
-    /// <summary>
-    /// Registers for update notifications at construction; Dispose releases the registration.
-    /// </summary>
-    private readonly IDisposable updateRegistration = updates.Register(this);
+    {
+        this.identity = identity;
+        this.tokens = tokens;
+        this.transport = transport;
+        this.state = state;
+        this.scheduler = scheduler;
+        this.store = store;
+        this.settingsFiles = settingsFiles;
+        this.syncSettings = syncSettings;
+        this.plugins = plugins;
+        this.cloud = cloud;
+        this.updates = updates;
+        this.monitor = monitor;
+        this.logger = logger;
+        // Registers for update notifications at construction; Dispose releases the registration.
+        updateRegistration = updates.Register(this);
+    }
 
     /// <inheritdoc />
     public event EventHandler<UpdateAvailableEvent>? UpdateAvailable;
@@ -105,12 +132,12 @@ internal sealed class GatewayAdminEndpoint(
         }
 
         return new GatewayStatus(
-            IsEnrolled: enrolment is not null,
+            Enrolled: enrolment is not null,
             GatewayId: enrolment?.GatewayId,
-            ConnectionState: enrolment is null ? "Offline" : scheduler.Paused ? "Suspended" : transport.ConnectionState,
-            GatewayVersion: AppInfo.Version,
+            CloudState: enrolment is null ? "Offline" : scheduler.Paused ? "Suspended" : transport.ConnectionState,
+            AppVersion: AppInfo.Version,
             Connections: [.. connections],
-            CloudOrigin: CloudOrigin(enrolment?.TokenUrl));
+            CloudUrl: CloudOrigin(enrolment?.TokenUrl));
     }
 
     /// <summary>Origin (scheme://host:port) of an absolute URI, or null.</summary>
@@ -245,7 +272,8 @@ internal sealed class GatewayAdminEndpoint(
         // The cloud row comes first; the local settings file follows, then
         // the gateway picks the connection up.
         var (connectionId, name) =
-            await cloud.CreateConnectionAsync(payload.ConnectorType, payload.DisplayName, cancellationToken);
+            await cloud.CreateConnectionAsync(payload.ConnectorType, connectorPlugin.Manifest.DisplayName, payload.DisplayName,
+                payload.CompanyId, payload.NewCompanyName, cancellationToken);
         // A failure here or in RecreateConnectionAsync leaves the cloud row already created with
         // no local settings file for it.
         settingsFiles.Save(connectionId, payload.SettingsJson);

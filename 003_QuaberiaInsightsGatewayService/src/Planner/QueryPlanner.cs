@@ -33,15 +33,15 @@ public static class QueryPlanner
 
             "PreferProjection" when projectionFresh => ExecutionPlan.Projection,
             "PreferProjection" => liveAvailable ? ExecutionPlan.Live
-                : (policy.AllowStaleWhenOffline && lastSyncUtc is not null) ? ExecutionPlan.StaleProjection
+                : (policy.AllowStaleWhenOffline && lastSyncUtc is not null) ? ExecutionPlan.ProjectionStale
                 : throw Unavailable(),
 
             "ProjectionOnly" when projectionFresh => ExecutionPlan.Projection,
-            "ProjectionOnly" => ExecutionPlan.StaleProjection,
+            "ProjectionOnly" => ExecutionPlan.ProjectionStale,
 
             "LiveWithProjectionFallback" when liveAvailable => ExecutionPlan.Live,
             "LiveWithProjectionFallback" when projectionFresh => ExecutionPlan.Projection,
-            "LiveWithProjectionFallback" when policy.AllowStaleWhenOffline && lastSyncUtc is not null => ExecutionPlan.StaleProjection,
+            "LiveWithProjectionFallback" when policy.AllowStaleWhenOffline && lastSyncUtc is not null => ExecutionPlan.ProjectionStale,
             "LiveWithProjectionFallback" => throw Unavailable(),
 
             _ => throw new PluginQueryException("query_not_supported",

@@ -182,7 +182,7 @@ public sealed class GatewayWorker(
                 active.Config.ConnectionId,
                 "connected",
                 syncStates.Count == 0 ? null : syncStates.Max(s => s.LastSyncUtc),
-                syncStates.Any(s => s.LastError is not null) ? "Healthy" : null));
+                syncStates.Any(s => s.LastError is not null) ? null : "Healthy"));
         }
 
         return new GatewayHeartbeat(enrolment.GatewayId, AppInfo.Version, manifests, connections);
@@ -308,7 +308,7 @@ public sealed class GatewayWorker(
 
                 var nowUtc2 = clock.GetUtcNow().UtcDateTime;
                 var warnings = result.Warnings;
-                if (plan == ExecutionPlan.LocalProjectionStale)
+                if (plan == ExecutionPlan.ProjectionStale)
                 {
                     // The age is measured from nowUtc, taken before execution, and rounded to
                     // whole minutes. Example: a last sync 90.4 minutes earlier reports "90 minutes
@@ -322,8 +322,8 @@ public sealed class GatewayWorker(
                     request.CompanyId,
                     request.ConnectionId,
                     active.Config.ConnectorType,
-                    plan switch { ExecutionPlan.LiveConnector => "live_connector", ExecutionPlan.LocalProjection => "local_projection", _ => "local_projection_stale" },
-                    plan == ExecutionPlan.LiveConnector ? nowUtc2 : (lastSyncUtc ?? nowUtc2),
+                    plan switch { ExecutionPlan.Live => "live_connector", ExecutionPlan.Projection => "local_projection", _ => "local_projection_stale" },
+                    plan == ExecutionPlan.Live ? nowUtc2 : (lastSyncUtc ?? nowUtc2),
                     nowUtc2,
                     result.BaseCurrency,
                     JsonSerializer.SerializeToElement(result.Data, GatewayJson.Options),
