@@ -51,7 +51,7 @@ public class QuaberiaPropertyGrid : PropertyGrid
     // The grid's popups (dropdown lists, editors) are themed by a short burst
     // timer: after a mouse or key press inside the grid it reapplies the
     // popup chrome to the thread's popup windows every 60ms for 12 ticks.
-    private readonly Timer _popupChromeTimer = new() { Interval = 60 };
+    private readonly System.Windows.Forms.Timer _popupChromeTimer = new() { Interval = 60 };
     private int _popupChromeTicks;
 
     /// <summary>

@@ -1,6 +1,8 @@
 namespace Quaberia.Forms.Theming;
 
 using System;
+using System.Drawing;
+using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 
 /// <summary>
@@ -15,11 +17,38 @@ public static class DpiScale
     /// to 8, not 7.
     /// </summary>
     public static int Scale(Control control, int px) =>
-        (int)Math.Round(px * control.DeviceDpi / 96.0);
+        (int)Math.Round(px * DeviceDpi(control) / 96.0);
 
     /// <summary>
     /// Unrounded variant for pen widths and sub-pixel geometry; 1 px at 120 DPI gives 1.25.
     /// </summary>
     public static float ScaleF(Control control, float px) =>
-        (float)(px * control.DeviceDpi / 96.0);
+        (float)(px * DeviceDpi(control) / 96.0);
+
+    /// <summary>
+    /// Mono's System.Windows.Forms has no Control.DeviceDpi (touching it throws
+    /// MissingMethodException); there the screen's DPI as a Graphics reports it stands in.
+    /// </summary>
+    private static readonly bool HasDeviceDpi = typeof(Control).GetProperty("DeviceDpi") is not null;
+
+    private static int? _screenDpi;
+
+    private static int DeviceDpi(Control control) => HasDeviceDpi ? ControlDeviceDpi(control) : _screenDpi ??= ScreenDpi();
+
+    // Kept apart so the runtime resolves Control.DeviceDpi only where it exists.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static int ControlDeviceDpi(Control control) => control.DeviceDpi;
+
+    private static int ScreenDpi()
+    {
+        try
+        {
+            using var g = Graphics.FromHwnd(IntPtr.Zero);
+            return g.DpiX > 0 ? (int)Math.Round(g.DpiX) : 96;
+        }
+        catch (Exception)
+        {
+            return 96;
+        }
+    }
 }

@@ -6,38 +6,6 @@ using System.Drawing.Text;
 using System.Windows.Forms;
 using Quaberia.Forms.Native;
 
-/// <summary>Modo de tema de Quaberia.Forms: sigue al sistema o fuerza claro u oscuro.</summary>
-public enum QuaberiaThemeMode
-{
-    /// <summary>Sigue el tema de Windows (<c>AppsUseLightTheme</c>).</summary>
-    System = 0,
-
-    /// <summary>Default de <see cref="QuaberiaTheme.Mode"/>.</summary>
-    Dark = 1,
-
-    /// <summary>
-    /// Default of Mode is Dark (see _mode), not System, even though System is the enum's zero
-    /// value.
-    /// </summary>
-    Light = 2,
-}
-
-/// <summary>Origen del color de acento: marca propia o color del sistema (DWM).</summary>
-public enum QuaberiaAccentSource
-{
-    Brand = 0,
-    System = 1,
-}
-
-/// <summary>Densidad de la UI. <c>Compact</c> reduce alturas de filas, paddings y márgenes
-/// (ver <see cref="QuaberiaMetrics"/>) y achica los fonts de título (<see cref="QuaberiaTheme.TitleFont"/>,
-/// <see cref="QuaberiaTheme.SubtitleFont"/>).</summary>
-public enum QuaberiaDensity
-{
-    Comfortable = 0,
-    Compact = 1,
-}
-
 /// <summary>Tokens globales de Quaberia.Forms: acento único, superficies neutrales, tipografía neutral (Segoe UI) y tema claro/oscuro/contraste alto.</summary>
 public static class QuaberiaTheme
 {
