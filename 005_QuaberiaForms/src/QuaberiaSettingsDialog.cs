@@ -15,7 +15,7 @@ public class QuaberiaSettingsDialog : QuaberiaDialog
         Text = "Appearance";
         ClientSize = new Size(440, 272);
 
-        var header = new Panel { Dock = DockStyle.Top, Height = 64 };
+        var header = new Panel { Dock = DockStyle.Top, Size = new Size(440, 64) };
         header.Controls.Add(new QuaberiaLabel { Text = "Appearance", TextStyle = QuaberiaTextStyle.Subtitle, AutoSize = true, Location = new Point(24, 16) });
 
         var body = new Panel { Dock = DockStyle.Fill };
@@ -23,7 +23,7 @@ public class QuaberiaSettingsDialog : QuaberiaDialog
         AddRow(body, 52, "Accent colour", new QuaberiaAccentSourcePicker());
         AddRow(body, 96, "Density", new QuaberiaDensityPicker());
 
-        var footer = new Panel { Dock = DockStyle.Bottom, Height = 64 };
+        var footer = new Panel { Dock = DockStyle.Bottom, Size = new Size(440, 64) };
         var close = new QuaberiaButton
         {
             Text = "Close",

@@ -214,7 +214,9 @@ namespace Quaberia.Forms.Controls
                     m.Result = (nint)1;
                     return;
                 }
-                if (m.Msg == 0x0F /* WM_PAINT */)
+                // Off Windows there is no BeginPaint: the toolkit's paint pass runs and OnPaint
+                // paints the same closed body.
+                if (m.Msg == 0x0F /* WM_PAINT */ && Platform.IsWindows)
                 {
                     var ps = new User32.PAINTSTRUCT();
                     // BeginPaint/EndPaint must always come in pairs, even when nothing is drawn.
@@ -238,6 +240,12 @@ namespace Quaberia.Forms.Controls
                 }
             }
             base.WndProc(ref m);
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            base.OnPaint(e);
+            if (!Platform.IsWindows && DropDownStyle != ComboBoxStyle.Simple) PaintClosedControl(e.Graphics);
         }
 
         // Pintura do corpo fechado: caixa r4, caret [REQ-002], sublinhado

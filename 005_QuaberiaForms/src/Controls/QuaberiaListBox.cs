@@ -188,7 +188,9 @@ public class QuaberiaListBox : ListBox
                 }
                 m.Result = IntPtr.Zero;
                 return true;
-            case WindowMessages.WM_PAINT:
+            // Off Windows there is no BeginPaint: the toolkit's own paint pass draws the items
+            // through the same drawItem.
+            case WindowMessages.WM_PAINT when Platform.IsWindows:
                 var paint = new User32.PAINTSTRUCT();
                 IntPtr hdc = User32.BeginPaint(box.Handle, ref paint);
                 try

@@ -65,7 +65,7 @@ namespace Quaberia.Forms.Controls
     {
         private readonly QuaberiaInfoBarSeverity _severity;
 
-        public QuaberiaToolStripStatusGlyph(string glyph, QuaberiaInfoBarSeverity severity) : base(glyph)
+        public QuaberiaToolStripStatusGlyph(string glyph, QuaberiaInfoBarSeverity severity) : base(GlyphFont.Text(glyph))
         {
             _severity = severity;
             // 8pt, one step smaller than the 9pt toolbar glyph buttons.

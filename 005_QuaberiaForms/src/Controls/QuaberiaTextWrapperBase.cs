@@ -26,7 +26,6 @@ public abstract class QuaberiaTextWrapperBase : Control
             | ControlStyles.ResizeRedraw | ControlStyles.SupportsTransparentBackColor, true);
         // Tab stops on the inner box; the wrapper itself only forwards focus.
         TabStop = false;
-        Font = QuaberiaTheme.BodyFont;
 
         _inner = inner;
         _inner.BorderStyle = BorderStyle.None;
@@ -39,6 +38,7 @@ public abstract class QuaberiaTextWrapperBase : Control
         _inner.LostFocus += (_, _) => Invalidate();
         _inner.HandleCreated += (_, _) => OnInnerHandleCreated();
         Controls.Add(_inner);
+        Font = QuaberiaTheme.BodyFont;
 
         ThemeBinder.Bind(this, ApplyTheme);
     }
@@ -113,6 +113,8 @@ public abstract class QuaberiaTextWrapperBase : Control
     protected override void OnLayout(LayoutEventArgs e)
     {
         base.OnLayout(e);
+        // Layout can run from the base constructor, before the box exists.
+        if (_inner is null) return;
         int padX = DpiScale.Scale(this, 10);
         int left = padX;
         int width = Math.Max(1, Width - left - Math.Max(padX, RightInset + DpiScale.Scale(this, 4)));

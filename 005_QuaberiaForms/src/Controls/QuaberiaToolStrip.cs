@@ -38,7 +38,7 @@ namespace Quaberia.Forms.Controls
         /// <summary>A flat button whose text is an icon-font glyph.</summary>
         public static ToolStripButton GlyphButton(string glyph, string toolTip, EventHandler onClick = null)
         {
-            ToolStripButton button = new ToolStripButton(glyph);
+            ToolStripButton button = new ToolStripButton(GlyphFont.Text(glyph));
             // Glyph buttons use the icon font, not the strip's BodyFont, so the glyph text renders
             // as an icon.
             button.Font = GlyphFont.Get(9f);

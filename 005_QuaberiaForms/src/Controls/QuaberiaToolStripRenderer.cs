@@ -25,6 +25,18 @@ public class QuaberiaToolStripRenderer : ToolStripProfessionalRenderer
         base.OnRenderItemText(e);
     }
 
+    protected override void OnRenderToolStripBorder(ToolStripRenderEventArgs e)
+    {
+        // The stock status strip border is a white (ButtonHighlight) rule along its top.
+        if (e.ToolStrip is StatusStrip)
+        {
+            using var rule = new System.Drawing.Pen(QuaberiaTheme.Palette.StrokeSubtle);
+            e.Graphics.DrawLine(rule, 0, 0, e.ToolStrip.Width, 0);
+            return;
+        }
+        base.OnRenderToolStripBorder(e);
+    }
+
     protected override void OnRenderArrow(ToolStripArrowRenderEventArgs e)
     {
         e.ArrowColor = e.Item is { Enabled: false } ? QuaberiaTheme.Palette.TextDisabled : QuaberiaTheme.Palette.TextSecondary;

@@ -1,4 +1,3 @@
-using System.Drawing;
 using System.Runtime.InteropServices;
 
 namespace Quaberia.Forms.Native;
@@ -42,28 +41,14 @@ internal static class User32
     }
 
     /// <summary>
-    /// Off Windows the control's own Graphics stands in for the paint DC: it is kept here until
-    /// <see cref="EndPaint"/> and its HDC is what BufferedGraphics renders into.
+    /// Off Windows there is no paint DC: zero, and the controls leave WM_PAINT to the toolkit's own
+    /// paint pass (see QuaberiaComboBox and QuaberiaListBox).
     /// </summary>
-    [ThreadStatic] private static Dictionary<IntPtr, Graphics>? _paintGraphics;
+    public static IntPtr BeginPaint(IntPtr hWnd, ref PAINTSTRUCT ps) =>
+        Platform.IsWindows ? NativeBeginPaint(hWnd, ref ps) : IntPtr.Zero;
 
-    public static IntPtr BeginPaint(IntPtr hWnd, ref PAINTSTRUCT ps)
-    {
-        if (Platform.IsWindows) return NativeBeginPaint(hWnd, ref ps);
-        var graphics = Graphics.FromHwnd(hWnd);
-        (_paintGraphics ??= new())[hWnd] = graphics;
-        return ps.hdc = graphics.GetHdc();
-    }
-
-    public static bool EndPaint(IntPtr hWnd, ref PAINTSTRUCT ps)
-    {
-        if (Platform.IsWindows) return NativeEndPaint(hWnd, ref ps);
-        if (_paintGraphics is null || !_paintGraphics.TryGetValue(hWnd, out var graphics)) return false;
-        _paintGraphics.Remove(hWnd);
-        graphics.ReleaseHdc(ps.hdc);
-        graphics.Dispose();
-        return true;
-    }
+    public static bool EndPaint(IntPtr hWnd, ref PAINTSTRUCT ps) =>
+        Platform.IsWindows && NativeEndPaint(hWnd, ref ps);
 
     /// <summary>Off Windows there is no combo box info to read: false, as when the call fails.</summary>
     public static bool GetComboBoxInfo(IntPtr hWnd, ref COMBOBOXINFO info) =>

@@ -95,6 +95,47 @@ public static class GlyphFont
         return "Segoe MDL2 Assets";
     }
 
+    /// <summary>
+    /// Off Windows neither icon font is installed and their private-use code points draw as empty
+    /// boxes; the glyphs the controls draw get a plain Unicode sign instead, in the font that
+    /// stands in for the family.
+    /// </summary>
+    private static readonly Dictionary<string, string> PlainSigns = new()
+    {
+        [ChevronDown] = "\u25BE", [ChevronUp] = "\u25B4", [ChevronRight] = "\u203A", [ChevronLeft] = "\u2039",
+        [CheckMark] = "\u2713", [IndeterminateMark] = "\u2013", [Info] = "\u2139", [Success] = "\u2714",
+        [Warning] = "\u26A0", [Error] = "\u2716", [ChromeClose] = "\u2715", [ChromeMinimize] = "\u2013",
+        [ChromeMaximize] = "\u25A1", [ChromeRestore] = "\u2750", [Calendar] = "\u25A6",
+    };
+
+    private static bool? _installed;
+
+    /// <summary><paramref name="glyph"/> as it can be drawn here: itself where the icon font is
+    /// installed, else its plain sign (when it has one).</summary>
+    public static string Text(string glyph)
+    {
+        _installed ??= IsInstalled(FamilyName);
+        return _installed.Value || !PlainSigns.TryGetValue(glyph, out string? sign) ? glyph : sign;
+    }
+
+    private static bool IsInstalled(string familyName)
+    {
+        try
+        {
+            using var installed = new InstalledFontCollection();
+            foreach (FontFamily family in installed.Families)
+            {
+                if (string.Equals(family.Name, familyName, StringComparison.OrdinalIgnoreCase)) return true;
+            }
+        }
+        catch
+        {
+            // Unknown: the glyphs are drawn as they are.
+            return true;
+        }
+        return false;
+    }
+
     /// <summary>Font de glyphs a <paramref name="sizePt"/> puntos. Cacheado por tamaño: un glyph
     /// se dibuja en cada pintado y recrear el Font sería costoso.</summary>
     public static Font Get(float sizePt)
@@ -118,7 +159,7 @@ public static class GlyphFont
     {
         TextRenderer.DrawText(
             g,
-            glyph,
+            Text(glyph),
             Get(sizePt),
             bounds,
             color,
