@@ -143,15 +143,15 @@ public sealed partial class OdbcSage50DataSource :
             if (watermarkUtc.HasValue && document.UpdatedUtc <= watermarkUtc)
                 continue;
 
-            // Carriage is numbered one past the document's line count (line 1 when the count is
-            // null), so with three item lines it sits at line 4.
+            // Carriage is the last line: the document's line count already counts it (line 1 when
+            // the count is null), so with three item lines it sits at line 4.
             yield return new DocumentLineProjection(
                 document.Id + ":carriage",
                 "invoice_carriage",
                 document.SourceId + ":carriage",
                 "receivable",
                 document.Id,
-                document.LineCount.GetValueOrDefault() + 1,
+                document.LineCount ?? 1,
                 null,
                 null,
                 "Carriage",
