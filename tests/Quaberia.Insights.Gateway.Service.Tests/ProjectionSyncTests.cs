@@ -22,8 +22,8 @@ public sealed class SyncedGateway : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        var settings = Environment.GetEnvironmentVariable("QUABERIA_SAGE50_SETTINGS")
-            ?? """{"version":30,"dataPath":"/var/lib/sage50/COMPANY.000/ACCDATA","username":"manager","password":"sage"}""";
+        // The settings stubs/sage50/setup.sh sets up.
+        const string settings = """{"version":30,"dataPath":"/var/lib/sage50/ACCDATA","username":"manager","password":"sage50"}""";
         var scheduler = Services.GetRequiredService<SyncScheduler>();
         // Paused keeps the scheduled loop out of the way; an explicit trigger still runs.
         scheduler.Paused = true;
@@ -32,6 +32,7 @@ public sealed class SyncedGateway : IAsyncLifetime
             [new GatewayConnectionConfig(ConnectionId, "company-1", "sage50uk", "Sage test company", settings)],
             new GatewayPolicies(1, 16), []), default);
         await scheduler.TriggerSyncAsync(default);
+        scheduler.Paused = false;
     }
 
     public async Task DisposeAsync()
@@ -52,7 +53,7 @@ public sealed class ProjectionSyncTests(SyncedGateway gateway) : IClassFixture<S
         Assert.Equal(Sage50UkPlugin.Definition.ProjectionFamilies.Order(), states.Select(s => s.Family).Order());
         Assert.All(states, s => Assert.True(s.LastSyncUtc is not null && s.LastError is null, $"{s.Family}: {s.LastError}"));
         Assert.NotEmpty(await store.GetPartiesAsync(SyncedGateway.ConnectionId, default));
-        Assert.NotEmpty(await store.GetDocumentsAsync(SyncedGateway.ConnectionId, "sales", default));
+        Assert.NotEmpty(await store.GetDocumentsAsync(SyncedGateway.ConnectionId, "receivable", default));
     }
 
     [Theory]
