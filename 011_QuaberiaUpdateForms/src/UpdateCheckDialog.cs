@@ -101,7 +101,9 @@ public sealed class UpdateCheckDialog : QuaberiaDialog
         };
         content.Controls.AddRange([_status, _bar, _result]);
 
-        var foot = new Panel { Dock = DockStyle.Bottom, Height = 64 };
+        // Given the dialog's width before the button is added: its right anchor is measured from
+        // the panel's width at that moment, and a default-width panel would push it off the edge.
+        var foot = new Panel { Dock = DockStyle.Bottom, Width = ClientSize.Width, Height = 64 };
         _close = new QuaberiaButton { Text = "Cancel" };
         _close.DialogResult = DialogResult.Cancel;
         _close.Bounds       = new(328, 16, 88, 32);
@@ -160,8 +162,9 @@ public sealed class UpdateCheckDialog : QuaberiaDialog
     private void Apply(UpdateProgress p)
     {
         // Progress posts each report to the window's thread, so a report queued before the close
-        // can run after disposal.
-        if (IsDisposed) return; // the progress callback outlives a closed check.
+        // can run after disposal, or after Finish has shown the outcome (the check's failure
+        // resumes OnShown ahead of the reports still queued).
+        if (IsDisposed || _result.Visible) return; // the progress callback outlives a closed check.
 
         var version = p.Update?.Version;
         switch (p.Stage)
@@ -170,7 +173,7 @@ public sealed class UpdateCheckDialog : QuaberiaDialog
                 SetStatus("Checking the update feed…", marquee: true);
                 break;
 
-            case UpdateStage.Available:
+            case UpdateStage.AwaitingDecision:
                 SetStatus($"{version?.ToString()} is available. Waiting for your answer…", marquee: true);
                 break;
 
