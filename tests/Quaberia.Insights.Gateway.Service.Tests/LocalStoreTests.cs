@@ -4,6 +4,8 @@ using Quaberia.Insights.Gateway.Contracts;
 using Quaberia.Insights.Gateway.Service.Config;
 using Quaberia.Insights.Gateway.Service.Enrolment;
 using Quaberia.Insights.Gateway.Service.Ipc;
+using Quaberia.Insights.Gateway.Service.Update;
+using Quaberia.Update;
 
 namespace Quaberia.Insights.Gateway.Service.Tests;
 
@@ -73,5 +75,25 @@ public sealed class LocalStoreTests
         var onDisk = string.Concat(Directory.GetFiles(directory, "*", SearchOption.AllDirectories).Select(File.ReadAllText));
         Assert.DoesNotContain("s3cret", onDisk);
         Assert.DoesNotContain(Convert.ToBase64String(privateKey)[40..100], onDisk);
+    }
+
+    [Fact]
+    public async Task Update_question_goes_to_the_connected_app_and_is_no_without_one()
+    {
+        await using var services = Gateway.Build(Gateway.NewDataDirectory());
+        var coordinator = services.GetRequiredService<UpdateCoordinator>();
+        var update = new UpdateInfo(new Version(9, 0), null, "");
+        Assert.False(await coordinator.AskAsync(update, default));
+
+        using (var app = services.GetRequiredService<GatewayAdminEndpoint>())
+        {
+            app.UpdateAvailable += (_, e) => app.RespondToUpdateAsync(new UpdateResponsePayload(e.Version, true));
+            Assert.True(await coordinator.AskAsync(update, default));
+        }
+
+        var silent = services.GetRequiredService<GatewayAdminEndpoint>();
+        var asked = coordinator.AskAsync(update, default);
+        silent.Dispose();
+        Assert.False(await asked);
     }
 }
