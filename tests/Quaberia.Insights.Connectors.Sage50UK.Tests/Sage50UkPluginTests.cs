@@ -75,27 +75,32 @@ public class Sage50UkPluginTests
         => Check("procurement_get_supplier_performance", $$"""{"period":{"start":"{{start}}","end_exclusive":"2026-12-01"},"group_by":["supplier"]}""", expected);
 
     [Theory]
-    [InlineData("stock_items", 4)]
-    [InlineData("stock_movements", 11)]
-    [InlineData("parties", 5)]
-    [InlineData("party_activities", 3)]
-    [InlineData("products", 5)]
-    [InlineData("product_prices", 8)]
-    [InlineData("documents", 10)]
-    [InlineData("document_lines", 13)]
-    [InlineData("document_allocations", 5)]
-    [InlineData("sales_orders", 3)]
-    [InlineData("sales_order_lines", 4)]
-    [InlineData("sales_quotes", 2)]
-    [InlineData("purchase_orders", 3)]
-    [InlineData("purchase_order_lines", 4)]
-    [InlineData("goods_receipts", 2)]
-    public async Task Fetcher_gives_a_batch_for_each_family(string family, int rows)
+    [InlineData("stock_items", null, 4)]
+    [InlineData("stock_movements", null, 11)]
+    [InlineData("parties", null, 5)]
+    [InlineData("party_activities", null, 3)]
+    [InlineData("products", null, 5)]
+    [InlineData("product_prices", null, 8)]
+    [InlineData("documents", null, 10)]
+    [InlineData("document_lines", null, 13)]
+    [InlineData("document_allocations", null, 5)]
+    [InlineData("sales_orders", null, 3)]
+    [InlineData("sales_order_lines", null, 4)]
+    [InlineData("sales_quotes", null, 2)]
+    [InlineData("purchase_orders", null, 3)]
+    [InlineData("purchase_order_lines", null, 4)]
+    [InlineData("goods_receipts", null, 2)]
+    // From a cursor: rows changed after it, less five minutes; a document line goes with its header.
+    [InlineData("documents", "2026-11-15T00:00:00Z", 3)]
+    [InlineData("document_lines", "2026-11-15T00:00:00Z", 3)]
+    [InlineData("sales_order_lines", "2026-11-15T00:00:00Z", 3)]
+    [InlineData("stock_movements", "2026-11-15T00:00:00Z", 1)]
+    public async Task Fetcher_gives_a_batch_for_each_family(string family, string? cursor, int rows)
     {
         Assert.Contains(family, Plugin.Manifest.ProjectionFamilies);
         var fetcher = Plugin.CreateFetcher(Connections.Config("c1", Settings))!;
         var batches = new List<ProjectionBatch>();
-        await foreach (var batch in fetcher.FetchChangesAsync(family, null!, default))
+        await foreach (var batch in fetcher.FetchChangesAsync(family, cursor is null ? null! : new SyncCursor(cursor), default))
             batches.Add(batch);
         Assert.Equal(family, Assert.Single(batches).Family);
         Assert.Equal(rows, batches[0].Rows.Count);
