@@ -1,7 +1,8 @@
 // Stand-in for the Quaberia Insights cloud's SignalR control hub, the other end of the gateway's
 // SignalRDesktopTransport (003 src/Transport). The cloud sends ExecuteQuery(GatewayRequestEnvelope)
-// and ConfigChanged(int); the gateway calls Heartbeat (answered with "paused") and SubmitResponse.
-// The method names are the ones GatewayHubMethods names on the gateway's side.
+// and ConfigChanged(int), on each change and to a gateway as it connects; the gateway calls
+// Heartbeat (answered with "paused") and SubmitResponse. The method names are the ones
+// GatewayHubMethods names on the gateway's side.
 using Microsoft.AspNetCore.SignalR;
 using Quaberia.Insights.Gateway.Contracts;
 
@@ -25,6 +26,8 @@ public sealed class GatewayHub(CloudState state) : Hub
         await Groups.AddToGroupAsync(Context.ConnectionId, GroupOf(GatewayId));
         await Groups.AddToGroupAsync(Context.ConnectionId, TenantGroup);
         Console.WriteLine($"[hub] gateway {GatewayId} connected");
+        // A gateway that was away catches up: it fetches the snapshot unless it holds this version.
+        await Clients.Caller.SendAsync(ConfigChanged, state.Snapshot().Version);
     }
 
     public override Task OnDisconnectedAsync(Exception? exception)
