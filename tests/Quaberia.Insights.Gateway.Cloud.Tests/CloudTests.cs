@@ -77,7 +77,7 @@ public sealed class CloudTests : IAsyncLifetime
         var response = await answer.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonElement>();
         await worker.StopAsync(default);
 
-        Assert.Equal(errorCode is null, response.GetProperty("success").GetBoolean());
+        Assert.True(response.GetProperty("success").GetBoolean() == (errorCode is null), response.ToString());
         if (errorCode is null)
         {
             Assert.Contains("Acme Garden Centres", response.GetProperty("resultJson").GetString());
