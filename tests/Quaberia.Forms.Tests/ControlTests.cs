@@ -42,7 +42,8 @@ public class ControlTests
     [Fact]
     public void The_controls_construct_lay_out_and_paint_in_a_shown_form() => Ui.Run(() =>
     {
-        using var form = new QuaberiaForm { CustomCaption = true, ClientSize = new Size(600, 400) };
+        // In the top-left corner, clear of windows other tests centre on the same display.
+        using var form = new QuaberiaForm { CustomCaption = true, ClientSize = new Size(600, 400), StartPosition = FormStartPosition.Manual, Location = Point.Empty };
         var combo = new QuaberiaComboBox { Location = new Point(20, 60), Width = 200 };
         combo.Items.AddRange(["One", "Two"]);
         combo.SelectedIndex = 0;
@@ -51,9 +52,15 @@ public class ControlTests
         var view = new QuaberiaListView { Location = new Point(400, 60), Size = new Size(180, 100) };
         view.Columns.Add("Name", 120);
         view.Items.Add("One");
-        form.Controls.AddRange([combo, list, view, new QuaberiaCheckedListBox { Location = new Point(20, 180) },
-            new QuaberiaTextBox { Location = new Point(240, 180) }, new QuaberiaNumericUpDown { Location = new Point(20, 230) },
-            new QuaberiaInfoBar { Location = new Point(20, 280), Title = "Info" }, new QuaberiaCard { Location = new Point(240, 230) }]);
+        form.Controls.AddRange([combo, list, view]);
+        // Every other control of the library, below them.
+        var others = typeof(QuaberiaButton).Assembly.GetExportedTypes()
+            .Where(t => typeof(Control).IsAssignableFrom(t) && !typeof(Form).IsAssignableFrom(t) && !typeof(ToolStripDropDown).IsAssignableFrom(t) && !t.IsAbstract
+                && t.GetConstructor(Type.EmptyTypes) is not null && t != typeof(QuaberiaComboBox))
+            .Select(t => (Control)Activator.CreateInstance(t)!).ToList();
+        var flow = new FlowLayoutPanel { Location = new Point(0, 180), Size = new Size(600, 220) };
+        flow.Controls.AddRange([.. others]);
+        form.Controls.Add(flow);
 
         form.Show();
         for (int i = 0; i < 5; i++) Application.DoEvents();

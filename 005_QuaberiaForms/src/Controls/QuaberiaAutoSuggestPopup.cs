@@ -162,8 +162,11 @@ internal sealed class QuaberiaAutoSuggestPopup : IDisposable
             _form.Show();
             // With SWP_NOSIZE | SWP_NOMOVE only the z-order changes, so the Bounds just set are
             // kept.
-            SetWindowPos(_form.Handle, HWND_TOPMOST, 0, 0, 0, 0,
-                SWP_NOSIZE | SWP_NOMOVE | SWP_NOACTIVATE);
+            if (Platform.IsWindows)
+                SetWindowPos(_form.Handle, HWND_TOPMOST, 0, 0, 0, 0,
+                    SWP_NOSIZE | SWP_NOMOVE | SWP_NOACTIVATE);
+            else
+                _form.TopMost = true; // No user32 here: the toolkit's own topmost flag.
             Dwm.SetCornerPreference(_form.Handle, DwmWindowCornerPreference.RoundSmall);
 
             HookOwner(anchor.FindForm());

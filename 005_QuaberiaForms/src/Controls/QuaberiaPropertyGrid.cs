@@ -23,7 +23,8 @@ public class QuaberiaPropertyGrid : PropertyGrid
         Font = QuaberiaTheme.BodyFont;
         // Plain expander glyphs; ChevronOverlay paints the themed chevrons
         // over them.
-        CanShowVisualStyleGlyphs = false;
+        // Mono's grid has no such property (and draws plain glyphs anyway).
+        if (typeof(PropertyGrid).GetProperty(nameof(CanShowVisualStyleGlyphs)) is not null) HideVisualStyleGlyphs();
 
         // The grid's toolbar is a ToolStrip: swap its renderer so it matches
         // the theme. If the swap fails the stock renderer stays.
@@ -88,6 +89,10 @@ public class QuaberiaPropertyGrid : PropertyGrid
         base.Dispose(disposing);
     }
 
+    // Apart from the constructor, so the runtime resolves the property only where it exists.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void HideVisualStyleGlyphs() => CanShowVisualStyleGlyphs = false;
+
     [DefaultValue(false)]
     public new bool CanShowVisualStyleGlyphs
     {
@@ -125,6 +130,8 @@ public class QuaberiaPropertyGrid : PropertyGrid
     private bool ShouldSerializeCommandsLinkColor() => false;
     private bool ShouldSerializeCommandsDisabledLinkColor() => false;
 
+    private static readonly bool HasFrameworkColours = typeof(PropertyGrid).GetProperty("ViewBorderColor") is not null;
+
     private void ApplyTheme()
     {
         var p = QuaberiaTheme.Palette;
@@ -133,27 +140,18 @@ public class QuaberiaPropertyGrid : PropertyGrid
 
         ViewBackColor = p.BackgroundLayer;
         ViewForeColor = p.TextPrimary;
-        ViewBorderColor = p.StrokeDefault;
         LineColor = p.BackgroundLayerAlt;
-        DisabledItemForeColor = p.TextDisabled;
         CategoryForeColor = p.TextSecondary;
-        CategorySplitterColor = p.BackgroundLayerAlt;
-
-        // Selected-row highlight: a very low-opacity wash, not MenuHighlight.
-        SelectedItemWithFocusBackColor = QuaberiaRenderer.Over(
-            p.BackgroundLayer, QuaberiaRenderer.WithAlpha(p.AccentDefault, 38));
-        SelectedItemWithFocusForeColor = p.TextPrimary;
-
         HelpBackColor = p.BackgroundBase;
         HelpForeColor = p.TextSecondary;
-        HelpBorderColor = p.StrokeDefault;
-
         CommandsBackColor = p.BackgroundBase;
         CommandsForeColor = p.TextPrimary;
-        CommandsBorderColor = p.StrokeDefault;
         CommandsActiveLinkColor = p.AccentTertiary;
         CommandsLinkColor = p.AccentDefault;
         CommandsDisabledLinkColor = p.TextDisabled;
+
+        // Mono's grid has none of the colours set apart below: there they keep its own.
+        if (HasFrameworkColours) ApplyFrameworkColours(p);
 
         // Scrollbars are painted by Windows: re-theme them directly on every
         // theme change, not only at handle creation.
@@ -164,6 +162,23 @@ public class QuaberiaPropertyGrid : PropertyGrid
             // just changed.
             Invalidate(true);
         }
+    }
+
+    // Apart from ApplyTheme, so the runtime resolves these properties only where they exist.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void ApplyFrameworkColours(QuaberiaPalette p)
+    {
+        ViewBorderColor = p.StrokeDefault;
+        DisabledItemForeColor = p.TextDisabled;
+        CategorySplitterColor = p.BackgroundLayerAlt;
+
+        // Selected-row highlight: a very low-opacity wash, not MenuHighlight.
+        SelectedItemWithFocusBackColor = QuaberiaRenderer.Over(
+            p.BackgroundLayer, QuaberiaRenderer.WithAlpha(p.AccentDefault, 38));
+        SelectedItemWithFocusForeColor = p.TextPrimary;
+
+        HelpBorderColor = p.StrokeDefault;
+        CommandsBorderColor = p.StrokeDefault;
     }
 
     // ------------------------------------------------------------------
