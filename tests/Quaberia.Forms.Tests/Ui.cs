@@ -7,18 +7,18 @@ namespace Quaberia.Forms.Tests;
 
 /// <summary>
 /// Runs a test on a UI thread of its own (STA, as WinForms wants) and puts the shared theme back
-/// to its defaults afterwards. Preferences are kept under a scope of this run, removed at the end.
+/// to its defaults afterwards. Preferences are kept under this project's own scope.
 /// </summary>
 internal static class Ui
 {
-    public static readonly string Scope = "Quaberia.Forms.Tests." + Guid.NewGuid().ToString("N");
+    public const string Scope = "Quaberia.Forms.Tests";
 
     static Ui()
     {
-        // Before any QuaberiaForm: its own Initialize() then leaves this scope in place.
+        // Before any QuaberiaForm, whose own Initialize() then leaves this scope in place; what an
+        // earlier run left there is put back to the defaults.
         QuaberiaUserSettings.Initialize(Scope);
-        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
-            Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\Quaberia.Forms\" + Scope, false);
+        Reset();
     }
 
     public static void Run(Action test)
@@ -37,14 +37,19 @@ internal static class Ui
             }
             finally
             {
-                QuaberiaTheme.Mode = QuaberiaThemeMode.Dark;
-                QuaberiaTheme.Density = QuaberiaDensity.Comfortable;
-                QuaberiaTheme.AccentSource = QuaberiaAccentSource.Brand;
+                Reset();
             }
         });
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         thread.Join();
         if (failure is not null) ExceptionDispatchInfo.Capture(failure).Throw();
+    }
+
+    private static void Reset()
+    {
+        QuaberiaTheme.Mode = QuaberiaThemeMode.Dark;
+        QuaberiaTheme.Density = QuaberiaDensity.Comfortable;
+        QuaberiaTheme.AccentSource = QuaberiaAccentSource.Brand;
     }
 }
