@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using Quaberia.Insights.Gateway.Contracts;
 using Quaberia.Ipc.Client;
 
@@ -7,7 +8,7 @@ namespace Quaberia.Insights.Gateway.App;
 /// The gateway IPC wiring the app uses to reach the service over a named
 /// pipe. The client only accepts a server that is the signed service binary
 /// under Program Files, running under the expected process name as a
-/// Windows service.
+/// Windows service (off Windows: the expected process name, see BuildOptions).
 /// </summary>
 internal static class GatewayIpcClient
 {
@@ -23,18 +24,32 @@ internal static class GatewayIpcClient
     {
         const string publisher = "Quaberia Software Limited";
 
-        return new IpcClientOptionsBuilder()
+        var builder = new IpcClientOptionsBuilder()
             .WithPipeName("quaberia-insights-gateway")
             .WithProtocolVersion(2)
             .AddContract<IGatewayAdmin>()
-            .RequireServerProcessName("Quaberia.Insights.Gateway.Service")
-            .RequireServiceSession()
-            // Where the installer puts the service, under Program Files.
-            .RequireSignedServerImage(
-                Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
-                    "Quaberia", "Insights Gateway", "service", "Quaberia.Insights.Gateway.Service.exe"),
-                publisher)
+            .RequireServerProcessName("Quaberia.Insights.Gateway.Service");
+        if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+        {
+            builder
+                .RequireServiceSession()
+                // Where the installer puts the service, under Program Files.
+                .RequireSignedServerImage(
+                    Path.Combine(
+                        Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
+                        "Quaberia", "Insights Gateway", "service", "Quaberia.Insights.Gateway.Service.exe"),
+                    publisher);
+        }
+        else
+        {
+            // Elsewhere there are no sessions nor Authenticode, and the service runs attached: the
+            // process name behind the pipe (from the socket's peer credentials) is checked, and the
+            // IPC library honours a console-hosted server only in a Debug build or with
+            // QUABERIA_IPC_SPIKE=1.
+            builder.AllowConsoleHostedServerForLocalSpikeOnly();
+        }
+
+        return builder
             .WithConnectTimeout(TimeSpan.FromSeconds(5))
             .WithAutoReconnect(true, TimeSpan.FromSeconds(10))
             .WithSynchronizationContext(uiContext)

@@ -11,6 +11,9 @@ namespace Quaberia.Insights.Gateway.App.Tests;
 
 public class GatewayAppTests
 {
+    // No message loop runs here: awaits inside the forms must not wait for one.
+    public GatewayAppTests() => WindowsFormsSynchronizationContext.AutoInstall = false;
+
     /// <summary>The admin surface as the service would answer it; each call is recorded.</summary>
     private sealed class FakeAdmin : IGatewayAdmin
     {
