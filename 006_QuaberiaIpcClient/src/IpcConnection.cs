@@ -230,10 +230,12 @@ public sealed class IpcConnection : IAsyncDisposable
                 handshakeCts.CancelAfter(_options.ConnectTimeout);
                 // The handshake has its own timeout, separate from the connect timeout, so a
                 // server that accepts the pipe and then stays silent cannot hang the attempt.
+                // A cancelled request still waits for the server's answer, so the wait itself is
+                // what the timeout ends.
                 serverVersion = await rpc.InvokeWithCancellationAsync<int>(
                     "$/quaberia/protocolVersion",
                     arguments: null,
-                    handshakeCts.Token).ConfigureAwait(false);
+                    handshakeCts.Token).WaitAsync(handshakeCts.Token).ConfigureAwait(false);
             }
             catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
             {

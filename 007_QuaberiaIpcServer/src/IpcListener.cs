@@ -33,38 +33,44 @@ internal sealed class IpcListener(
             _security = IpcSecurity.Build(options, logger);
         }
 
-        // Every instance, listening or connected, holds one slot, so there are never more than
-        // the configured count.
+        // A connection holds a slot while it is served, so no more than the configured count are
+        // served at once; one more instance is always listening.
         using SemaphoreSlim slots = new(options.MaxConcurrentConnections, options.MaxConcurrentConnections);
         NamedPipeServerStream? listening = null;
         try
         {
-            await slots.WaitAsync(stoppingToken);
             listening = CreateInstance(isFirstInstance: true);
             while (true)
             {
-                await listening.WaitForConnectionAsync(stoppingToken);
-                NamedPipeServerStream connected = listening;
-                listening = null;
-
-                // The next instance listens before this one is served, so a second client never
-                // finds the name missing; with every slot taken it waits for one to free below.
-                if (slots.Wait(0))
+                // A client arriving while every slot is taken waits on the listening instance
+                // until a slot frees or its own timeout ends the attempt.
+                await slots.WaitAsync(stoppingToken);
+                try
                 {
-                    listening = CreateInstance(isFirstInstance: false);
+                    await listening.WaitForConnectionAsync(stoppingToken);
                 }
+                catch (IOException ex)
+                {
+                    // The client went away while connecting: this instance is spent, not the server.
+                    logger.LogDebug(ex, "IPC client left while connecting.");
+                    slots.Release();
+                    listening.Dispose();
+                    listening = CreateInstance(isFirstInstance: false);
+                    continue;
+                }
+
+                NamedPipeServerStream connected = listening;
+
+                // The next instance listens before this one is served, so the name never goes
+                // missing (off Windows the socket closes with its last instance and drops the
+                // clients waiting on it).
+                listening = CreateInstance(isFirstInstance: false);
 
                 Task connection = ServeAsync(connected, slots, stoppingToken);
                 lock (_connections)
                 {
                     _connections.RemoveAll(t => t.IsCompleted);
                     _connections.Add(connection);
-                }
-
-                if (listening is null)
-                {
-                    await slots.WaitAsync(stoppingToken);
-                    listening = CreateInstance(isFirstInstance: false);
                 }
             }
         }
@@ -90,7 +96,7 @@ internal sealed class IpcListener(
         if (OperatingSystem.IsWindows())
         {
             return NamedPipeServerFactory.Create(
-                options.PipeName, options.MaxConcurrentConnections, _security!, isFirstInstance);
+                options.PipeName, options.MaxConcurrentConnections + 1, _security!, isFirstInstance);
         }
 
         // Off Windows the pipe is a Unix domain socket; its file mode stands in for the ACL: owner
@@ -98,7 +104,7 @@ internal sealed class IpcListener(
         NamedPipeServerStream pipe = new(
             options.PipeName,
             PipeDirection.InOut,
-            options.MaxConcurrentConnections,
+            options.MaxConcurrentConnections + 1,
             PipeTransmissionMode.Byte,
             PipeOptions.Asynchronous | (isFirstInstance ? PipeOptions.FirstPipeInstance : PipeOptions.None));
         if (isFirstInstance && options.AllowsAllLocalUsers)
