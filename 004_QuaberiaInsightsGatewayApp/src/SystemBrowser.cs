@@ -27,7 +27,11 @@ internal sealed class SystemBrowser : IBrowser
         listener.Prefixes.Add($"http://127.0.0.1:{_port}/");
         listener.Start();
 
-        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(options.StartUrl) { UseShellExecute = true });
+        // Off Windows the desktop's opener, xdg-open, hands the URL to the browser (Mono's shell
+        // execute does not reach it).
+        System.Diagnostics.Process.Start(System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows)
+            ? new System.Diagnostics.ProcessStartInfo(options.StartUrl) { UseShellExecute = true }
+            : new System.Diagnostics.ProcessStartInfo("xdg-open", "\"" + options.StartUrl + "\"") { UseShellExecute = false });
 
         System.Net.HttpListenerContext context;
         try
