@@ -55,11 +55,12 @@ internal static class IpcServerVerifier
         using (process)
         {
             // Process.ProcessName has no extension, so the configured name must leave out ".exe".
+            var processName = NativeMethods.ProcessName(process);
             if (requirements.ExpectedProcessName is { } expectedName &&
-                !string.Equals(process.ProcessName, expectedName, StringComparison.OrdinalIgnoreCase))
+                !string.Equals(processName, expectedName, StringComparison.OrdinalIgnoreCase))
             {
                 throw new IpcServerVerificationException(
-                    $"The pipe is owned by '{process.ProcessName}' (PID {serverPid}) but " +
+                    $"The pipe is owned by '{processName}' (PID {serverPid}) but " +
                     $"'{expectedName}' was expected. This may be an attempt to impersonate the service.");
             }
 
@@ -76,7 +77,7 @@ internal static class IpcServerVerifier
 
             logger.LogDebug(
                 "IPC server verified: {ProcessName} PID {Pid} session {Session}.",
-                process.ProcessName, serverPid, sessionId);
+                processName, serverPid, sessionId);
         }
 
         // The signature check reads the configured file path, not the running process, so it runs

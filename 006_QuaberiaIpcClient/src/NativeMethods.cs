@@ -38,6 +38,13 @@ internal static class NativeMethods
     public static int SessionId(Process process) =>
         IsWindows ? process.SessionId : getsid(process.Id);
 
+    /// <summary>
+    /// The process's name. Mono reports another user's process by the first word of its command
+    /// line, path included, so off Windows only its last part is the name.
+    /// </summary>
+    public static string ProcessName(Process process) =>
+        IsWindows ? process.ProcessName : Path.GetFileName(process.ProcessName);
+
     private static readonly Guid GenericVerifyV2 = new("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]

@@ -68,16 +68,32 @@ public class IpcTests
 
     // The server is verified as the app verifies the service: the pipe owner's process name,
     // found from the pipe itself.
-    private IpcClientOptions Client(int version = 2, string? processName = null) =>
-        new IpcClientOptionsBuilder()
+    private IpcClientOptions Client(int version = 2, string? processName = null, SynchronizationContext? context = null)
+    {
+        IpcClientOptionsBuilder builder = new IpcClientOptionsBuilder()
             .WithPipeName(_pipe)
             .WithProtocolVersion(version)
             .AddContract<ITestService>()
             .RequireServerProcessName(processName ?? Me)
             .AllowConsoleHostedServerForLocalSpikeOnly()
             .WithConnectTimeout(TimeSpan.FromSeconds(2))
-            .WithAutoReconnect(true, TimeSpan.FromSeconds(1))
-            .Build();
+            .WithAutoReconnect(true, TimeSpan.FromSeconds(1));
+        return (context is null ? builder : builder.WithSynchronizationContext(context)).Build();
+    }
+
+    /// <summary>
+    /// Holds the state changes a started connection posts until the test has subscribed, as the
+    /// app's UI thread does while its form loads.
+    /// </summary>
+    private sealed class HeldContext : SynchronizationContext
+    {
+        private readonly TaskCompletionSource _open = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        public override void Post(SendOrPostCallback d, object? state) =>
+            _open.Task.ContinueWith(_ => d(state), TaskScheduler.Default);
+
+        public void Open() => _open.TrySetResult();
+    }
 
     private static Task<IpcConnectionStateChanged> Next(
         IpcConnection connection, Func<IpcConnectionStateChanged, bool> match)
@@ -116,9 +132,12 @@ public class IpcTests
     public async Task A_fatal_connect_error_ends_the_connect_loop(int clientVersion, string? processName, Type expected)
     {
         using IHost host = await StartServerAsync();
-        await using IpcConnection connection = IpcConnection.Start(Client(clientVersion, processName));
+        HeldContext context = new();
+        await using IpcConnection connection = IpcConnection.Start(Client(clientVersion, processName, context));
+        Task<IpcConnectionStateChanged> fatal = Next(connection, e => e.Error is not null);
+        context.Open();
 
-        IpcConnectionStateChanged faulted = await Next(connection, e => e.Error is not null);
+        IpcConnectionStateChanged faulted = await fatal;
 
         Assert.Equal(IpcConnectionState.Faulted, faulted.State);
         Assert.IsType(expected, faulted.Error);
@@ -131,9 +150,11 @@ public class IpcTests
     public async Task Reconnects_after_the_server_restarts()
     {
         IHost host = await StartServerAsync();
-        await using IpcConnection connection = IpcConnection.Start(Client());
+        HeldContext context = new();
+        await using IpcConnection connection = IpcConnection.Start(Client(context: context));
         Task<IpcConnectionStateChanged> connected = Next(connection, e => e.State == IpcConnectionState.Connected);
-        if (connection.State != IpcConnectionState.Connected) await connected;
+        context.Open();
+        await connected;
 
         Task<IpcConnectionStateChanged> lost = Next(connection, e => e.State == IpcConnectionState.Faulted);
         await host.StopAsync();
