@@ -1,6 +1,5 @@
 using System.IO.Pipes;
 using System.Security.Principal;
-using System.Runtime.Versioning;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using StreamJsonRpc;
@@ -15,7 +14,6 @@ namespace Quaberia.Ipc.Client;
 /// exposes the two things a generated proxy needs:
 /// <see cref="Get{TContract}"/> (typed call surface) and <see cref="NotifyAsync"/>.
 /// </summary>
-[SupportedOSPlatform("windows")]
 public sealed class IpcConnection : IAsyncDisposable
 {
     private readonly IpcClientOptions _options;

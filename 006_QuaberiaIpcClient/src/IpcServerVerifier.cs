@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.IO.Pipes;
-using System.Runtime.Versioning;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.Extensions.Logging;
 
@@ -17,7 +16,6 @@ namespace Quaberia.Ipc.Client;
 /// against a pinned path and signer, and only then does the caller get to talk to it.
 /// </para>
 /// </summary>
-[SupportedOSPlatform("windows")]
 internal static class IpcServerVerifier
 {
     public static void Verify(

@@ -20,7 +20,6 @@ internal sealed class IpcListener(
     IServiceScopeFactory scopes,
     IEnumerable<IpcEndpointRegistration> endpoints,
     IEnumerable<IpcClientCallbackRegistration> callbacks,
-    IIpcAuthorizationPolicy policy,
     ILogger<IpcListener> logger) : BackgroundService
 {
     private readonly List<Task> _connections = new();
@@ -128,6 +127,8 @@ internal sealed class IpcListener(
 
             SystemTextJsonFormatter formatter = new();
             options.ConfigureJson?.Invoke(formatter.JsonSerializerOptions);
+            // Resolved here rather than injected, so a missing policy is reported by the validator.
+            IIpcAuthorizationPolicy policy = scope.ServiceProvider.GetRequiredService<IIpcAuthorizationPolicy>();
             using AuthorizingJsonRpc rpc = new(
                 new HeaderDelimitedMessageHandler(pipe, pipe, formatter), logger, policy, context);
 

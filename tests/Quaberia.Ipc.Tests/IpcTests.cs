@@ -106,7 +106,7 @@ public class IpcTests
         return seen.Task.WaitAsync(TimeSpan.FromSeconds(20));
     }
 
-    [Fact]
+    [Fact(Timeout = 60_000)]
     public async Task Connects_calls_as_the_caller_and_receives_events()
     {
         using IHost host = await StartServerAsync();
@@ -126,7 +126,7 @@ public class IpcTests
         await host.StopAsync();
     }
 
-    [Theory]
+    [Theory(Timeout = 60_000)]
     [InlineData(3, null, typeof(IpcProtocolMismatchException))]
     [InlineData(2, "not-the-service", typeof(IpcServerVerificationException))]
     public async Task A_fatal_connect_error_ends_the_connect_loop(int clientVersion, string? processName, Type expected)
@@ -146,7 +146,7 @@ public class IpcTests
         await host.StopAsync();
     }
 
-    [Fact]
+    [Fact(Timeout = 60_000)]
     public async Task Reconnects_after_the_server_restarts()
     {
         IHost host = await StartServerAsync();
@@ -168,7 +168,7 @@ public class IpcTests
         await restarted.StopAsync();
     }
 
-    [Fact]
+    [Fact(Timeout = 60_000)]
     public async Task Serves_no_more_connections_than_configured()
     {
         using IHost host = await StartServerAsync(maxConnections: 1);
