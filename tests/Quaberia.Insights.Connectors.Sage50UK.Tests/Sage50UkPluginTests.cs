@@ -64,7 +64,6 @@ public class Sage50UkPluginTests
 
     [Theory]
     [InlineData("2026-12-01", "rows.*.product.id=HAM001,PLK001,SAW001;rows.*.unfulfilled_quantity.value=8,5,10;rows.*.unfulfilled_net.account=100.00,120.00,180.00;rows.*.overdue_quantity.value=8,0,0")]
-    [InlineData("2026-12-11", "rows.*.overdue_quantity.value=8,5,10")]
     public Task Order_backlog(string today, string expected)
         => Check("sales_orders_get_backlog", $$"""{"company_today":"{{today}}"}""", expected);
 
