@@ -19,6 +19,15 @@ public sealed partial class SyncScheduler
         await entry.RunGate.WaitAsync(ct);
         try
         {
+            // StopAsync waits only for a run already in flight: an entry stopped (connection removed
+            // or recreated) after the caller listed it must not write into the store again.
+            lock (_gate)
+            {
+                if (!_entries.TryGetValue(connectionId, out var current) || current != entry)
+                {
+                    return;
+                }
+            }
             var syncUtc = _clock.GetUtcNow().UtcDateTime;
             foreach (var family in connection.Manifest.ProjectionFamilies)
             {
