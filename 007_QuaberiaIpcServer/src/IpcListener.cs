@@ -53,8 +53,10 @@ internal sealed class IpcListener(
                     // The client went away while connecting: this instance is spent, not the server.
                     logger.LogDebug(ex, "IPC client left while connecting.");
                     slots.Release();
-                    listening.Dispose();
+                    // The next instance first, so the name never goes missing (as below).
+                    NamedPipeServerStream spent = listening;
                     listening = CreateInstance(isFirstInstance: false);
+                    spent.Dispose();
                     continue;
                 }
 
