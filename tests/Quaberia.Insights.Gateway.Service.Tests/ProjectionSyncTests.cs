@@ -96,4 +96,19 @@ public sealed class ProjectionSyncTests(SyncedGateway gateway) : IClassFixture<S
         Assert.NotNull(row.LastSyncUtc);
         identity.Unenrol();
     }
+
+    [Fact]
+    public async Task Status_call_gives_no_health_while_a_family_has_an_error()
+    {
+        using var endpoint = gateway.Services.GetRequiredService<GatewayAdminEndpoint>();
+        await gateway.Services.GetRequiredService<ProjectionStore>().RecordSyncErrorAsync(
+            SyncedGateway.ConnectionId, "parties", "Access denied", DateTime.UtcNow, default);
+
+        var failed = Assert.Single((await endpoint.GetStatusAsync()).Connections);
+        await gateway.Services.GetRequiredService<SyncScheduler>().TriggerSyncAsync(default);
+        var recovered = Assert.Single((await endpoint.GetStatusAsync()).Connections);
+
+        Assert.Null(failed.Health);
+        Assert.Equal("Healthy", recovered.Health);
+    }
 }

@@ -123,12 +123,12 @@ internal sealed class GatewayAdminEndpoint : IGatewayAdmin, IIpcEndpoint, IUpdat
         foreach (var active in state.Connections)
         {
             // A connection with no sync states has never synced, so both its last sync time and
-            // health are null.
+            // health are null; health is also null while any family has an error.
             var states = await store.GetSyncStatesAsync(active.Config.ConnectionId, cancellationToken);
             connections.Add(new GatewayConnectionRow(
                 active.Config.ConnectionId, active.Config.DisplayName, active.Config.ConnectorType,
                 states.Count == 0 ? null : states.Max(s => s.LastSyncUtc),
-                states.Count == 0 ? null : "Healthy"));
+                states.Count == 0 || states.Any(s => s.LastError is not null) ? null : "Healthy"));
         }
 
         return new GatewayStatus(
