@@ -40,7 +40,8 @@ public static class QueryArgs
 
     public static int? OptionalInt(JsonElement args, string name) =>
         args.ValueKind == JsonValueKind.Object && args.TryGetProperty(name, out var p) && p.ValueKind == JsonValueKind.Number
-            ? p.GetInt32() : null;
+            ? p.TryGetInt32(out var n) ? n : throw new PluginQueryException("invalid_query_arguments", $"{name} must be a whole number.")
+            : null;
 
     /// <summary>An optional string-array arg; every element must be a string, and <paramref name="allowed"/> (when set)
     /// constrains their values. A wrong type or an unknown value is an <c>invalid_query_arguments</c> refusal, never a silent ignore.</summary>
@@ -156,7 +157,7 @@ internal static class ReferencePaging
         var offset = 0;
         if (QueryArgs.OptionalString(args, "cursor") is { } cursor)
         {
-            if (!PageCursor.TryDecode(cursor, out offset, out _))
+            if (!PageCursor.TryDecode(cursor, out offset, out var cursorPin) || cursorPin != pin)
             {
                 throw new PluginQueryException("invalid_query_arguments", "cursor is not a cursor returned by this tool.");
             }

@@ -53,11 +53,10 @@ public sealed class LiveDocumentsProjectionReader : IDocumentsProjectionReader
         CancellationToken ct)
     {
         var rows = new List<DocumentLineProjection>();
-        // The documentIds argument is not applied, so lines for every document in the requested
-        // direction are returned.
+        // Only lines of the requested documents in the requested direction are returned.
         await foreach (var l in _source.GetDocumentLinesModifiedSinceAsync(watermarkUtc: null, ct))
         {
-            if (l.Direction == direction)
+            if (l.Direction == direction && documentIds.Contains(l.DocumentId))
             {
                 rows.Add(l);
             }

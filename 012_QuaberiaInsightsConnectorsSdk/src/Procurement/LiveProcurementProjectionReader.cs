@@ -24,10 +24,14 @@ public sealed class LiveProcurementProjectionReader : IProcurementProjectionRead
         CancellationToken ct)
     {
         var rows = new List<PurchaseOrderProjection>();
-        // A null since asks the source for every purchase order, not only recent changes.
+        // A null since asks the source for every purchase order, not only recent changes; the
+        // [from, toExclusive) range on the order date is applied here.
         await foreach (var row in source.GetPurchaseOrdersModifiedSinceAsync(null, ct))
         {
-            rows.Add(row);
+            if (ReferencePaging.InWindow(row.OrderDate, from, toExclusive))
+            {
+                rows.Add(row);
+            }
         }
 
         return rows;

@@ -44,8 +44,8 @@ public sealed class LiveSalesOrdersProjectionReader : ISalesOrdersProjectionRead
     }
 
     /// <summary>
-    /// The watermarkUtc: null read returns every quote, and the rows are buffered into one list before it
-    /// is returned.
+    /// The watermarkUtc: null read returns every quote; those dated in [from, toExclusive) are
+    /// buffered into one list before it is returned.
     /// </summary>
     public async Task<IReadOnlyList<QuoteProjection>> GetQuotesAsync(
         DateOnly? from, DateOnly? toExclusive, CancellationToken ct)
@@ -53,7 +53,10 @@ public sealed class LiveSalesOrdersProjectionReader : ISalesOrdersProjectionRead
         var rows = new List<QuoteProjection>();
         await foreach (var row in _source.GetQuotesModifiedSinceAsync(watermarkUtc: null, ct))
         {
-            rows.Add(row);
+            if (ReferencePaging.InWindow(row.QuoteDate, from, toExclusive))
+            {
+                rows.Add(row);
+            }
         }
 
         return rows;
