@@ -57,12 +57,13 @@ internal static class UpdateVerifier
                     $"Installer signing certificate '{certificate.Subject}' is not trusted: {status}");
             }
 
-            // Substring match on the subject, ignoring case, so any subject containing the
-            // expected text passes.
-            if (!signer.Subject.Contains(expectedSignerSubject, StringComparison.OrdinalIgnoreCase))
+            // The certificate's CN (or equivalent) must be the expected publisher name, ignoring
+            // case; a subject that merely contains that text belongs to someone else.
+            string subject = certificate.GetNameInfo(X509NameType.SimpleName, false);
+            if (!subject.Equals(expectedSignerSubject, StringComparison.OrdinalIgnoreCase))
             {
                 throw new UpdateVerificationException(
-                    $"Installer is signed by '{signer.Subject}', expected '{expectedSignerSubject}'.");
+                    $"Installer is signed by '{subject}', expected '{expectedSignerSubject}'.");
             }
         }
     }
