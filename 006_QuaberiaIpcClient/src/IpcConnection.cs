@@ -253,6 +253,9 @@ public sealed class IpcConnection : IAsyncDisposable
                 // answer a call.
                 rpc.Dispose();
                 await pipe.DisposeAsync().ConfigureAwait(false);
+                // A connect cancelled by the caller (or by dispose) stays a cancellation.
+                if (ex is OperationCanceledException && cancellationToken.IsCancellationRequested)
+                    throw;
                 // This exception type is what ConnectLoopAsync treats as fatal, so a pipe that
                 // does not answer the handshake stops the loop instead of being retried.
                 throw new IpcServerVerificationException(

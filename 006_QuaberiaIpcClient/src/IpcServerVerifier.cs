@@ -73,13 +73,26 @@ internal static class IpcServerVerifier
                     "service must run in session 0. A server in an interactive session is not our service.");
             }
 
+            // The signature below vouches for the configured file, so the pipe's owner must be
+            // running that file.
+            if (requirements.ExpectedServerImagePath is { } expectedPath && requirements.ExpectedSignerSubject is not null)
+            {
+                var imagePath = NativeMethods.ImagePath(process);
+                if (!string.Equals(imagePath, Path.GetFullPath(expectedPath), NativeMethods.PathComparison))
+                {
+                    throw new IpcServerVerificationException(
+                        $"The pipe is owned by '{imagePath ?? processName}' (PID {serverPid}), not by the " +
+                        $"service executable '{expectedPath}'. Refusing to continue.");
+                }
+            }
+
             logger.LogDebug(
                 "IPC server verified: {ProcessName} PID {Pid} session {Session}.",
                 processName, serverPid, sessionId);
         }
 
-        // The signature check reads the configured file path, not the running process, so it runs
-        // even when the name and session checks were skipped.
+        // The signature check reads the configured file path, which the pipe's owner was checked
+        // above to be running; it runs even when the name and session checks were skipped.
         VerifySignature(requirements, logger);
     }
 
@@ -95,9 +108,8 @@ internal static class IpcServerVerifier
             return;
         }
 
-        // The pipe's owning process does not let us learn its image path (only its own
-        // module list, from inside). The configured value is the contract: the service
-        // is installed at a fixed path, and that path's signature is verifiable.
+        // The configured value is the contract: the service is installed at a fixed path, the
+        // pipe's owner runs from it (checked above), and that path's signature is verifiable.
         var expectedPath = requirements.ExpectedServerImagePath;
         if (!File.Exists(expectedPath))
         {
@@ -119,7 +131,8 @@ internal static class IpcServerVerifier
 
         // Authenticode only proves the file is signed by <b>a</b> certificate. Checking
         // the subject pins it to ours rather than whichever CA the user trusts most.
-        using var signer = new X509Certificate2(X509Certificate.CreateFromSignedFile(expectedPath));
+        using var signed = X509Certificate.CreateFromSignedFile(expectedPath);
+        using var signer = new X509Certificate2(signed);
         // SimpleName gives the certificate's CN (or equivalent), which is compared exactly, case
         // included.
         var subject = signer.GetNameInfo(X509NameType.SimpleName, forIssuer: false);

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
+using System.Text;
 using Microsoft.Win32.SafeHandles;
 
 namespace Quaberia.Ipc.Client;
@@ -44,6 +45,50 @@ internal static class NativeMethods
     /// </summary>
     public static string ProcessName(Process process) =>
         IsWindows ? process.ProcessName : Path.GetFileName(process.ProcessName);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    private static extern IntPtr OpenProcess(int access, bool inheritHandle, int processId);
+
+    [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool QueryFullProcessImageName(IntPtr process, int flags, StringBuilder name, ref int size);
+
+    [DllImport("kernel32.dll")]
+    private static extern bool CloseHandle(IntPtr handle);
+
+    [DllImport("libc", SetLastError = true)]
+    private static extern IntPtr readlink(string path, byte[] buffer, IntPtr size);
+
+    /// <summary>How two file paths compare: ignoring case on Windows only.</summary>
+    public static StringComparison PathComparison => IsWindows ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
+
+    /// <summary>
+    /// The full path of the executable the process runs, or <c>null</c> when it cannot be read.
+    /// Windows answers with the limited query right a service grants; elsewhere /proc names it.
+    /// </summary>
+    public static string? ImagePath(Process process)
+    {
+        if (!IsWindows)
+        {
+            var buffer = new byte[4096];
+            long length = (long)readlink($"/proc/{process.Id}/exe", buffer, (IntPtr)buffer.Length);
+            return length > 0 ? Encoding.UTF8.GetString(buffer, 0, (int)length) : null;
+        }
+
+        IntPtr handle = OpenProcess(0x1000 /* PROCESS_QUERY_LIMITED_INFORMATION */, false, process.Id);
+        if (handle == IntPtr.Zero)
+            return null;
+        try
+        {
+            var name = new StringBuilder(32768);
+            int size = name.Capacity;
+            return QueryFullProcessImageName(handle, 0, name, ref size) ? name.ToString(0, size) : null;
+        }
+        finally
+        {
+            CloseHandle(handle);
+        }
+    }
 
     private static readonly Guid GenericVerifyV2 = new("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
 

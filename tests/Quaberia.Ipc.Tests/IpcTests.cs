@@ -175,6 +175,9 @@ public class IpcTests
         IpcConnection first = await IpcConnection.ConnectAsync(Client());
 
         await Assert.ThrowsAsync<TimeoutException>(() => IpcConnection.ConnectAsync(Client()));
+        // Cancelled by its caller while the handshake waits, a connect ends cancelled, not refused.
+        using CancellationTokenSource cancel = new(TimeSpan.FromMilliseconds(500));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => IpcConnection.ConnectAsync(Client(), cancellationToken: cancel.Token));
 
         await first.DisposeAsync();
         await using IpcConnection next = await IpcConnection.ConnectAsync(Client());
