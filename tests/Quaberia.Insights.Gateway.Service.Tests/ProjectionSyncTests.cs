@@ -6,6 +6,7 @@ using Quaberia.Insights.Gateway.Contracts;
 using Quaberia.Insights.Gateway.Service.Config;
 using Quaberia.Insights.Gateway.Service.Enrolment;
 using Quaberia.Insights.Gateway.Service.Ipc;
+using Quaberia.Insights.Gateway.Service.Planner;
 using Quaberia.Insights.Gateway.Service.Projections;
 
 namespace Quaberia.Insights.Gateway.Service.Tests;
@@ -110,5 +111,20 @@ public sealed class ProjectionSyncTests(SyncedGateway gateway) : IClassFixture<S
 
         Assert.Null(failed.Health);
         Assert.Equal("Healthy", recovered.Health);
+    }
+}
+
+public sealed class QueryPlannerTests
+{
+    // No permitted path: live is required while the connector is down, or only a projection that
+    // has never synced may answer.
+    [Theory]
+    [InlineData("RequireLive", false)]
+    [InlineData("ProjectionOnly", true)]
+    public void A_policy_with_no_available_path_is_refused(string executionPolicy, bool liveAvailable)
+    {
+        var policy = new GatewayQueryPolicy("parties_list_parties", executionPolicy, 900, true, 100, 100_000);
+        var refused = Assert.Throws<PluginQueryException>(() => QueryPlanner.Plan(policy, null, liveAvailable, DateTime.UtcNow));
+        Assert.Equal("connector_unavailable", refused.Code);
     }
 }

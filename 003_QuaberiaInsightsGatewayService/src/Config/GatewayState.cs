@@ -148,8 +148,9 @@ public sealed class GatewayState(
         try
         {
             var config = Snapshot?.Connections.FirstOrDefault(c => c.ConnectionId == connectionId);
-            // An id missing from the current snapshot is silently ignored.
-            if (config is null || Snapshot is null)
+            // An id missing from the current snapshot, or skipped there for want of a plugin, is
+            // silently ignored.
+            if (config is null || Snapshot is null || plugins.Find(config.ConnectorType) is null)
             {
                 return;
             }

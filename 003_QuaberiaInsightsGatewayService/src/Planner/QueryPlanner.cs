@@ -29,7 +29,7 @@ public static class QueryPlanner
 
         return policy.ExecutionPolicy switch
         {
-            "RequireLive" => ExecutionPlan.Live,
+            "RequireLive" => liveAvailable ? ExecutionPlan.Live : throw Unavailable(),
 
             "PreferProjection" when projectionFresh => ExecutionPlan.Projection,
             "PreferProjection" => liveAvailable ? ExecutionPlan.Live
@@ -37,7 +37,8 @@ public static class QueryPlanner
                 : throw Unavailable(),
 
             "ProjectionOnly" when projectionFresh => ExecutionPlan.Projection,
-            "ProjectionOnly" => ExecutionPlan.ProjectionStale,
+            "ProjectionOnly" when lastSyncUtc is not null => ExecutionPlan.ProjectionStale,
+            "ProjectionOnly" => throw Unavailable(),
 
             "LiveWithProjectionFallback" when liveAvailable => ExecutionPlan.Live,
             "LiveWithProjectionFallback" when projectionFresh => ExecutionPlan.Projection,
