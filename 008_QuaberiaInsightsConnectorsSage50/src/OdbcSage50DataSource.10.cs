@@ -93,7 +93,7 @@ public sealed partial class OdbcSage50DataSource :
 
         // STOCK_TRAN GI = goods-in booked against an order without a GRN;
         // lines are matched to the order's lines by SKU. Grouped by order + day.
-        foreach (var group in grnManualLines.Where(r => r.modified.HasValue && orders.ContainsKey(r.reference) && !withGrn.Contains(r.reference)).GroupBy(r => (r.reference, r.date)))
+        foreach (var group in grnManualLines.Where(r => orders.ContainsKey(r.reference) && !withGrn.Contains(r.reference)).GroupBy(r => (r.reference, r.date)))
         {
             var order = orders[group.Key.reference];
             // Only the first order line with the same stock code is taken, so two lines sharing a

@@ -74,7 +74,7 @@ public sealed partial class OdbcSage50DataSource : ICompanyDataSource, IPartiesD
                 // A line counts as changed when either it or its order header changed, so a header
                 // edit re-emits every line of that order.
                 var lineAt = Max(r.ModAt, order.UpdatedUtc);
-                if (watermarkUtc.HasValue && lineAt <= watermarkUtc)
+                if (watermarkUtc.HasValue && lineAt <= watermarkUtc || toUtcInclusive.HasValue && lineAt > toUtcInclusive)
                 {
                     continue;
                 }

@@ -103,14 +103,14 @@ public sealed partial class OdbcSage50DataSource : ICompanyDataSource, IPartiesD
             r => (
                 Order: r.GetInt32(0).ToString(CultureInfo.InvariantCulture), CustomerRef: Str(r, 1) ?? "",
                 Name: Str(r, 2), From: DateOnly.FromDateTime(r.GetDateTime(3)), ReqDate: OptionalDate(r, 4),
-                Status: Str(r, 5), Code: ReadInt(r, 6), Rate: Num(r, 7), FTotal: Math.Abs(Dec(r, 8)),
-                FTax: Math.Abs(Dec(r, 9)), Total: Math.Abs(Dec(r, 10)), Tax: Math.Abs(Dec(r, 11)),
+                Status: Str(r, 5), Code: ReadInt(r, 6), Rate: Num(r, 7), FNet: Math.Abs(Dec(r, 8)),
+                Net: Math.Abs(Dec(r, 9)), FTax: Math.Abs(Dec(r, 10)), Tax: Math.Abs(Dec(r, 11)),
                 Modified: r.IsDBNull(12) ? (DateTime?)null : ToUtc(r.GetDateTime(12)))))
             .Select(r => new QuoteProjection(
                 "i:" + r.Order, "invoice_quote", r.Order, r.Order, "c:" + r.CustomerRef,
                 r.Name, r.From, r.ReqDate, QuoteStatus(r.Status), r.Status,
                 currencies.GetValueOrDefault(r.Code) ?? baseCurrency, baseCurrency,
-                r.Rate > 0 ? r.Rate : 1, r.FTotal, r.FTax, r.Total, r.Tax, null, null, r.Modified))];
+                r.Rate > 0 ? r.Rate : 1, r.FNet, r.Net, r.FTax, r.Tax, null, null, r.Modified))];
     }
 
     /// <summary>

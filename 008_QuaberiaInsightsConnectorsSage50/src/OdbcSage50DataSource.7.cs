@@ -103,7 +103,7 @@ public sealed partial class OdbcSage50DataSource : ICompanyDataSource, IPartiesD
             // Settlement compares foreign prepaid against foreign net plus foreign carriage,
             // without foreign tax. Example: net 100 and carriage 10 give 110, so a prepayment of
             // 110 is paid and 50 is part_paid. A prepayment of zero or less gives unknown.
-            var settled = h.Rest.Item5 + h.Rest.Item7;
+            var settled = h.Rest.Item5 + h.Rest.Rest.Item2;
             salesOrders.Add(new SalesOrderProjection(
                 "so:" + externalRef, "sales_order", externalRef, externalRef, party, name, orderDate, expectedDate, state,
                 status.Length == 0 ? h.Item3 : h.Item3 + ": " + status,

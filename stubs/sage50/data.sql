@@ -128,7 +128,7 @@ INSERT INTO INVOICE_ITEM VALUES
 -- 501 part despatched (8 hammers late), 502 open, 503 complete, 504 a quotation.
 INSERT INTO SALES_ORDER VALUES
 (501, 0, 'Sales Order', '2026-11-02', '2026-11-16', 'Part', 'ACME01', 'Acme Garden Centres', 'PO-7781', 1, 1, 430, 430, 86, 86, 0, 0, 0, NULL, NULL, 0, '2026-11-16 15:00:00'),
-(502, 0, 'Sales Order', '2026-11-20', '2026-12-10', '', 'BRIG01', 'Brigstock Hardware', NULL, 1, 1, 120, 120, 24, 24, 0, 0, 144, NULL, NULL, 0, '2026-11-20 10:00:00'),
+(502, 0, 'Sales Order', '2026-11-20', '2026-12-10', '', 'BRIG01', 'Brigstock Hardware', NULL, 1, 1, 120, 120, 24, 24, 0, 0, 120, NULL, NULL, 0, '2026-11-20 10:00:00'),
 (503, 0, 'Sales Order', '2026-09-28', '2026-10-01', 'Complete', 'CELT01', 'Celtic Bau GmbH', 'B-220', 2, 1.16, 58, 50, 11.6, 10, 0, 0, 0, NULL, NULL, 0, '2026-10-01 10:00:00'),
 (504, 9, 'Quotation', '2026-11-28', NULL, '', 'ACME01', 'Acme Garden Centres', NULL, 1, 1, 360, 360, 72, 72, 0, 0, 0, '2026-12-28', 'Open', 0, '2026-11-28 09:00:00');
 

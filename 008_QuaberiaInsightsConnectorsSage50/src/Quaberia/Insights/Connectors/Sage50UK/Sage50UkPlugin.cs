@@ -377,7 +377,13 @@ public sealed class Sage50UkPlugin : IGatewayConnectorPlugin
       {
         // The factory runs inside the lock, so concurrent first calls for one key build only one
         // source; a throwing factory caches nothing and the next call retries.
-        _sources[key] = source = _dataSourceFactory(connection);
+        source = _dataSourceFactory(connection);
+        // The new settings replace the connection's earlier source.
+        foreach (var stale in _sources.Keys.Where(k => k.ConnectionId == connection.ConnectionId).ToList())
+        {
+          _sources.Remove(stale);
+        }
+        _sources[key] = source;
       }
 
       return source;
