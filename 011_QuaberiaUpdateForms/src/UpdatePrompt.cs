@@ -34,8 +34,8 @@ public static class UpdatePrompt
         var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 
         // Cancelling completes the task without closing a message box already shown; the later
-        // TrySetResult then has no effect.
-        cancellationToken.Register(() => tcs.TrySetCanceled(cancellationToken));
+        // TrySetResult then has no effect. The registration is released once the prompt has run.
+        var registration = cancellationToken.Register(() => tcs.TrySetCanceled(cancellationToken));
 
         owner.BeginInvoke(new Action(() =>
         {
@@ -48,6 +48,10 @@ public static class UpdatePrompt
                 // An exception from the message box is delivered to the awaiter instead of
                 // escaping on the UI thread's message loop.
                 tcs.TrySetException(ex);
+            }
+            finally
+            {
+                registration.Dispose();
             }
         }));
 
