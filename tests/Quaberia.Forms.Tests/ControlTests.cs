@@ -1,3 +1,4 @@
+using System.Reflection;
 using Quaberia.Forms.Controls;
 using Quaberia.Forms.Theming;
 
@@ -33,10 +34,18 @@ public class ControlTests
         Assert.Equal("1440", minutes.Text);
 
         minutes.Select();
-        ((TextBox)minutes.Controls[0]).Text = "15";
+        var inner = (TextBox)minutes.Controls[0];
+        inner.Text = "15";
         other.Select();
         Application.DoEvents();
         Assert.Equal(15m, minutes.Value);
+
+        // Typing the maximum and pressing Up commits it, clamped, and says so.
+        var changes = 0;
+        minutes.ValueChanged += (_, _) => changes++;
+        inner.Text = "1440";
+        typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(inner, [new KeyEventArgs(Keys.Up)]);
+        Assert.Equal((1440m, 1), (minutes.Value, changes));
     });
 
     [Fact]

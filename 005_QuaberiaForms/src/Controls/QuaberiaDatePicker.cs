@@ -185,7 +185,8 @@ public class QuaberiaDatePicker : Control
         }
 
         // Each opening builds a new panel and drop-down, so the calendar always starts on the
-        // month of the current Value.
+        // month of the current Value; the previous one (with its host and panel) is disposed.
+        _dropDown?.Dispose();
         var panel = new CalendarPanel(this);
         _dropDown = new ToolStripDropDown
         {
@@ -201,6 +202,10 @@ public class QuaberiaDatePicker : Control
             AutoSize = false,
             Size = panel.Size,
         };
+        // A click on the field itself is left to reach OnMouseDown, which closes the flyout as a
+        // toggle; otherwise the auto-close would come first and the click would reopen it.
+        _dropDown.Closing += (_, e) => e.Cancel = e.CloseReason == ToolStripDropDownCloseReason.AppClicked
+            && ClientRectangle.Contains(PointToClient(Cursor.Position));
         _dropDown.Items.Add(host);
         _dropDown.Size = panel.Size;
         // The flyout opens 2px below the field's bottom edge, in client coordinates.

@@ -210,9 +210,14 @@ public class QuaberiaNumericUpDown : QuaberiaTextWrapperBase
     private void Step(int direction)
     {
         // Typed but uncommitted text becomes the base of the step, so typing 5 and pressing Up
-        // gives 6 rather than the old value plus 1.
+        // gives 6 rather than the old value plus 1. The result is compared with the value
+        // committed before, so a step clamped back to a typed maximum still raises ValueChanged.
+        var committed = _value;
         CommitTextSilent();
-        Value = Clamp(_value + direction * _increment);
+        var stepped = Clamp(_value + direction * _increment);
+        _value = committed;
+        Value = stepped;
+        UpdateText();
     }
 
     /// <summary>
@@ -224,7 +229,7 @@ public class QuaberiaNumericUpDown : QuaberiaTextWrapperBase
         if (decimal.TryParse(Text, System.Globalization.NumberStyles.Number,
                 System.Globalization.CultureInfo.CurrentCulture, out var entered))
         {
-            // Writes the field directly, so ValueChanged fires once, for the stepped value only.
+            // Writes the field directly, so ValueChanged fires at most once, for the stepped value.
             _value = Clamp(entered);
         }
     }

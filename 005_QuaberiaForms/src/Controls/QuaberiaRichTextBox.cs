@@ -43,7 +43,7 @@ public class QuaberiaRichTextBox : QuaberiaTextWrapperBase
         set => _richTextBox.ScrollBars = value;
     }
 
-    [DefaultValue(false)]
+    [DefaultValue(true)]
     public bool DetectUrls
     {
         get => _richTextBox.DetectUrls;

@@ -131,10 +131,11 @@ public static class QuaberiaTheme
     internal static void HandleSystemChange()
     {
         // A change only matters if something follows the system; a fixed mode with a brand accent
-        // ignores it unless high contrast is on.
+        // ignores it unless high contrast is on, or was on until now.
         if (_mode == QuaberiaThemeMode.System
             || _accentSource == QuaberiaAccentSource.System
-            || SystemInformation.HighContrast)
+            || SystemInformation.HighContrast
+            || Palette.IsHighContrast)
         {
             Refresh();
         }
