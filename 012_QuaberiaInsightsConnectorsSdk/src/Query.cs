@@ -126,7 +126,8 @@ internal static class ReferencePaging
     public const int MaxPageSize = 200;
 
     /// <summary>The *.list convention: global <c>sort_by</c> (id | updated_at) + <c>sort_direction</c>, <c>cursor</c> + <c>page_size</c>
-    /// (default 50, max 200), a bad cursor throws; <paramref name="pin"/> is carried in the next cursor.</summary>
+    /// (default 50, max 200), a bad cursor throws; <paramref name="pin"/> is carried in the next cursor, and a cursor
+    /// carrying another pin is a bad one.</summary>
     public static (List<T> Rows, Page Page) SortAndPage<T>(JsonElement args, List<T> rows, Func<T, string> id, Func<T, DateTime?> updated, string? pin = null)
     {
         var by = QueryArgs.OptionalString(args, "sort_by") ?? "id";

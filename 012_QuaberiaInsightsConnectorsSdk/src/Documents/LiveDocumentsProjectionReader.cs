@@ -54,9 +54,10 @@ public sealed class LiveDocumentsProjectionReader : IDocumentsProjectionReader
     {
         var rows = new List<DocumentLineProjection>();
         // Only lines of the requested documents in the requested direction are returned.
+        var wanted = documentIds.ToHashSet(StringComparer.Ordinal);
         await foreach (var l in _source.GetDocumentLinesModifiedSinceAsync(watermarkUtc: null, ct))
         {
-            if (l.Direction == direction && documentIds.Contains(l.DocumentId))
+            if (l.Direction == direction && wanted.Contains(l.DocumentId))
             {
                 rows.Add(l);
             }
