@@ -128,7 +128,7 @@ internal sealed class GatewayAdminEndpoint : IGatewayAdmin, IIpcEndpoint, IUpdat
             connections.Add(new GatewayConnectionRow(
                 active.Config.ConnectionId, active.Config.DisplayName, active.Config.ConnectorType,
                 states.Count == 0 ? null : states.Max(s => s.LastSyncUtc),
-                states.Count == 0 || states.Any(s => s.LastError is not null) ? null : "Healthy"));
+                ProjectionStore.Health(states)));
         }
 
         return new GatewayStatus(

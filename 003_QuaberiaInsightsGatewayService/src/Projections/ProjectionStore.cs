@@ -148,6 +148,13 @@ public sealed class ProjectionStore : IProjectionStore
             """, ("$c", connectionId), ("$f", family), ("$at", Stamp(failedUtc)), ("$error", error)).ExecuteNonQueryAsync(ct);
     }
 
+    /// <summary>
+    /// A connection's health from its families' sync states: none before its first sync or while a
+    /// family has an error, otherwise "Healthy". The status call and the heartbeat both report it.
+    /// </summary>
+    public static string? Health(IReadOnlyList<SyncStateRow> states) =>
+        states.Count == 0 || states.Any(s => s.LastError is not null) ? null : "Healthy";
+
     public async Task<IReadOnlyList<SyncStateRow>> GetSyncStatesAsync(string connectionId, CancellationToken ct) =>
         [.. (await GetSyncStatusAsync(connectionId, ct)).Select(s => new SyncStateRow(s.Family, s.LastSyncUtc, s.LastError))];
 

@@ -182,7 +182,7 @@ public sealed class GatewayWorker(
                 active.Config.ConnectionId,
                 "connected",
                 syncStates.Count == 0 ? null : syncStates.Max(s => s.LastSyncUtc),
-                syncStates.Count == 0 || syncStates.Any(s => s.LastError is not null) ? null : "Healthy"));
+                ProjectionStore.Health(syncStates)));
         }
 
         return new GatewayHeartbeat(enrolment.GatewayId, AppInfo.Version, manifests, connections);
