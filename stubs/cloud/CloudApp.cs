@@ -17,7 +17,7 @@ public static class CloudApp
     public const string DefaultUrl = "http://localhost:5080";
     public const string GatewayItem = "gateway";
 
-    /// <summary>The audience of the gateway's device assertion (003 DeviceTokenClient.Audience).</summary>
+    /// <summary>The audience of the gateway's device assertion (the service's DeviceTokenClient.Audience).</summary>
     public const string DeviceAudience = "quaberia-insights-gateway";
 
     public sealed record TokenRequest(string GatewayId, string DeviceAssertion);

@@ -1,5 +1,5 @@
 // Stand-in for the Quaberia Insights cloud's SignalR control hub, the other end of the gateway's
-// SignalRDesktopTransport (003 src/Transport). The cloud sends ExecuteQuery(GatewayRequestEnvelope)
+// SignalRDesktopTransport (the service's Transport folder). The cloud sends ExecuteQuery(GatewayRequestEnvelope)
 // and ConfigChanged(int), on each change and to a gateway as it connects; the gateway calls
 // Heartbeat (answered with "paused") and SubmitResponse. The method names are the ones
 // GatewayHubMethods names on the gateway's side.

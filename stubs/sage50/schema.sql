@@ -1,5 +1,5 @@
 -- Stands in for Sage 50 Accounts (UK): the company tables its ODBC driver exposes, reduced to
--- the columns the Sage 50 connector (008) reads, in the types its readers expect. Amounts and
+-- the columns the Sage 50 connector reads, in the types its readers expect. Amounts and
 -- quantities are DOUBLE, flags INT, dates DATE, record stamps DATETIME in London local time.
 -- Loaded by setup.sh; every run drops and recreates the tables, so loading is idempotent.
 
