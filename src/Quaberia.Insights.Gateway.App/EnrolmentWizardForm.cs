@@ -6,7 +6,6 @@ using Microsoft.Extensions.Logging;
 using Quaberia.Forms;
 using Quaberia.Forms.Controls;
 using Quaberia.Forms.Theming;
-using Quaberia.Insights.Gateway.App.Updates;
 using Quaberia.Insights.Gateway.Contracts;
 
 namespace Quaberia.Insights.Gateway.App;

@@ -1,5 +1,4 @@
 using Duende.IdentityModel.OidcClient;
-using Quaberia.Insights.Gateway.App.Updates;
 
 namespace Quaberia.Insights.Gateway.App;
 

@@ -4,7 +4,6 @@ using System.Reflection;
 using System.Text;
 using Quaberia.Forms.Controls;
 using Quaberia.Insights.Gateway.App;
-using Quaberia.Insights.Gateway.App.Updates;
 using Quaberia.Insights.Gateway.Contracts;
 
 namespace Quaberia.Insights.Gateway.App.Tests;

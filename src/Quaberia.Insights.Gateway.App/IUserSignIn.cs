@@ -1,4 +1,4 @@
-namespace Quaberia.Insights.Gateway.App.Updates;
+namespace Quaberia.Insights.Gateway.App;
 
 /// <summary>Signs the user in and yields an access token for the cloud; null when no identity
 ///   provider is configured.</summary>
