@@ -1,1 +1,0 @@
-namespace Quaberia.Insights.Contracts.Documents;
