@@ -24,8 +24,8 @@ namespace Quaberia.Insights.Contracts.Catalog;
 /// <param name="PriceList"> The price list this price belongs to. </param>
 /// <param name="UnitPrice"> The price at this quantity threshold. Not tax-normalized. </param>
 /// <param name="MinimumQuantity"> The quantity threshold. </param>
-/// <param name="ValidFrom"> First effective day of this price. Ledger date, no time, no timezone (G2). </param>
-/// <param name="ValidToExclusive"> First day this price no longer applies. Ledger date, no time, no timezone (G2). </param>
+/// <param name="ValidFrom"> First effective day of this price. Ledger date, no time, no timezone. </param>
+/// <param name="ValidToExclusive"> First day this price no longer applies. Ledger date, no time, no timezone. </param>
 /// <param name="TaxInclusive">
 /// Whether <see cref="UnitPrice"/> includes tax. <see langword="null"/> when TaxMate stored no value.
 /// Not a directive to normalise — the reporting layer decides what to do with this.

@@ -24,16 +24,16 @@ public static class DocumentStatuses
     /// <summary> Saved but not approved. </summary>
     public const string Draft = "draft";
 
-    /// <summary> A quotation. Not revenue. AQ2 — never emit for a quote. </summary>
+    /// <summary> A quotation. Not revenue. Never emit for a quote. </summary>
     public const string Quote = "quote";
 
-    /// <summary> A proforma. Not revenue. AQ2 — never emit for a proforma. </summary>
+    /// <summary> A proforma. Not revenue. Never emit for a proforma. </summary>
     public const string Proforma = "proforma";
 
     /// <summary> Approved and posted. Contributes to revenue and sales. </summary>
     public const string Posted = "posted";
 
-    /// <summary> Posted with outstanding receipt or payment. AQ3 — still contributes: partial revenue. </summary>
+    /// <summary> Posted with outstanding receipt or payment. Still contributes: partial revenue. </summary>
     public const string PartPaid = "part_paid";
 
     /// <summary> Fully settled. Contributes. </summary>

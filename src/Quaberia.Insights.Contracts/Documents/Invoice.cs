@@ -3,10 +3,10 @@ using System.Text.Json.Serialization;
 namespace Quaberia.Insights.Contracts.Documents;
 
 /// <summary>
-/// Invoice summary — canonical <c>Invoice</c> (product-documents §Invoice). Slim <c>by_id</c>
-/// (same shape as the future forest <c>GET /invoices/:id</c>). <c>source</c> is invariant I1
-/// (true provenance); <c>party</c> is the customer or supplier per <c>direction</c>; the header
-/// <c>status</c> (I4) is server-derived. Detail lines / payments are the Assistant's.
+/// Invoice summary — canonical <c>Invoice</c>. Slim <c>by_id</c>
+/// (same shape as the future forest <c>GET /invoices/:id</c>). <c>source</c> is the
+/// true provenance; <c>party</c> is the customer or supplier per <c>direction</c>; the header
+/// <c>status</c> is server-derived. Detail lines / payments are the Assistant's.
 /// </summary>
 public sealed record Invoice(
     [property: JsonPropertyName("id")] string Id,
