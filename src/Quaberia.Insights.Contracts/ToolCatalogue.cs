@@ -9,18 +9,18 @@ using Quaberia.Insights.Contracts.SalesOrders;
 namespace Quaberia.Insights.Contracts;
 
 /// <summary>
-/// Curated tool catalogue (implementation Notes §C.2 "tool registry, curated list"; §C.7).
+/// Curated tool catalogue: the tool registry, a curated list.
 /// </summary>
 public static class ToolCatalogue
 {
-    /// <summary>Added to every tool description (implementation Notes §C.4.4).</summary>
+    /// <summary>Added to every tool description.</summary>
     public const string BaseCurrencyNote =
         " All monetary values are in the company's base currency — report amounts using the"
         + " baseCurrency field returned in the response; never assume USD.";
 
     /// <summary>
-    /// Every tool this build knows about, implemented and placeholder alike (implementation Notes
-    /// §3.4).  Read via <see cref="Find"/>; order is the catalogue's own (group by group).
+    /// Every tool this build knows about, implemented and placeholder alike.
+    /// Read via <see cref="Find"/>; order is the catalogue's own (group by group).
     /// </summary>
     public static readonly IReadOnlyList<ToolDefinition> All =
     [
@@ -48,7 +48,7 @@ public static class ToolCatalogue
         .ToArray();
 
     /// <summary>
-    /// Eval query_family codes for the tools this build implements (implementation Notes §21.1).
+    /// Eval query_family codes for the tools this build implements.
     /// </summary>
     public static readonly IReadOnlyList<string> SupportedQueries = Implemented
         .Select(t => t.ToolId)

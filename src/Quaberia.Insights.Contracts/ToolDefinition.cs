@@ -1,8 +1,8 @@
 namespace Quaberia.Insights.Contracts;
 
 /// <summary>
-/// One entry of the curated catalogue (implementation Notes §C.7).  Declares everything the
-/// orchestrator layer needs about a tool: the stable <c>tool_id</c> from §3.4, its group, its
+/// One entry of the curated catalogue.  Declares everything the
+/// orchestrator layer needs about a tool: the stable <c>tool_id</c>, its group, its
 /// status, and its row / byte / time bounds.  The orchestrator layer builds its own
 /// <c>ToolFunctionDeclaration</c> / system-instruction text from these entries (the description text
 /// emitted for the model comes from this same definition, so the catalogue and the prompt no

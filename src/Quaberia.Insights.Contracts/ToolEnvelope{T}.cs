@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace Quaberia.Insights.Contracts;
 
 /// <summary>
-/// Uniform envelope every Insights tool call returns (implementation Notes §C.2).  A tool returns
+/// Uniform envelope every Insights tool call returns.  A tool returns
 /// exactly one of <see cref="Data"/> (on success) / <see cref="Error"/> (on failure), always with
 /// <see cref="Meta"/> filled in.
 /// </summary>
@@ -30,7 +30,7 @@ public sealed record Meta(
     [property: JsonPropertyName("unavailable_fields")] IReadOnlyList<UnavailableField> UnavailableFields);
 
 /// <summary>
-/// Bounded-page metadata attached by list-shaped tools (implementation Notes §C.3): a cursor the
+/// Bounded-page metadata attached by list-shaped tools: a cursor the
 /// caller echoes back to pull the next page, whether more exist, and an exact total where cheap.
 /// </summary>
 public sealed record Page(
@@ -39,13 +39,13 @@ public sealed record Page(
     [property: JsonPropertyName("total_count")] int? TotalCount);
 
 /// <summary>
-/// Opaque continuation cursor for the bounded tools (implementation Notes §C.3) — one shared
+/// Opaque continuation cursor for the bounded tools — one shared
 /// implementation so each of them doesn't re-derive its own (and they can't drift): an invariant-
 /// culture decimal row offset, base64url-encoded (URL-safe, no padding), with an optional tool-
 /// specific ordering pin after a <c>|</c> (e.g. a document number, so a boundary tie across an
 /// edit-in-progress can't repeat or skip a row).  A cursor carries no authority — the tool
-/// re-validates it against the caller's scope (§C.4.13); a malformed one is rejected as invalid
-/// (kind 3), not accepted as offset 0.
+/// re-validates it against the caller's scope; a malformed one is rejected as invalid,
+/// not accepted as offset 0.
 /// </summary>
 public static class PageCursor
 {
@@ -65,7 +65,7 @@ public static class PageCursor
 
     /// <summary>
     /// Decodes a cursor the caller echoed back, or reports it malformed — a tampered or corrupted
-    /// cursor must be rejected as invalid (kind 3), not silently accepted as offset 0.
+    /// cursor must be rejected as invalid, not silently accepted as offset 0.
     /// </summary>
     public static bool TryDecode(string cursor, out int offset, out string? pin)
     {
