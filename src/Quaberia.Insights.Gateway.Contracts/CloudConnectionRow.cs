@@ -1,7 +1,7 @@
 namespace Quaberia.Insights.Gateway.Contracts;
 
 /// <summary>
-/// A9 §9.1 — one connection of an enrolled gateway, as seen by the central cloud
+/// One connection of an enrolled gateway, as seen by the central cloud
 /// via the most recently reported connection state.
 /// </summary>
 public sealed record CloudConnectionRow(

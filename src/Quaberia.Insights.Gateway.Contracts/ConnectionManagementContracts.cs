@@ -1,11 +1,11 @@
 namespace Quaberia.Insights.Gateway.Contracts;
 
 /// <summary>
-/// A9 — Cloud-driven connection management contracts. Sent from the central
-/// cloud to an enrolled gateway to provision (E10 #4) or decommission (O5
-/// residual (b)) a connection remotely. The cloud never holds the customer's
+/// Cloud-driven connection management contracts. Sent from the central
+/// cloud to an enrolled gateway to provision or decommission
+/// a connection remotely. The cloud never holds the customer's
 /// ERP credentials or VPN details for these calls — those are collected and
-/// encrypted locally by the gateway's own ERP connection wizard (A4); the
+/// encrypted locally by the gateway's own ERP connection wizard; the
 /// cloud's role is to *request* and *observe*.
 ///
 /// <para><b>"No new connection idea":</b> the cloud pipeline publishes these
@@ -24,7 +24,7 @@ public sealed record CreateConnectionPayload(
     string DisplayName,
     string CompanyId,
     // assisted onboarding — proxy on-ramp: when CompanyId is blank (no gateway
-    // company yet) the cloud carries the county's registered display name so
+    // company yet) the cloud carries the company's registered display name so
     // the gateway's create command can register that company locally on demand.
     string NewCompanyName,
     string SettingsJson);

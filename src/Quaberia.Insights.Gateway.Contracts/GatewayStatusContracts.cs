@@ -3,7 +3,7 @@ using System;
 namespace Quaberia.Insights.Gateway.Contracts;
 
 /// <summary>
-/// AFGH slice G, O1 / O2 — read-only view of the locally installed gateway's own
+/// Read-only view of the locally installed gateway's own
 /// enrolment and connection state. Sourced from the gateway's existing
 /// <c>IGatewayEnrollmentService</c>/<c>IGatewayConnectionRulesRepository</c> —
 /// gateway-only data: the shared <c>AdminStatus</c> payload must never carry this.
