@@ -25,10 +25,10 @@ internal static class GatewayIpcClient
         const string publisher = "Quaberia Software Limited";
 
         var builder = new IpcClientOptionsBuilder()
-            .WithPipeName("quaberia-insights-gateway")
-            .WithProtocolVersion(2)
+            .WithPipeName(GatewayIpc.PipeName)
+            .WithProtocolVersion(GatewayIpc.ProtocolVersion)
             .AddContract<IGatewayAdmin>()
-            .RequireServerProcessName("Quaberia.Insights.Gateway.Service");
+            .RequireServerProcessName(GatewayIpc.ServiceProcessName);
         if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
         {
             builder

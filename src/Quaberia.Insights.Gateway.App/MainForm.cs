@@ -60,7 +60,7 @@ internal sealed class MainForm : QuaberiaForm
 
     /// <summary>The live service surface; null while the service is unreachable.</summary>
     private IGatewayAdmin Admin => _admin
-        ?? throw new InvalidOperationException("Could not reach the gateway service. Is the Quaberia Insights Gateway service installed and running?");
+        ?? throw new InvalidOperationException(GatewayIpcClient.NotReachableMessage);
 
     public MainForm()
     {

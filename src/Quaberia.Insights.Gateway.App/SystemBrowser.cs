@@ -9,7 +9,7 @@ namespace Quaberia.Insights.Gateway.App;
 internal sealed class SystemBrowser : IBrowser
 {
     private readonly string _cloudBaseUrl;
-    private const int _port = 59123;
+    private const int Port = 59123;
 
     public SystemBrowser(string cloudBaseUrl) => _cloudBaseUrl = cloudBaseUrl;
 
@@ -17,14 +17,14 @@ internal sealed class SystemBrowser : IBrowser
     /// Fixed port, so this exact URI must be registered as an allowed redirect with the identity
     /// provider; only one sign-in can listen at a time.
     /// </summary>
-    public string RedirectUri => $"http://127.0.0.1:{_port}/callback";
+    public string RedirectUri => $"http://127.0.0.1:{Port}/callback";
 
     public async Task<BrowserResult> InvokeAsync(BrowserOptions options, CancellationToken cancellationToken = default)
     {
         using var listener = new System.Net.HttpListener();
         // The listener starts before the browser opens so the callback cannot arrive before anyone
         // is listening.
-        listener.Prefixes.Add($"http://127.0.0.1:{_port}/");
+        listener.Prefixes.Add($"http://127.0.0.1:{Port}/");
         listener.Start();
 
         // Off Windows the desktop's opener, xdg-open, hands the URL to the browser (Mono's shell
