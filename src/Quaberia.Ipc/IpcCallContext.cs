@@ -144,7 +144,7 @@ public sealed class IpcCallContext
     }
 
     /// <summary>
-    /// Fills every identity field at once, presumably once per connection; until then the context
+    /// Fills every identity field at once, once per connection; until then the context
     /// reports unauthenticated with no groups.
     /// </summary>
     internal void Initialise(
