@@ -138,7 +138,7 @@ public sealed class IpcConnection : IAsyncDisposable
     {
         var rpc = _rpc ?? throw new InvalidOperationException("Not connected.");
         return await rpc.InvokeWithCancellationAsync<long>(
-            "$/quaberia/ping",
+            IpcProtocol.PingMethod,
             arguments: null,
             cancellationToken).ConfigureAwait(false);
     }
@@ -231,7 +231,7 @@ public sealed class IpcConnection : IAsyncDisposable
                 // A cancelled request still waits for the server's answer, so the wait itself is
                 // what the timeout ends.
                 serverVersion = await rpc.InvokeWithCancellationAsync<int>(
-                    "$/quaberia/protocolVersion",
+                    IpcProtocol.ProtocolVersionMethod,
                     arguments: null,
                     handshakeCts.Token).WaitAsync(handshakeCts.Token).ConfigureAwait(false);
             }
