@@ -29,7 +29,7 @@ internal static class IpcSecurity
         // read and write.
         PipeSecurity security = new();
 
-        SecurityIdentifier serviceSelf = new(WellKnownSidType.LocalSystemSid, null);
+        SecurityIdentifier localSystem = new(WellKnownSidType.LocalSystemSid, null);
         SecurityIdentifier administrators = new(WellKnownSidType.BuiltinAdministratorsSid, null);
 
         using WindowsIdentity identity = WindowsIdentity.GetCurrent();
@@ -102,7 +102,7 @@ internal static class IpcSecurity
         // ALLOW ACEs. Full control stays with LocalSystem, the account the service runs as, and
         // Administrators.
         security.AddAccessRule(new PipeAccessRule(
-            serviceSelf,
+            localSystem,
             PipeAccessRights.FullControl,
             AccessControlType.Allow));
         // When the service runs as LocalSystem this repeats the entry above; under another
