@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using Quaberia.Forms.Native;
 
-/// <summary>Motor de animaciones de Quaberia.Forms: valores 0..1 por control y clave, un único Timer compartido y ease-out cúbico.</summary>
+/// <summary>The Quaberia.Forms animation engine: 0..1 values per control and key, one shared Timer and a cubic ease-out.</summary>
 public static class AnimationEngine
 {
     private sealed class Anim
@@ -43,19 +43,19 @@ public static class AnimationEngine
     public static bool Enabled =>
         _enabled ??= !SystemInformation.TerminalServerSession && User32.ClientAreaAnimationsEnabled();
 
-    /// <summary>Invalida el cache del flag de accesibilidad, por si el usuario activa o desactiva
-    /// las animaciones en caliente.</summary>
+    /// <summary>Clears the cached accessibility flag, in case the user turns animations on or off
+    /// while the app runs.</summary>
     public static void InvalidateEnabledCache() => _enabled = null;
 
-    /// <summary>Valor actual (0..1) de la animación <paramref name="key"/> de un control, o
-    /// <paramref name="fallback"/> si no tiene ninguna.</summary>
+    /// <summary>The current value (0..1) of a control's <paramref name="key"/> animation, or
+    /// <paramref name="fallback"/> if it has none.</summary>
     public static float Value(Control control, string key, float fallback = 0f) =>
         ByControl.TryGetValue(control, out var anims) && anims.TryGetValue(key, out var a)
             ? a.Value
             : fallback;
 
-    /// <summary>Anima desde el valor actual hasta <paramref name="to"/>. Con animaciones apagadas
-    /// o duración no positiva salta en seco al valor final.</summary>
+    /// <summary>Animates from the current value to <paramref name="to"/>. With animations off or a
+    /// duration that is not positive it jumps straight to the final value.</summary>
     public static void Animate(Control control, string key, float to, int durationMs)
     {
         Anim a = GetOrCreate(control, key);
@@ -85,8 +85,8 @@ public static class AnimationEngine
         }
     }
 
-    /// <summary>Loop 0..1 infinito con periodo <paramref name="periodMs"/> (mínimo 50 ms).
-    /// Con animaciones apagadas no avanza.</summary>
+    /// <summary>An endless 0..1 loop with period <paramref name="periodMs"/> (at least 50 ms).
+    /// With animations off it does not advance.</summary>
     public static void Pulse(Control control, string key, int periodMs)
     {
         Anim a = GetOrCreate(control, key);
@@ -104,7 +104,7 @@ public static class AnimationEngine
         }
     }
 
-    /// <summary>Detiene un pulse y deja el valor congelado en el progreso actual del loop.</summary>
+    /// <summary>Stops a pulse and leaves the value frozen at the loop's current progress.</summary>
     public static void Stop(Control control, string key)
     {
         if (ByControl.TryGetValue(control, out Dictionary<string, Anim>? anims)
@@ -115,7 +115,7 @@ public static class AnimationEngine
         }
     }
 
-    /// <summary>Fija el valor directamente (sin transición).</summary>
+    /// <summary>Sets the value directly (no transition).</summary>
     public static void Set(Control control, string key, float value)
     {
         // Unlike Animate, this does not invalidate; the caller has to repaint.
@@ -152,7 +152,7 @@ public static class AnimationEngine
         int now = Environment.TickCount;
         foreach ((Control control, Dictionary<string, Anim> anims) in ByControl)
         {
-            // Limpieza perezosa de controles ya liberados.
+            // Lazy cleanup of controls already disposed.
             if (control.IsDisposed)
             {
                 // Removal is deferred because changing ByControl while enumerating it would throw.

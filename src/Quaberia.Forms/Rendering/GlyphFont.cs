@@ -7,18 +7,18 @@ using System.Drawing.Text;
 using System.Windows.Forms;
 
 /// <summary>
-/// Glifos de iconos del sistema (Segoe Fluent Icons / Segoe MDL2 Assets) y helper para dibujarlos.
+/// System icon glyphs (Segoe Fluent Icons / Segoe MDL2 Assets) and a helper to draw them.
 /// </summary>
 public static class GlyphFont
 {
-    /// <summary>Chrome del sistema (minimizar/maximizar/cerrar de una ventana).</summary>
+    /// <summary>System chrome (a window's minimise/maximise/close).</summary>
     public const string ChromeMinimize = "\uE921";
 
     public const string ChromeMaximize = "\uE922";
     public const string ChromeRestore = "\uE923";
     public const string ChromeClose = "\uE8BB";
 
-    // Flechas y estados
+    // Arrows and states
     public const string ChevronDown = "\uE70D";
     public const string ChevronUp = "\uE70E";
     public const string ChevronRight = "\uE76C";
@@ -45,7 +45,7 @@ public static class GlyphFont
 
     public const string Contact = "\uE77B";
 
-    // Acciones comunes
+    // Common actions
     public const string Play = "\uE768";
 
     public const string Stop = "\uE71A";
@@ -68,8 +68,8 @@ public static class GlyphFont
     /// </summary>
     private static readonly Dictionary<int, Font> Cache = new();
 
-    /// <summary>Familia de glyphs disponible en el OS: Segoe Fluent Icons si está instalada, si no
-    /// Segoe MDL2 Assets. Detectada una vez y cacheada.</summary>
+    /// <summary>The glyph family available on the OS: Segoe Fluent Icons if it is installed, else
+    /// Segoe MDL2 Assets. Detected once and cached.</summary>
     public static string FamilyName => _familyName ??= Detect();
 
     private static string Detect()
@@ -87,8 +87,8 @@ public static class GlyphFont
         }
         catch
         {
-            // Enumerar fonts instalados puede fallar en entornos sin fonts válidos; caer al
-            // fallback sin bloquear el renderizado.
+            // Enumerating the installed fonts can fail where there are no valid fonts; fall back
+            // without blocking rendering.
         }
 
         // Chosen without checking it is installed; it is also the result when enumeration throws.
@@ -136,8 +136,8 @@ public static class GlyphFont
         return false;
     }
 
-    /// <summary>Font de glyphs a <paramref name="sizePt"/> puntos. Cacheado por tamaño: un glyph
-    /// se dibuja en cada pintado y recrear el Font sería costoso.</summary>
+    /// <summary>The glyph font at <paramref name="sizePt"/> points. Cached by size: a glyph is
+    /// drawn on every paint and recreating the Font would be costly.</summary>
     public static Font Get(float sizePt)
     {
         // Keyed to hundredths of a point: 10.004 and 10.001 share a key, while 10.5 and 10 do not.
@@ -153,8 +153,8 @@ public static class GlyphFont
         return font;
     }
 
-    /// <summary>Dibuja <paramref name="glyph"/> (un solo carácter, p. ej. una constante de
-    /// esta clase) centrado en <paramref name="bounds"/>.</summary>
+    /// <summary>Draws <paramref name="glyph"/> (a single character, e.g. a constant of this
+    /// class) centred in <paramref name="bounds"/>.</summary>
     public static void Draw(Graphics g, string glyph, float sizePt, Rectangle bounds, Color color)
     {
         TextRenderer.DrawText(

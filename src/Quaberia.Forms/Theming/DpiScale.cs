@@ -6,9 +6,10 @@ using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 
 /// <summary>
-/// Escala valores pensados a 96 DPI (100% Windows) para el monitor en el que vive el control.
-/// Toda dimensión visual de Quaberia se diseña a 96 DPI y pasa por aquí antes de pintarse o caer
-/// al layout nativo, para que el look sea idéntico en un monitor 1080p 100% y en un 4K 200%.
+/// Scales values designed at 96 DPI (100% in Windows) to the monitor the control lives on.
+/// Every visual dimension of Quaberia is designed at 96 DPI and passes through here before it is
+/// painted or handed to the native layout, so the look is the same on a 1080p monitor at 100% and
+/// on a 4K one at 200%.
 /// </summary>
 public static class DpiScale
 {

@@ -1,10 +1,10 @@
 namespace Quaberia.Forms.Theming;
 
 /// <summary>
-/// Escala de dimensiones derivadas de <see cref="Density"/>, al lado de
-/// <see cref="QuaberiaTheme.Palette"/> y las fuentes: todo consumidor lee estos valores cada vez que
-/// pinta, así que un cambio de Density solo necesita invalidar. <see cref="DpiScale"/> aplica el
-/// DPI por encima de estos valores, a 96 DPI base.
+/// The dimension scale derived from <see cref="Density"/>, alongside
+/// <see cref="QuaberiaTheme.Palette"/> and the fonts: every consumer reads these values each time it
+/// paints, so a change of Density only needs an invalidate. <see cref="DpiScale"/> applies the
+/// DPI on top of these values, from a 96 DPI base.
 /// </summary>
 public static class QuaberiaMetrics
 {
@@ -13,63 +13,63 @@ public static class QuaberiaMetrics
     /// </summary>
     private static bool Compact => QuaberiaTheme.Density == QuaberiaDensity.Compact;
 
-    // --- Márgenes base, a 96 DPI (se escalan con DpiScale.Scale) ---
+    // --- Base margins, at 96 DPI (scaled with DpiScale.Scale) ---
 
-    /// <summary>Margen horizontal de contenido respecto al borde izquierdo/derecho del control padre.</summary>
+    /// <summary>Horizontal content margin from the left/right edge of the parent control.</summary>
     public static int PageGutterX => Compact ? 12 : 24;
 
-    /// <summary>Margen vertical de contenido respecto al borde superior/inferior del control padre.</summary>
+    /// <summary>Vertical content margin from the top/bottom edge of the parent control.</summary>
     public static int PageGutterY => Compact ? 8 : 16;
 
-    /// <summary>Separación entre tarjetas hermanas o entre una tarjeta y el header/toolbar del mismo nivel.</summary>
+    /// <summary>Gap between sibling cards, or between a card and the header/toolbar at the same level.</summary>
     public static int CardGap => Compact ? 8 : 12;
 
-    /// <summary>Alto de un header/toolbar/banner de página simple (sin título grande).</summary>
+    /// <summary>Height of a simple page header/toolbar/banner (without a large title).</summary>
     public static int HeaderHeight => Compact ? 48 : 92;
 
-    /// <summary>Margen interno de diálogos y page footers (forms modales, no de página).</summary>
+    /// <summary>Inner margin of dialogs and page footers (modal forms, not pages).</summary>
     public static int DialogPadding => Compact ? 16 : 24;
 
-    /// <summary>Padding interno de tarjetas.</summary>
+    /// <summary>Inner padding of cards.</summary>
     public static int CardPadding => Compact ? 8 : 16;
 
-    /// <summary>Alto del header interno de un grupo.</summary>
+    /// <summary>Height of a group's inner header.</summary>
     public static int GroupBoxHeaderHeight => Compact ? 36 : 44;
 
-    // --- Tamaños de control ---
+    // --- Control sizes ---
 
-    /// <summary>Alto de controles interactivos de formulario: textbox, combo, date picker, time picker.</summary>
+    /// <summary>Height of interactive form controls: text box, combo, date picker, time picker.</summary>
     public static int ControlHeight => Compact ? 28 : 32;
 
-    /// <summary>Alto de botones dentro de una tarjeta.</summary>
+    /// <summary>Height of buttons inside a card.</summary>
     public static int InCardButtonHeight => Compact ? 26 : 30;
 
-    /// <summary>Separación entre botones contiguos.</summary>
+    /// <summary>Gap between adjacent buttons.</summary>
     public static int ButtonGap => Compact ? 4 : 8;
 
-    /// <summary>Altura de la tira de pestañas con subrayado (underline tab strip).</summary>
+    /// <summary>Height of the underline tab strip.</summary>
     public static int TabHeight => Compact ? 32 : 40;
 
-    // --- Filas, a 96 DPI (se escalan con DpiScale.Scale) ---
+    // --- Rows, at 96 DPI (scaled with DpiScale.Scale) ---
 
-    /// <summary>Alto del header de tarjeta interno (título + hr). Distinto de <see cref="HeaderHeight"/>, que es el bloque de página arriba del banner/toolbar.</summary>
+    /// <summary>Height of a card's inner header (title + rule). Not the same as <see cref="HeaderHeight"/>, which is the page block above the banner/toolbar.</summary>
     public static int CardHeaderHeight => Compact ? 26 : 30;
 
-    /// <summary>Alto de un header de grid/formulario con búsqueda integrada (campo + focus underline + separador).</summary>
+    /// <summary>Height of a grid/form header with built-in search (field + focus underline + separator).</summary>
     public static int SearchRowHeight => Compact ? 38 : 44;
 
-    /// <summary>Alto de fila de ListView en modo <c>Details</c> (OS-drawn, multi-columna o sorteable).</summary>
+    /// <summary>Row height of a ListView in <c>Details</c> view (OS-drawn, multi-column or sortable).</summary>
     public static int ListViewRowHeight => Compact ? 26 : 30;
 
-    /// <summary>Alto de item de TreeView (OS-drawn).</summary>
+    /// <summary>Item height of a TreeView (OS-drawn).</summary>
     public static int TreeViewItemHeight => Compact ? 24 : 28;
 
-    /// <summary>Alto de item de ListBox y CheckedListBox (multi-seleccionable o con checkboxes).</summary>
+    /// <summary>Item height of a ListBox and CheckedListBox (multi-select or with check boxes).</summary>
     public static int ListBoxItemHeight => Compact ? 28 : 32;
 
-    /// <summary>Alto de fila de DataGridView.</summary>
+    /// <summary>Row height of a DataGridView.</summary>
     public static int GridRowHeight => Compact ? 28 : 32;
 
-    /// <summary>Alto de item de ComboBox en estado DropDownList (item seleccionable).</summary>
+    /// <summary>Item height of a ComboBox in DropDownList style (selectable item).</summary>
     public static int ComboItemHeight => Compact ? 20 : 24;
 }

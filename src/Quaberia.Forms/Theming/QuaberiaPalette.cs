@@ -3,20 +3,20 @@ namespace Quaberia.Forms.Theming;
 using System;
 using System.Drawing;
 
-/// <summary>Paleta resuelta de Quaberia.Forms: neutros de superficie, texto, bordes y estados. Derivada del tema y el acento.</summary>
+/// <summary>The resolved Quaberia.Forms palette: surface neutrals, text, strokes and states. Derived from the theme and the accent.</summary>
 public sealed class QuaberiaPalette
 {
     public bool IsDark { get; init; }
     public bool IsHighContrast { get; init; }
 
-    // Acento: solo para resaltes, jamás relleno de página.
+    // Accent: for highlights only, never as a page fill.
     public Color AccentDefault { get; init; }
     public Color AccentSecondary { get; init; }
     public Color AccentTertiary { get; init; }
     public Color TextOnAccent { get; init; }
 
-    // Superficies neutrales: gris azulado frío (no marrón ni neutro puro); en dark casi negro
-    // sin tocar negro puro; en light, vidrio frío.
+    // Neutral surfaces: a cool bluish grey (neither brown nor a pure neutral); in dark nearly black
+    // without touching pure black; in light, cool glass.
     public Color BackgroundBase { get; init; }
     public Color BackgroundLayer { get; init; }
     public Color BackgroundLayerAlt { get; init; }
@@ -30,8 +30,8 @@ public sealed class QuaberiaPalette
     public Color FillHover { get; init; }
     public Color FillPressed { get; init; }
 
-    // Estados semánticos, INDEPENDIENTES del acento. Cada set está elegido para contrastar sobre
-    // su superficie (dark / light / alto contraste), no sobre una sola versión fija.
+    // Semantic states, INDEPENDENT of the accent. Each set is chosen to contrast with its own
+    // surface (dark / light / high contrast), not with one fixed version.
     public Color Success { get; init; }
     public Color Warning { get; init; }
     public Color Error { get; init; }
@@ -116,7 +116,7 @@ public sealed class QuaberiaPalette
         Info = SystemColors.ControlText,
     };
 
-    /// <summary>Aclara u oscurece un color en espacio HSL. <paramref name="delta"/> en -1..1.</summary>
+    /// <summary>Lightens or darkens a color in HSL space. <paramref name="delta"/> in -1..1.</summary>
     public static Color AdjustLightness(Color c, float delta)
     {
         // Only lightness changes, clamped to 0..1, so hue and saturation are kept; pure white plus

@@ -6,12 +6,12 @@ using System.Drawing.Text;
 using System.Windows.Forms;
 using Quaberia.Forms.Native;
 
-/// <summary>Tokens globales de Quaberia.Forms: acento único, superficies neutrales, tipografía neutral (Segoe UI) y tema claro/oscuro/contraste alto.</summary>
+/// <summary>Global Quaberia.Forms tokens: a single accent, neutral surfaces, neutral typography (Segoe UI) and a light/dark/high-contrast theme.</summary>
 public static class QuaberiaTheme
 {
     public static event EventHandler? ThemeChanged;
 
-    /// <summary>Acento propio de Quaberia.Forms. No imita azules genéricos ni el acento de Office.</summary>
+    /// <summary>Quaberia.Forms' own accent. It imitates neither generic blues nor the Office accent.</summary>
     public static readonly Color BrandAccentDark = Color.FromArgb(0xF9, 0x73, 0x16);
 
     /// <summary>
@@ -24,11 +24,11 @@ public static class QuaberiaTheme
     private static QuaberiaAccentSource _accentSource = QuaberiaAccentSource.Brand;
     private static QuaberiaDensity _density = QuaberiaDensity.Comfortable;
 
-    /// <summary>Paleta actual. Los controles la leen en <c>OnPaint</c>, así que un cambio de
-    /// tema solo necesita <c>Invalidate()</c>.</summary>
+    /// <summary>The current palette. Controls read it in <c>OnPaint</c>, so a theme change only
+    /// needs <c>Invalidate()</c>.</summary>
     public static QuaberiaPalette Palette { get; private set; } = QuaberiaPalette.CreateDark(BrandAccentDark);
 
-    /// <summary>True si la paleta actual es oscura. Atajo para sombras, monogramas y similares.</summary>
+    /// <summary>True if the current palette is dark. A shortcut for shadows, monograms and the like.</summary>
     public static bool IsDark { get; private set; } = true;
 
     public static QuaberiaThemeMode Mode
@@ -75,8 +75,8 @@ public static class QuaberiaTheme
         }
     }
 
-    // Los fonts de título varían con la densidad (tamaño más chico en Compact), igual que
-    // QuaberiaMetrics. Body/Caption/Mono no varían.
+    // The title fonts vary with density (a smaller size in Compact), as QuaberiaMetrics does.
+    // Body/Caption/Mono do not vary.
     private static void UpdateDensityFonts()
     {
         bool compact = _density == QuaberiaDensity.Compact;
@@ -86,8 +86,8 @@ public static class QuaberiaTheme
         SubtitleFont = new Font(DisplayFamily, compact ? 11f : 13f, FontStyle.Bold);
     }
 
-    // Tipografía neutral del sistema, no firma visual. Se usa la primera familia instalada de
-    // cada lista y se cae a Segoe UI si ninguna está.
+    // Neutral system typography, not a visual signature. The first installed family of each
+    // list is used, falling back to Segoe UI if none is.
     private static readonly string BodyFamily = FirstInstalled("Segoe UI Variable Text", "Segoe UI");
 
     private static readonly string DisplayFamily = FirstInstalled("Segoe UI Variable Display", "Segoe UI");
@@ -143,7 +143,7 @@ public static class QuaberiaTheme
 
     private static void Refresh()
     {
-        // Requisito de alto contraste de Windows: ignorarlo sería inaccesible. Gana sobre todo.
+        // Windows high contrast is a requirement: ignoring it would be inaccessible. It wins over all.
         bool isDark = _mode == QuaberiaThemeMode.Dark
             || (_mode == QuaberiaThemeMode.System && !SystemThemeWatcher.SystemUsesLightTheme());
 
@@ -171,7 +171,7 @@ public static class QuaberiaTheme
         IsDark = isDark;
         Palette = palette;
 
-        // Aplica la preferencia claro/oscuro al chrome nativo del proceso.
+        // Applies the light/dark preference to the process's native chrome.
         UxTheme.ApplyDarkModePreference(isDark);
 
         // Raised with a null sender since the class is static; raised on every Refresh even if the

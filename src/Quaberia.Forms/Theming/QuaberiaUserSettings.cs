@@ -4,10 +4,10 @@ using System;
 using Microsoft.Win32;
 
 /// <summary>
-/// Persistencia de la preferencia de tema y acento del usuario, en
-/// <c>HKCU\Software\Quaberia.Forms\&lt;scope&gt;</c>. Llama <see cref="Initialize"/> una vez al
-/// arrancar y desde ahí cada cambio de <see cref="QuaberiaTheme.Mode"/>,
-/// <see cref="QuaberiaTheme.AccentSource"/> o <see cref="QuaberiaTheme.Density"/> se guarda solo.
+/// Keeps the user's theme and accent preference in
+/// <c>HKCU\Software\Quaberia.Forms\&lt;scope&gt;</c>. Call <see cref="Initialize"/> once at
+/// startup; from then on every change of <see cref="QuaberiaTheme.Mode"/>,
+/// <see cref="QuaberiaTheme.AccentSource"/> or <see cref="QuaberiaTheme.Density"/> is saved by itself.
 /// </summary>
 public static class QuaberiaUserSettings
 {
@@ -18,10 +18,10 @@ public static class QuaberiaUserSettings
     private static string? _keyPath;
     private static bool _loading;
 
-    /// <param name="scope">Clave de scoping bajo <c>HKCU\Software\Quaberia.Forms\</c>. Default:
-    /// nombre de la aplicación (<see cref="System.Windows.Forms.Application.ProductName"/>).
-    /// Una aplicación debería pasar su propio prefijo para que la preferencia no se comparta
-    /// entre productos.</param>
+    /// <param name="scope">Scoping key under <c>HKCU\Software\Quaberia.Forms\</c>. Default: the
+    /// application's name (<see cref="System.Windows.Forms.Application.ProductName"/>).
+    /// An application should pass its own prefix so that the preference is not shared
+    /// between products.</param>
     public static void Initialize(string? scope = null)
     {
         if (_keyPath is not null)
@@ -81,7 +81,7 @@ public static class QuaberiaUserSettings
         }
         catch
         {
-            // Preferencias ilegibles: seguir con el default de tema/acento/densidad sin bloquear la app.
+            // Unreadable preferences: carry on with the default theme/accent/density without blocking the app.
         }
         finally
         {
@@ -102,7 +102,7 @@ public static class QuaberiaUserSettings
         }
         catch
         {
-            // No poder guardar la preferencia no debe romper la interfaz en ejecución.
+            // Failing to save the preference must not break the running interface.
         }
     }
 }

@@ -6,8 +6,8 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 
 /// <summary>
-/// Vigila cambios del tema de Windows (claro/oscuro/contraste alto/acento) con una ventana
-/// de mensajes oculta (WM_SETTINGCHANGE y WM_DWMCOLORIZATIONCOLORCHANGED).
+/// Watches for changes of the Windows theme (light/dark/high contrast/accent) with a hidden
+/// message window (WM_SETTINGCHANGE and WM_DWMCOLORIZATIONCOLORCHANGED).
 /// </summary>
 internal sealed class SystemThemeWatcher : NativeWindow
 {
@@ -20,7 +20,7 @@ internal sealed class SystemThemeWatcher : NativeWindow
     /// </summary>
     private static SystemThemeWatcher? _instance;
 
-    /// <summary>Idempotente: arranca el watcher si todavía no existe.</summary>
+    /// <summary>Idempotent: starts the watcher if it does not exist yet.</summary>
     public static void Start()
     {
         if (_instance is not null)
@@ -31,10 +31,10 @@ internal sealed class SystemThemeWatcher : NativeWindow
         _instance = new SystemThemeWatcher();
         // The window is never shown; it exists only so the process receives broadcast setting
         // messages.
-        _instance.CreateHandle(new CreateParams()); // ventana de mensajes oculta: sin dueño visual.
+        _instance.CreateHandle(new CreateParams()); // hidden message window: no visible owner.
     }
 
-    /// <summary>AppsUseLightTheme de HKCU. Cae a claro si el valor no existe o no se puede leer.</summary>
+    /// <summary>AppsUseLightTheme from HKCU. Falls back to light if the value is missing or cannot be read.</summary>
     public static bool SystemUsesLightTheme()
     {
         try
@@ -47,7 +47,7 @@ internal sealed class SystemThemeWatcher : NativeWindow
         }
         catch
         {
-            return true; // tema claro es el default de Windows: asumirlo es el fail-safe correcto.
+            return true; // light is the Windows default: assuming it is the right fail-safe.
         }
     }
 
@@ -56,8 +56,8 @@ internal sealed class SystemThemeWatcher : NativeWindow
         switch (m.Msg)
         {
             case WM_SETTINGCHANGE:
-                // lParam apunta al área que cambió. Solo disparar con "ImmersiveColorSet": ignora
-                // el resto del ruido de settings change que no cambia el tema.
+                // lParam points to the area that changed. Only "ImmersiveColorSet" fires: the rest
+                // of the settings-change noise, which does not change the theme, is ignored.
                 if (string.Equals(
                         m.LParam != IntPtr.Zero ? Marshal.PtrToStringUni(m.LParam) : null,
                         "ImmersiveColorSet",
