@@ -5,10 +5,10 @@ using Quaberia.Forms.Theming;
 
 namespace Quaberia.Forms.Controls
 {
-    // Bridge Mono "list" — render one-line (nome da habilidade) em ListBox
-    // owner-draw, tela inteira escura, checkmark accent no estado checked,
-    // hover sutil por item. Substitui o CheckedListBox nativo, cujo layout
-    // check-esquerda, texto-gigante e fundo cinza não têm fiação de cor. [REQ-001..005, REQ-006/007]
+    // A one-line item list drawn in an owner-draw ListBox: the whole surface in the layer colour,
+    // an accent check mark in the checked state, a subtle hover per item. It replaces the look of
+    // the native CheckedListBox, whose check-on-the-left, oversized text and grey background take
+    // no theme colours.
     [ToolboxBitmap(typeof(QuaberiaCheckedListBox), "QuaberiaCheckedListBox.png")]
     public class QuaberiaCheckedListBox : CheckedListBox
     {
@@ -61,7 +61,7 @@ namespace Quaberia.Forms.Controls
             set => base.CheckOnClick = value;
         }
 
-        // ── Designer non-pollution [REQ-005] ────────────────────────
+        // ── Designer non-pollution ──────────────────────────────────
 
         private bool ShouldSerializeFont() => false;
         public override void ResetFont() => Font = QuaberiaTheme.BodyFont;
@@ -72,7 +72,7 @@ namespace Quaberia.Forms.Controls
         private bool ShouldSerializeForeColor() => false;
         public override void ResetForeColor() => ApplyTheme();
 
-        // ── Theming [REQ-006] ───────────────────────────────────────
+        // ── Theming ─────────────────────────────────────────────────
 
         private void ApplyTheme()
         {
@@ -92,8 +92,8 @@ namespace Quaberia.Forms.Controls
             UxTheme.SetExplorerTheme(Handle, QuaberiaTheme.IsDark);
         }
 
-        // Os itens guardam a altura na inserção; o novo monitor
-        // só vale para o que ainda vier a ser desenhado.
+        // Items keep the height they had when inserted; the new monitor
+        // would only count for what is yet to be drawn.
         protected override void OnDpiChangedAfterParent(EventArgs e)
         {
             base.OnDpiChangedAfterParent(e);
@@ -141,8 +141,8 @@ namespace Quaberia.Forms.Controls
             }
         }
 
-        // ── Seleção / checagem: o ListBox nativo não repinta a linha de
-        // seleção — repinta o controle inteiro. ─────────────────────
+        // ── Selection / check: the native ListBox does not repaint the
+        // selection row — the whole control is repainted. ───────────
 
         protected override void OnSelectedIndexChanged(EventArgs e)
         {
@@ -158,22 +158,22 @@ namespace Quaberia.Forms.Controls
             Invalidate();
         }
 
-        // ── Draw [REQ-003/004] ──────────────────────────────────────
+        // ── Draw ────────────────────────────────────────────────────
 
         protected override void OnDrawItem(DrawItemEventArgs e)
         {
             // A draw request can arrive for an index that no longer exists after the items change.
             // Drawing it would throw.
-            if (e.Index < 0 || e.Index >= Items.Count) return; // próprio item pode sumir no redraw
+            if (e.Index < 0 || e.Index >= Items.Count) return; // the item itself may be gone by the redraw
 
             Graphics g = e.Graphics;
             var p = QuaberiaTheme.Palette;
             bool selected = (e.State & DrawItemState.Selected) == DrawItemState.Selected;
             bool hot = e.Index == _hotIndex;
             // Indeterminate also draws as checked. Only Unchecked shows the empty box.
-            bool isChecked = GetItemCheckState(e.Index) != CheckState.Unchecked; // até Indeterminate conta
+            bool isChecked = GetItemCheckState(e.Index) != CheckState.Unchecked; // even Indeterminate counts
 
-            // Fundo BackgroundLayer — parceiro da page: a tela inteira escura
+            // BackgroundLayer background, the page's partner surface
             using (var back = new SolidBrush(p.BackgroundLayer))
             {
                 // The full row is painted first so that the inset highlight below leaves a
@@ -181,8 +181,8 @@ namespace Quaberia.Forms.Controls
                 g.FillRectangle(back, e.Bounds);
             }
 
-            // REQ-004: hover e seleção não se confundem — seleção = FillHover;
-            // hover sem seleção = FillPressed, ambos compostos sobre o BackgroundLayer.
+            // Hover and selection are kept apart: selection = FillHover;
+            // hover without selection = FillPressed, both composited over BackgroundLayer.
             if (selected || hot)
             {
                 var highlight = new Rectangle(e.Bounds.X, e.Bounds.Y, e.Bounds.Width, e.Bounds.Height);
@@ -195,7 +195,7 @@ namespace Quaberia.Forms.Controls
                 QuaberiaRenderer.FillRoundedRect(g, fill, highlight, DpiScale.ScaleF(this, 4f));
             }
 
-            // Checkbox [REQ-003]: quadrado r4 1px; marcado = accent + ✓ branca
+            // Check box: a square of radius 4 with a 1px border; checked = accent + ✓
             int cb = DpiScale.Scale(this, 18);
             // The checkbox sits 10 units from the left edge and is centred vertically. At 100%, a
             // 32-pixel row and an 18-pixel box give a top offset of 7.
@@ -215,7 +215,7 @@ namespace Quaberia.Forms.Controls
                 QuaberiaRenderer.DrawRoundedRect(g, p.StrokeDefault, 1f, checkRect, radius);
             }
 
-            // One-line nome da habilidade [REQ-001c]
+            // One-line item text
             var textRect = e.Bounds;
             int textX = checkRect.Right + DpiScale.Scale(this, 10);
             // Text starts 10 units after the checkbox. The width shrinks by the same shift, so the

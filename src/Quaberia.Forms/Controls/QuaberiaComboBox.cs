@@ -6,8 +6,9 @@ using Quaberia.Forms.Theming;
 
 namespace Quaberia.Forms.Controls
 {
-    // Seletor [D6]: fechado = caixa r4 BackgroundLayer + borda + caret;
-    // focado = o sublinhado Mono compartilhado. Popup via UXTHEME dark, corner pref direta.
+    // Picker: closed = a BackgroundLayer box of radius 4 + border + caret;
+    // focused = the shared focus underline. Popup themed through UxTheme (dark in dark mode),
+    // corner preference set directly.
     [ToolboxBitmap(typeof(QuaberiaComboBox), "QuaberiaComboBox.png")]
     public class QuaberiaComboBox : ComboBox
     {
@@ -43,7 +44,7 @@ namespace Quaberia.Forms.Controls
             set => base.FlatStyle = value;
         }
 
-        // Altura lógica, escalada por monitor.
+        // Logical height, scaled per monitor.
         [DefaultValue(24)]
         public new int ItemHeight
         {
@@ -73,7 +74,7 @@ namespace Quaberia.Forms.Controls
             ApplyDpiMetrics();
         }
 
-        // ── Designer non-pollution [REQ-002] ────────────────────────
+        // ── Designer non-pollution ──────────────────────────────────
 
         private bool ShouldSerializeFont() => false;
         public override void ResetFont() => Font = QuaberiaTheme.BodyFont;
@@ -84,7 +85,7 @@ namespace Quaberia.Forms.Controls
         private bool ShouldSerializeForeColor() => false;
         public override void ResetForeColor() => ApplyTheme();
 
-        // ── Theming [REQ-007] — SetWindowTheme FORA do WM_PAINT [D8] ──
+        // ── Theming — SetWindowTheme OUTSIDE WM_PAINT ──
 
         private void ApplyTheme()
         {
@@ -93,8 +94,8 @@ namespace Quaberia.Forms.Controls
             {
                 // If the shared metric changes, an item height still equal to the previous default
                 // follows it. A height set to something else is kept as it is.
-                if (_itemHeight == _appliedItemHeight) ItemHeight = current; // default segue a grade…
-                _appliedItemHeight = current;                                // …elevação própria é honrada
+                if (_itemHeight == _appliedItemHeight) ItemHeight = current; // a default follows the metric…
+                _appliedItemHeight = current;                                // …a height of its own is kept
             }
             var p = QuaberiaTheme.Palette;
             BackColor = p.BackgroundLayer;
@@ -116,10 +117,10 @@ namespace Quaberia.Forms.Controls
             ThemeDropDownList();
             // Rescales after the handle exists, so the height matches the monitor the control was
             // actually created on.
-            ApplyDpiMetrics(); // o item desenhado nasce na escala do monitor, não da compilação
+            ApplyDpiMetrics(); // the drawn item starts at the monitor's scale, not the design-time one
         }
 
-        // Lista do popup: cantos arredondados pequenos e tema escuro do Explorer.
+        // Popup list: small rounded corners and the Explorer theme.
         private void ThemeDropDownList()
         {
             // cbSize has to be set before the call. GetComboBoxInfo uses it to check the struct
@@ -132,7 +133,7 @@ namespace Quaberia.Forms.Controls
             }
         }
 
-        // ── Popup [REQ-004]: a animação do sistema fica desligada só durante a abertura. ──
+        // ── Popup: the system animation is off only while the popup opens. ──
         protected override void OnDropDown(EventArgs e)
         {
             bool animate = false;
@@ -149,7 +150,7 @@ namespace Quaberia.Forms.Controls
             base.OnDropDown(e);
         }
 
-        // OwnerDrawFixed: itens do popup e a parte de edição desenhados aqui. [REQ-002]
+        // OwnerDrawFixed: the popup items and the edit part are drawn here.
         protected override void OnDrawItem(DrawItemEventArgs e)
         {
             base.OnDrawItem(e);
@@ -170,9 +171,9 @@ namespace Quaberia.Forms.Controls
             // Items.
             string text = e.Index >= 0
                 ? GetItemText(Items[e.Index])
-                : (Text ?? string.Empty); // index -1: texto atual do controle
+                : (Text ?? string.Empty); // index -1: the control's current text
 
-            // Indicador de seleção do popup: pill FillHover + barrinha SÓLIDA accent. [REQ-003]
+            // Popup selection indicator: a FillHover pill + a SOLID accent bar.
             if (!fechado && selected && e.Index >= 0)
             {
                 var pill = e.Bounds;
@@ -201,8 +202,8 @@ namespace Quaberia.Forms.Controls
                 | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine);
         }
 
-        // ── WM_PAINT FECHADO: UM buffer, clear + fill + texto pintados juntos ──
-        // WM_ERASEBKGND é engolido; o corpo fechado é pintado inteiro dentro do WM_PAINT. [REQ-004]
+        // ── CLOSED WM_PAINT: ONE buffer, clear + fill + text painted together ──
+        // WM_ERASEBKGND is swallowed; the closed body is painted whole inside WM_PAINT.
         protected override void WndProc(ref Message m)
         {
             if (DropDownStyle != ComboBoxStyle.Simple)
@@ -248,9 +249,9 @@ namespace Quaberia.Forms.Controls
             if (!Platform.IsWindows && DropDownStyle != ComboBoxStyle.Simple) PaintClosedControl(e.Graphics);
         }
 
-        // Pintura do corpo fechado: caixa r4, caret [REQ-002], sublinhado
-        // de foco Mono [D6], fundo da superfície exata [REQ-006]. O DrawMode é [OwnerDrawFixed]
-        // fixado para o popup aberto; este caminho cuida do corpo fechado.
+        // Painting of the closed body: a box of radius 4, the caret, the focus
+        // underline, the background of the exact surface. The DrawMode is fixed at OwnerDrawFixed
+        // for the open popup; this path looks after the closed body.
         private void PaintClosedControl(Graphics g)
         {
             var p = QuaberiaTheme.Palette;

@@ -5,8 +5,8 @@ using Quaberia.Forms.Theming;
 
 namespace Quaberia.Forms.Controls
 {
-    // Grade sem bordas verticais nem cabeçalho de linha, fundo BackgroundLayer,
-    // divisor horizontal sutil e seleção de linha inteira. [REQ-002]
+    // A grid without vertical borders or row headers, a BackgroundLayer background,
+    // a subtle horizontal divider and full-row selection.
     [ToolboxBitmap(typeof(QuaberiaDataGridView), "QuaberiaDataGridView.png")]
     public class QuaberiaDataGridView : DataGridView
     {
@@ -21,7 +21,7 @@ namespace Quaberia.Forms.Controls
             DoubleBuffered = true;
             EnableHeadersVisualStyles = false;
             BorderStyle = BorderStyle.None;
-            CellBorderStyle = DataGridViewCellBorderStyle.SingleHorizontal; // só o divider real
+            CellBorderStyle = DataGridViewCellBorderStyle.SingleHorizontal; // only the real divider
             ColumnHeadersBorderStyle = DataGridViewHeaderBorderStyle.None;
             RowHeadersVisible = false;
             AllowUserToResizeRows = false;
@@ -101,7 +101,7 @@ namespace Quaberia.Forms.Controls
             // DisableResizing is set before this in the constructor, so the scaled header height
             // is used as given.
             base.ColumnHeadersHeight = DpiScale.Scale(this, _columnHeadersHeight);
-            // Linhas existentes guardam a altura que tinham no monitor anterior.
+            // Existing rows keep the height they had on the previous monitor.
             int current = DpiScale.Scale(this, LogicalRowHeight);
             if (current != _appliedRowHeight)
             {
@@ -138,7 +138,7 @@ namespace Quaberia.Forms.Controls
             set => base.AutoSizeColumnsMode = value;
         }
 
-        // ── Designer non-pollution (Anti-Pattern #3) ────────────────
+        // ── Designer non-pollution ──────────────────────────────────
         // Without explicit ShouldSerialize* the WinForms serializer would write
         // whole default CellStyle graphs into .designer.cs.
 
@@ -162,7 +162,7 @@ namespace Quaberia.Forms.Controls
             ApplyDpiMetrics();
             var p = QuaberiaTheme.Palette;
             BackgroundColor = p.BackgroundLayer;
-            // Divisor horizontal sutil entre linhas.
+            // A subtle horizontal divider between rows.
             GridColor = p.StrokeSubtle;
             ForeColor = p.TextPrimary;
 
@@ -197,10 +197,10 @@ namespace Quaberia.Forms.Controls
         {
             base.OnHandleCreated(e);
             ApplyScrollBarTheme();
-            ApplyDpiMetrics(); // as linhas novas entram na escala do monitor; restos, relidas da grade
+            ApplyDpiMetrics(); // new rows come in at the monitor's scale; the rest are re-read from the metric
         }
 
-        // ScrollBars nativos [REQ-002]
+        // Native scroll bars
         private void ApplyScrollBarTheme()
         {
             foreach (Control child in Controls)
