@@ -159,7 +159,7 @@ namespace Quaberia.Forms.Controls
             var p = QuaberiaTheme.Palette;
             // ComboBoxEdit marks the closed part of the control rather than a row of the popup.
             // That part gets a smaller indent and never gets the selection pill.
-            bool fechado = (e.State & DrawItemState.ComboBoxEdit) == DrawItemState.ComboBoxEdit;
+            bool closedPart = (e.State & DrawItemState.ComboBoxEdit) == DrawItemState.ComboBoxEdit;
             bool selected = (e.State & DrawItemState.Selected) == DrawItemState.Selected;
 
             using (var back = new SolidBrush(p.BackgroundLayer))
@@ -174,7 +174,7 @@ namespace Quaberia.Forms.Controls
                 : (Text ?? string.Empty); // index -1: the control's current text
 
             // Popup selection indicator: a FillHover pill + a SOLID accent bar.
-            if (!fechado && selected && e.Index >= 0)
+            if (!closedPart && selected && e.Index >= 0)
             {
                 var pill = e.Bounds;
                 pill.Inflate(-DpiScale.Scale(this, 4), -DpiScale.Scale(this, 1));
@@ -193,7 +193,7 @@ namespace Quaberia.Forms.Controls
             var textRect = e.Bounds;
             // Text is indented 14 units inside the popup so it clears the accent bar, but only 6
             // in the closed part.
-            int shift = DpiScale.Scale(this, fechado ? 6 : 14);
+            int shift = DpiScale.Scale(this, closedPart ? 6 : 14);
             textRect.X += shift;
             textRect.Width -= shift;
             Color textColor = Enabled ? p.TextPrimary : p.TextDisabled;
