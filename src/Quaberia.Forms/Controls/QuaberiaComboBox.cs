@@ -128,7 +128,7 @@ namespace Quaberia.Forms.Controls
             var info = new User32.COMBOBOXINFO { cbSize = Marshal.SizeOf<User32.COMBOBOXINFO>() };
             if (User32.GetComboBoxInfo(Handle, ref info) && info.hwndList != IntPtr.Zero)
             {
-                Dwm.SetCornerPreference(info.hwndList, 3); // DWMWCP_ROUNDSMALL
+                Dwm.SetCornerPreference(info.hwndList, DwmWindowCornerPreference.RoundSmall);
                 UxTheme.SetExplorerTheme(info.hwndList, QuaberiaTheme.IsDark);
             }
         }
@@ -210,14 +210,14 @@ namespace Quaberia.Forms.Controls
             {
                 // Reporting the background as erased avoids a separate clear pass that would
                 // flicker before the buffered paint.
-                if (m.Msg == 0x14 /* WM_ERASEBKGND */)
+                if (m.Msg == WindowMessages.WM_ERASEBKGND)
                 {
                     m.Result = (nint)1;
                     return;
                 }
                 // Off Windows there is no BeginPaint: the toolkit's paint pass runs and OnPaint
                 // paints the same closed body.
-                if (m.Msg == 0x0F /* WM_PAINT */ && Platform.IsWindows)
+                if (m.Msg == WindowMessages.WM_PAINT && Platform.IsWindows)
                 {
                     var ps = new User32.PAINTSTRUCT();
                     // BeginPaint/EndPaint must always come in pairs, even when nothing is drawn.

@@ -41,7 +41,7 @@ namespace Quaberia.Forms.Controls
             base.OnHandleCreated(e);
             // Needs the handle, so it must follow base.OnHandleCreated. It runs again on every
             // handle re-creation.
-            Dwm.SetCornerPreference(Handle, 3);
+            Dwm.SetCornerPreference(Handle, DwmWindowCornerPreference.RoundSmall);
         }
     }
 }
