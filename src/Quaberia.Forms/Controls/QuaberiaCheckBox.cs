@@ -110,7 +110,7 @@ public class QuaberiaCheckBox : CheckBox
         {
             // Grows from 4 at the start to 9.5 at full.
             var tick = 4f + 5.5f * check;
-            GlyphFont.Draw(g, "\uE73E", tick, box, Enabled ? p.TextOnAccent : p.BackgroundLayer);
+            GlyphFont.Draw(g, GlyphFont.CheckMark, tick, box, Enabled ? p.TextOnAccent : p.BackgroundLayer);
         }
         else if (CheckState == CheckState.Indeterminate)
         {

@@ -207,7 +207,7 @@ namespace Quaberia.Forms.Controls
             if (isChecked)
             {
                 QuaberiaRenderer.FillRoundedRect(g, p.AccentDefault, checkRect, radius);
-                GlyphFont.Draw(g, "\uE73E", 8f, checkRect, p.TextOnAccent);
+                GlyphFont.Draw(g, GlyphFont.CheckMark, 8f, checkRect, p.TextOnAccent);
             }
             else
             {

@@ -276,7 +276,7 @@ namespace Quaberia.Forms.Controls
             }
 
             var caretRect = new Rectangle(Width - caretWidth, 1, caretWidth - 1, Height - 2);
-            GlyphFont.Draw(g, "\uE70D", 6.5f, caretRect, Enabled ? p.TextSecondary : p.TextDisabled);
+            GlyphFont.Draw(g, GlyphFont.ChevronDown, 6.5f, caretRect, Enabled ? p.TextSecondary : p.TextDisabled);
 
             QuaberiaRenderer.DrawRoundedRect(g, p.StrokeDefault, 1f, bounds, radius);
             if (focused && Enabled)

@@ -254,7 +254,7 @@ public class QuaberiaDatePicker : Control
             TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
 
         var btnRect = new Rectangle(Width - btnWidth, 0, btnWidth, Height);
-        GlyphFont.Draw(g, "\uE787", 8f, btnRect, Enabled ? p.TextSecondary : p.TextDisabled);
+        GlyphFont.Draw(g, GlyphFont.Calendar, 8f, btnRect, Enabled ? p.TextSecondary : p.TextDisabled);
     }
 
     /// <summary>A Quaberia-rendered month grid hosted in the dropdown.</summary>
@@ -385,8 +385,8 @@ public class QuaberiaDatePicker : Control
             TextRenderer.DrawText(g, title, QuaberiaTheme.BodyStrongFont, titleRect,
                 p.TextPrimary, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine);
 
-            PaintNav(g, PrevRect(), "\uE76B", 1);
-            PaintNav(g, NextRect(), "\uE76C", 2);
+            PaintNav(g, PrevRect(), GlyphFont.ChevronLeft, 1);
+            PaintNav(g, NextRect(), GlyphFont.ChevronRight, 2);
 
             // Day-of-week header
             var culture = CultureInfo.CurrentCulture;

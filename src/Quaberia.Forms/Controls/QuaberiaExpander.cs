@@ -191,7 +191,7 @@ public class QuaberiaExpander : Control
             (HeaderHeight - glyphSize) / 2, glyphSize, glyphSize);
         // The glyph flips at the halfway point of the animation, so the chevron changes once
         // instead of blending.
-        GlyphFont.Draw(g, turn > 0.5f ? "\uE70E" : "\uE70D",
+        GlyphFont.Draw(g, turn > 0.5f ? GlyphFont.ChevronUp : GlyphFont.ChevronDown,
             7f, chevronRect, p.TextSecondary);
 
         if (_expanded)

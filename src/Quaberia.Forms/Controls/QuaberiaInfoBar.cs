@@ -79,10 +79,10 @@ public class QuaberiaInfoBar : Control
 
     private string SeverityGlyph() => _severity switch
     {
-        QuaberiaInfoBarSeverity.Success => "\uE930",
-        QuaberiaInfoBarSeverity.Warning => "\uE7BA",
-        QuaberiaInfoBarSeverity.Error => "\uEA39",
-        _ => "\uE946"
+        QuaberiaInfoBarSeverity.Success => GlyphFont.Success,
+        QuaberiaInfoBarSeverity.Warning => GlyphFont.Warning,
+        QuaberiaInfoBarSeverity.Error => GlyphFont.Error,
+        _ => GlyphFont.Info
     };
 
     /// <summary>
@@ -186,7 +186,7 @@ public class QuaberiaInfoBar : Control
             {
                 QuaberiaRenderer.FillRoundedRect(g, QuaberiaRenderer.Over(fill, p.FillHover), closeRect, DpiScale.ScaleF(this, 4f));
             }
-            GlyphFont.Draw(g, "\uE8BB", 7f, closeRect, p.TextSecondary);
+            GlyphFont.Draw(g, GlyphFont.ChromeClose, 7f, closeRect, p.TextSecondary);
         }
     }
 }

@@ -362,8 +362,8 @@ public class QuaberiaNumericUpDown : QuaberiaTextWrapperBase
     /// </summary>
     protected override void PaintExtras(Graphics g)
     {
-        PaintSpinButton(g, UpButtonRect(), "\uE70E", 0);
-        PaintSpinButton(g, DownButtonRect(), "\uE70D", 1);
+        PaintSpinButton(g, UpButtonRect(), GlyphFont.ChevronUp, 0);
+        PaintSpinButton(g, DownButtonRect(), GlyphFont.ChevronDown, 1);
     }
 
     private void PaintSpinButton(Graphics g, Rectangle rect, string glyph, int index)

@@ -289,7 +289,7 @@ public class QuaberiaPropertyGrid : PropertyGrid
 
                     var glyph = outline;
                     glyph.Inflate(4, 4);
-                    GlyphFont.Draw(g, IsExpanded(entry) ? "\uE70D" : "\uE76C",
+                    GlyphFont.Draw(g, IsExpanded(entry) ? GlyphFont.ChevronDown : GlyphFont.ChevronRight,
                         6.5f, glyph, p.TextSecondary);
                 }
             }

@@ -368,7 +368,7 @@ public class QuaberiaTreeView : TreeView
         {
             // The glyph swaps between two shapes by expanded state and is drawn only for nodes
             // with children.
-            GlyphFont.Draw(g, e.Node.IsExpanded ? "\uE70D" : "\uE76C", 6.5f, ChevronRect(e.Node), p.TextSecondary);
+            GlyphFont.Draw(g, e.Node.IsExpanded ? GlyphFont.ChevronDown : GlyphFont.ChevronRight, 6.5f, ChevronRect(e.Node), p.TextSecondary);
         }
 
         if (CheckBoxes)
@@ -380,7 +380,7 @@ public class QuaberiaTreeView : TreeView
                 // Disabled views fill checked boxes with the disabled text color instead of the
                 // accent.
                 QuaberiaRenderer.FillRoundedRect(g, Enabled ? p.AccentDefault : p.TextDisabled, checkRect, radius);
-                GlyphFont.Draw(g, "\uE73E", 7f, checkRect, p.TextOnAccent);
+                GlyphFont.Draw(g, GlyphFont.CheckMark, 7f, checkRect, p.TextOnAccent);
             }
             else
             {
