@@ -9,13 +9,3 @@ public enum QuaberiaAccentSource
     /// <summary>The Windows system accent color.</summary>
     System,
 }
-
-/// <summary>Spacing and chrome size tier.</summary>
-public enum QuaberiaDensity
-{
-    /// <summary>Regular spacing.</summary>
-    Comfortable,
-
-    /// <summary>Tight spacing, still finger-safe.</summary>
-    Compact,
-}
