@@ -7,8 +7,8 @@ using Quaberia.Insights.Gateway.Service.Enrolment;
 namespace Quaberia.Insights.Gateway.Service.Config;
 
 /// <summary>
-/// Device-authenticated calls to the cloud's gateway CRUD endpoints (functional spec §4.6,
-/// build plan Phase C3). Each request bears a short-lived access token from
+/// Device-authenticated calls to the cloud's gateway CRUD endpoints (functional spec §4.6).
+/// Each request bears a short-lived access token from
 /// <see cref="DeviceTokenClient"/>, which the cloud checks against the device record on every
 /// call.
 /// </summary>

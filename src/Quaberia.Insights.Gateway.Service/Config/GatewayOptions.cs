@@ -4,7 +4,7 @@ namespace Quaberia.Insights.Gateway.Service.Config;
 
 /// <summary>
 /// Local gateway service settings. In production this is supplanted by the cloud-distributed
-/// config snapshot (Phase C2); the values here are local defaults and overrides.
+/// config snapshot; the values here are local defaults and overrides.
 /// </summary>
 public sealed class GatewayOptions
 {
