@@ -86,7 +86,7 @@ public sealed class GatewayCloudClient(
     /// <summary>
     /// Ships a batch of the gateway's own diagnostic log entries to the cloud (functional spec
     /// §13.2). Fire-and-forget from the gateway's perspective — a failure here is swallowed by
-    /// the caller's best-effort <see cref="CloudGatewayLogger"/>.
+    /// the caller's best-effort <see cref="Logging.LogShipper"/>.
     /// </summary>
     public async Task ShipLogsAsync(GatewayLogBatch batch, CancellationToken ct)
     {

@@ -24,7 +24,7 @@ public sealed class GatewayOptions
     public int SyncIntervalSeconds { get; set; } = 300;
 
     /// <summary>
-    /// When true, protects persisted config snapshots with the current Windows user key instead of
+    /// When true, protects the device key and connection settings with the current Windows user key instead of
     /// service LocalSystem key. Use only for interactive per-user development on Windows.
     /// </summary>
     public bool UseCurrentUserKeyScope { get; set; }

@@ -20,7 +20,7 @@ public sealed record ActiveConnection(
 /// The gateway's live, in-memory view of its configuration snapshot: the active connections and
 /// their plugin instances. Owns the side effects of a config refresh (ADR-0009) — deleting a
 /// removed connection's projections, recreating a changed connection with fresh local settings,
-/// and starting/stopping its sync scheduler — and the query allow-list lookup the IPC router
+/// and starting/stopping its sync scheduler — and the query allow-list lookup the worker
 /// enforces against (functional spec §10.3).
 /// </summary>
 public sealed class GatewayState(
