@@ -80,11 +80,10 @@ public sealed class GatewayWorker(
 
         await foreach (var request in transport.Requests.ReadAllAsync(stoppingToken))
         {
-            var envelope = request;
             // Each request runs on its own task so a slow query never holds up reading the
             // channel. CancellationToken.None makes sure the task always starts; ProcessAsync
             // observes the shutdown token itself.
-            _ = Task.Run(() => ProcessAsync(envelope, stoppingToken), CancellationToken.None);
+            _ = Task.Run(() => ProcessAsync(request, stoppingToken), CancellationToken.None);
         }
     }
 
@@ -306,7 +305,7 @@ public sealed class GatewayWorker(
                     deadlineCts.Token);
                 logger.LogInformation("Completed request {RequestId} query {QueryId} via {Plan} in {ElapsedMs}ms.", request.RequestId, request.QueryId, plan, (long)Stopwatch.GetElapsedTime(started).TotalMilliseconds);
 
-                var nowUtc2 = clock.GetUtcNow().UtcDateTime;
+                var finishedUtc = clock.GetUtcNow().UtcDateTime;
                 var warnings = result.Warnings;
                 if (plan == ExecutionPlan.ProjectionStale)
                 {
@@ -323,8 +322,8 @@ public sealed class GatewayWorker(
                     request.ConnectionId,
                     active.Config.ConnectorType,
                     plan switch { ExecutionPlan.Live => "live_connector", ExecutionPlan.Projection => "local_projection", _ => "local_projection_stale" },
-                    plan == ExecutionPlan.Live ? nowUtc2 : (lastSyncUtc ?? nowUtc2),
-                    nowUtc2,
+                    plan == ExecutionPlan.Live ? finishedUtc : (lastSyncUtc ?? finishedUtc),
+                    finishedUtc,
                     result.BaseCurrency,
                     JsonSerializer.SerializeToElement(result.Data, GatewayJson.Options),
                     warnings,
