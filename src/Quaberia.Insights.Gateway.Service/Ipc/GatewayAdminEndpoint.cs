@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using StreamJsonRpc;
+using StreamJsonRpc.Protocol;
 using Quaberia.Insights.Connectors.Sdk;
 using Quaberia.Insights.Contracts;
 using Quaberia.Insights.Gateway.Contracts;
@@ -78,7 +79,7 @@ internal sealed class GatewayAdminEndpoint : IGatewayAdmin, IIpcEndpoint, IUpdat
     /// -32602 is the JSON-RPC "invalid params" code, so callers can tell bad input apart from other
     /// failures.
     /// </summary>
-    private static LocalRpcException Invalid(string message) => new(message) { ErrorCode = -32602 };
+    private static LocalRpcException Invalid(string message) => new(message) { ErrorCode = (int)JsonRpcErrorCode.InvalidParams };
 
     /// <inheritdoc />
     public Task RespondToUpdateAsync(UpdateResponsePayload payload, CancellationToken cancellationToken = default)
@@ -322,7 +323,7 @@ internal sealed class GatewayAdminEndpoint : IGatewayAdmin, IIpcEndpoint, IUpdat
         // A null default is allowed and is saved as null; the log labels it "(installed)".
         if (payload.DefaultSyncIntervalSeconds is { } seconds && OutOfRange(seconds))
         {
-            throw Invalid($"Sync interval must be between {60} and {86400} seconds.");
+            throw Invalid("Sync interval must be between 60 and 86400 seconds.");
         }
 
         // A null overrides map is saved as empty.
@@ -333,7 +334,7 @@ internal sealed class GatewayAdminEndpoint : IGatewayAdmin, IIpcEndpoint, IUpdat
         {
             if (OutOfRange(overrideSeconds))
             {
-                throw Invalid($"Sync interval for connection '{connectionId}' must be between {60} and {86400} seconds.");
+                throw Invalid($"Sync interval for connection '{connectionId}' must be between 60 and 86400 seconds.");
             }
         }
 
