@@ -28,15 +28,15 @@ var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings
 builder.Services.AddWindowsService(options => options.ServiceName = "QuaberiaInsightsGateway");
 var isService = WindowsServiceHelpers.IsWindowsService();
 
-var gateway = new Quaberia.Insights.Gateway.Service.Config.GatewayOptions();
-builder.Configuration.GetSection("Gateway").Bind(gateway);
+var gateway = new GatewayOptions();
+builder.Configuration.GetSection(GatewayOptions.Section).Bind(gateway);
 // Checks the raw key rather than the bound value, because binding leaves the option default in
 // place when the key is absent.
 if (string.IsNullOrWhiteSpace(builder.Configuration["Gateway:DataDirectory"]))
 {
     // As a service the option default applies; running attached keeps data beside the executable.
     gateway.DataDirectory = isService
-        ? new Quaberia.Insights.Gateway.Service.Config.GatewayOptions().DataDirectory
+        ? new GatewayOptions().DataDirectory
         : Path.Combine(AppContext.BaseDirectory, "data");
 }
 var dataDirectory = gateway.DataDirectory;
