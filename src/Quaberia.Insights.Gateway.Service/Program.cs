@@ -111,8 +111,8 @@ builder.Services.AddQuaberiaUpdates(o => o
     .AskBeforeInstall((info, ct) => updateCoordinator!.AskAsync(info, ct))
     .Disabled(!updatesEnabled));
 builder.Services.AddQuaberiaIpcServer(o => o
-    .WithPipeName("quaberia-insights-gateway")
-    .WithProtocolVersion(2)
+    .WithPipeName(GatewayIpc.PipeName)
+    .WithProtocolVersion(GatewayIpc.ProtocolVersion)
     .WithMaxConcurrentConnections(4)
     .AllowAllLocalUsers())
     .AddEndpoint<IGatewayAdmin, GatewayAdminEndpoint>()
