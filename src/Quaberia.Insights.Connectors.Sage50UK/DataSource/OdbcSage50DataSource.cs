@@ -14,6 +14,7 @@ using Quaberia.Insights.Contracts.Platform;
 
 namespace Quaberia.Insights.Connectors.Sage50UK.DataSource;
 
+// Reads Sage 50 through its ODBC driver.
 public sealed partial class OdbcSage50DataSource(Sage50Settings settings) : ICompanyDataSource, IPartiesDataSource, ICatalogDataSource, IDocumentsDataSource, IInventoryDataSource, IProcurementDataSource, ISalesOrdersDataSource
 {
     // Every query opens a connection of its own; the gate guards the cached base currency.
