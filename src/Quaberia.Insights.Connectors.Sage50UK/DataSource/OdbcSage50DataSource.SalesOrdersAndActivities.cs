@@ -65,34 +65,34 @@ public sealed partial class OdbcSage50DataSource : ICompanyDataSource, IPartiesD
         var quotes = new List<QuoteProjection>();
         foreach (var h in headers)
         {
-            var externalRef = h.Item1.ToString(CultureInfo.InvariantCulture);
+            var externalRef = h.order.ToString(CultureInfo.InvariantCulture);
             // An unknown or missing currency index falls back to the company base currency.
-            var documentCurrency = codes.GetValueOrDefault(h.Rest.Item3) ?? currency;
+            var documentCurrency = codes.GetValueOrDefault(h.currencyIndex) ?? currency;
             // A rate of zero, negative or NULL falls back to 1, so conversions never divide or
             // multiply by zero.
-            var fxRate = h.Rest.Item4 > 0m ? h.Rest.Item4 : 1m;
+            var fxRate = h.rate > 0m ? h.rate : 1m;
             // The "c:" prefix ties the order to its customer party. ACCOUNT_REF is read as empty
             // when NULL, so a party-less order still yields "c:".
-            var party = "c:" + h.Item7;
-            var name = h.Rest.Item1;
-            var orderDate = h.Item4;
-            var expectedDate = h.Item5;
+            var party = "c:" + h.account;
+            var name = h.name;
+            var orderDate = h.date;
+            var expectedDate = h.despatchDate;
             // A quotation is Sage's quote record.
-            if (h.Item2 == 9 || h.Item3 == "Quotation")
+            if (h.type == 9 || h.orderOrQuote == "Quotation")
             {
                 quotes.Add(new QuoteProjection(
                     "q:" + externalRef, "sales_order_quote", externalRef, externalRef, party, name,
-                    orderDate, h.Rest.Rest.Item5, QuoteStatus(h.Rest.Rest.Item6), h.Rest.Rest.Item6,
-                    documentCurrency, currency, fxRate, h.Rest.Item5, h.Rest.Item6,
-                    h.Rest.Item7, h.Rest.Rest.Item1, null, null, h.Rest.Rest.Item7));
+                    orderDate, h.expiry, QuoteStatus(h.quoteStatus), h.quoteStatus,
+                    documentCurrency, currency, fxRate, h.foreignNet, h.net,
+                    h.foreignTax, h.tax, null, null, h.modified));
                 continue;
             }
-            var status = h.Item6 ?? "";
+            var status = h.despatchStatus ?? "";
             // A "Proforma" ORDER_OR_QUOTE value outranks DESPATCH_STATUS, so a proforma is always
             // a draft and unfulfilled whatever its despatch state. An empty status means open, and
             // any status starting "Cancel" (any case) counts as cancelled. Any other unrecognised
             // status maps to other/unknown rather than failing.
-            var (state, fulfilment) = (h.Item3?.Contains("Proforma", StringComparison.OrdinalIgnoreCase) ?? false) ? ("draft", "unfulfilled") : status switch
+            var (state, fulfilment) = (h.orderOrQuote?.Contains("Proforma", StringComparison.OrdinalIgnoreCase) ?? false) ? ("draft", "unfulfilled") : status switch
             {
                 "" => ("open", "unfulfilled"),
                 "Part" => ("part_fulfilled", "partial"),
@@ -103,14 +103,14 @@ public sealed partial class OdbcSage50DataSource : ICompanyDataSource, IPartiesD
             // Settlement compares foreign prepaid against foreign net plus foreign carriage,
             // without foreign tax. Example: net 100 and carriage 10 give 110, so a prepayment of
             // 110 is paid and 50 is part_paid. A prepayment of zero or less gives unknown.
-            var settled = h.Rest.Item5 + h.Rest.Rest.Item2;
+            var settled = h.foreignNet + h.foreignCarriage;
             salesOrders.Add(new SalesOrderProjection(
                 "so:" + externalRef, "sales_order", externalRef, externalRef, party, name, orderDate, expectedDate, state,
-                status.Length == 0 ? h.Item3 : h.Item3 + ": " + status,
-                h.Rest.Rest.Item4 <= 0 ? "unknown"
-                    : h.Rest.Rest.Item4 >= settled ? "paid" : "part_paid", fulfilment, null, documentCurrency, currency, fxRate,
-                h.Rest.Item5, h.Rest.Item6, h.Rest.Item7, h.Rest.Rest.Item1, h.Rest.Rest.Item2, h.Rest.Rest.Item3,
-                itemCounts.GetValueOrDefault(h.Item1), h.Rest.Item2, h.Rest.Rest.Item7));
+                status.Length == 0 ? h.orderOrQuote : h.orderOrQuote + ": " + status,
+                h.foreignPrepaid <= 0 ? "unknown"
+                    : h.foreignPrepaid >= settled ? "paid" : "part_paid", fulfilment, null, documentCurrency, currency, fxRate,
+                h.foreignNet, h.net, h.foreignTax, h.tax, h.foreignCarriage, h.carriage,
+                itemCounts.GetValueOrDefault(h.order), h.custOrder, h.modified));
         }
         return (salesOrders, quotes);
     }
