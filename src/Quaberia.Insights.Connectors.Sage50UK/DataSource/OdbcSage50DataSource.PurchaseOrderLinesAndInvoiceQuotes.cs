@@ -28,24 +28,24 @@ public sealed partial class OdbcSage50DataSource : ICompanyDataSource, IPartiesD
             ct,
             "SELECT ORDER_NUMBER, ITEM_NUMBER, STOCK_CODE, SERVICE_FLAG, DESCRIPTION, UNIT_OF_SALE, QTY_ORDER, QTY_DELIVERED, FOREIGN_UNIT_PRICE, FOREIGN_NET_AMOUNT, NET_AMOUNT, DUE_DATE, RECORD_MODIFY_DATE FROM POP_ITEM WHERE RECORD_DELETED = 0 ORDER BY ORDER_NUMBER, ITEM_NUMBER",
             r => (
-                r.GetInt32(0).ToString(CultureInfo.InvariantCulture),
-                ReadInt(r, 1),
-                Str(r, 2),
-                ReadInt(r, 3) != 0,
-                Str(r, 4),
-                Str(r, 5),
-                Num(r, 6),
-                Num(r, 7),
-                Dec(r, 8),
-                Dec(r, 9),
-                Dec(r, 10),
-                OptionalDate(r, 11),
-                r.IsDBNull(12) ? (DateTime?)null : ToUtc(r.GetDateTime(12))));
+                Order: r.GetInt32(0).ToString(CultureInfo.InvariantCulture),
+                Item: ReadInt(r, 1),
+                StockCode: Str(r, 2),
+                Service: ReadInt(r, 3) != 0,
+                Description: Str(r, 4),
+                Unit: Str(r, 5),
+                Ordered: Num(r, 6),
+                Delivered: Num(r, 7),
+                UnitPrice: Dec(r, 8),
+                Net: Dec(r, 9),
+                NetBase: Dec(r, 10),
+                Due: OptionalDate(r, 11),
+                Modified: r.IsDBNull(12) ? (DateTime?)null : ToUtc(r.GetDateTime(12))));
         var lines = new List<PurchaseOrderLineProjection>();
         // Lines are grouped by order number, and an order not among the given orders is skipped.
         // Within a group, ordinal counts 1, 2, 3 in ITEM_NUMBER order even when item numbers have
         // gaps.
-        foreach (var group in raw.GroupBy(i => i.Item1))
+        foreach (var group in raw.GroupBy(i => i.Order))
         {
             if (!bySource.TryGetValue(group.Key, out var order))
             {
@@ -55,17 +55,17 @@ public sealed partial class OdbcSage50DataSource : ICompanyDataSource, IPartiesD
             foreach (var item in group)
             {
                 ordinal++;
-                // Service lines carry no stock description, so their description and its unit text
-                // are left null. The stock code is passed through either way.
-                var description = item.Item4 ? null : item.Item3;
+                // Service lines carry no stock item, so their product id and its label are left
+                // null. The stock code is passed through as the SKU either way.
+                var productId = item.Service ? null : item.StockCode;
                 lines.Add(new PurchaseOrderLineProjection(
-                    $"{order.Id}:{item.Item2:0000}", "pop_item", $"{order.SourceId}:{item.Item2}",
-                    order.Id, ordinal, description, description is null ? null : item.Item5, item.Item3,
-                    item.Item5 ?? item.Item3 ?? "",
-                    item.Item7, item.Rest.Item1,
-                    order.Status == "cancelled" ? Math.Max(0, item.Item7 - item.Rest.Item1) : 0,
-                    item.Item6 ?? "each", item.Rest.Item2, Base(item.Rest.Item2, order.ExchangeRate),
-                    item.Rest.Item3, item.Rest.Item4, item.Rest.Item5, Max(item.Rest.Item6, order.UpdatedUtc)));
+                    $"{order.Id}:{item.Item:0000}", "pop_item", $"{order.SourceId}:{item.Item}",
+                    order.Id, ordinal, productId, productId is null ? null : item.Description, item.StockCode,
+                    item.Description ?? item.StockCode ?? "",
+                    item.Ordered, item.Delivered,
+                    order.Status == "cancelled" ? Math.Max(0, item.Ordered - item.Delivered) : 0,
+                    item.Unit ?? "each", item.UnitPrice, Base(item.UnitPrice, order.ExchangeRate),
+                    item.Net, item.NetBase, item.Due, Max(item.Modified, order.UpdatedUtc)));
             }
         }
         return lines;
