@@ -78,7 +78,7 @@ public sealed partial class OdbcSage50DataSource : ICompanyDataSource, IPartiesD
 
     private sealed class StockMovementContext
     {
-        public Dictionary<string, (string, string, string)> items;
+        public Dictionary<string, (string Code, string Description, string Unit)> items;
         public string currency;
 
         internal StockMovementProjection ReadMovement(OdbcDataReader reader)
@@ -90,7 +90,7 @@ public sealed partial class OdbcSage50DataSource : ICompanyDataSource, IPartiesD
             decimal quantity = Num(reader, 4);
             decimal cost = Num(reader, 6);
             return new StockMovementProjection(
-                "st:" + id, "stock_tran", id, code, item.Item2, item.Item3 ?? "each", null, null,
+                "st:" + id, "stock_tran", id, code, item.Description, item.Unit ?? "each", null, null,
                 ToUtc(date.ToDateTime(TimeOnly.MinValue)),
                 date,
                 MovementType(Str(reader, 2)),
@@ -111,16 +111,16 @@ public sealed partial class OdbcSage50DataSource : ICompanyDataSource, IPartiesD
         public Func<(int, string, int, string, string, DateOnly, decimal, DateTime?), GoodsReceiptLineProjection>? GoodsReceiptLineSelector;
         public Func<(string, string, DateOnly, decimal, DateTime?), bool>? OpenWithoutGrnFilter;
 
-        internal GoodsReceiptLineProjection MapGoodsReceiptLine((int, string, int, string, string, DateOnly, decimal, DateTime?) r)
+        internal GoodsReceiptLineProjection MapGoodsReceiptLine((int grnNo, string orderRef, int orderItem, string account, string? stockCode, DateOnly date, decimal qty, DateTime? modified) r)
         {
             // Order lines are matched by an id of order number plus the line number padded to four
             // digits, e.g. order 57 line 3 gives "po:57:0003"; this must match how order line ids
             // are built.
-            string lineId = $"po:{r.Item2}:{r.Item3:0000}";
-            var line = lines["po:" + r.Item2].FirstOrDefault(l => l.Id == lineId);
+            string lineId = $"po:{r.orderRef}:{r.orderItem:0000}";
+            var line = lines["po:" + r.orderRef].FirstOrDefault(l => l.Id == lineId);
             // When no order line matches, the product falls back to the receipt row's own product
             // code and the unit to "each".
-            return new GoodsReceiptLineProjection(line?.Id, line?.ProductId ?? r.Item5, r.Item7, line?.Unit ?? "each");
+            return new GoodsReceiptLineProjection(line?.Id, line?.ProductId ?? r.stockCode, r.qty, line?.Unit ?? "each");
         }
 
         internal bool IsOpenWithoutGrn((string, string, DateOnly, decimal, DateTime?) r) =>
