@@ -51,8 +51,8 @@ public sealed partial class OdbcSage50DataSource : ICompanyDataSource, IPartiesD
             // Credits are told apart by type code 3 or 4 or by the "Credit Note" kind, and the
             // result picks the audit key type, "SC" for credits and "SI" otherwise, so a credit
             // never matches an invoice's audit entry with the same account and number.
-            var receipt = header.TypeCode is 3 or 4 || header.Kind == "Credit Note";
-            audit.TryGetValue((receipt ? "SC" : "SI", header.Account, reference), out var match);
+            var credit = header.TypeCode is 3 or 4 || header.Kind == "Credit Note";
+            audit.TryGetValue((credit ? "SC" : "SI", header.Account, reference), out var match);
             var (status, reason) = DocumentStatus(header.TypeCode, header.Kind, header.Posted, header.QuoteStatus, match);
             var settled = Settled(status, match);
             var (outstanding, outstandingBase) = DocumentOutstanding(status, match, header.Invoice.Gross, header.Invoice.GrossBase);
@@ -64,7 +64,7 @@ public sealed partial class OdbcSage50DataSource : ICompanyDataSource, IPartiesD
             var lines = (lineCounts.GetValueOrDefault(header.Number)) + (header.Carriage ? 1 : 0);
             // The due date falls back to the audit trail's date when the header has none, and the
             // modified time is the later of the header's and the audit's.
-            documents.Add(new DocumentProjection($"i:{reference}", "invoice", reference, "receivable", reference, "c:" + header.Account, header.Name, receipt ? "credit_note" : "invoice", header.InvoiceDate, header.DueDate ?? match?.DueDate, settled ? match!.PostedDate : null, status, reason, currencies.GetValueOrDefault(header.Currency) ?? baseCurrency, baseCurrency, rate, posting.Net, posting.NetBase, posting.Tax, posting.TaxBase, posting.Gross, posting.GrossBase, outstanding, outstandingBase, header.OrderNumber, lines, Max(header.ModifiedUtc, match?.ModifiedUtc), null, audited));
+            documents.Add(new DocumentProjection($"i:{reference}", "invoice", reference, "receivable", reference, "c:" + header.Account, header.Name, credit ? "credit_note" : "invoice", header.InvoiceDate, header.DueDate ?? match?.DueDate, settled ? match!.PostedDate : null, status, reason, currencies.GetValueOrDefault(header.Currency) ?? baseCurrency, baseCurrency, rate, posting.Net, posting.NetBase, posting.Tax, posting.TaxBase, posting.Gross, posting.GrossBase, outstanding, outstandingBase, header.OrderNumber, lines, Max(header.ModifiedUtc, match?.ModifiedUtc), null, audited));
         }
         return documents;
     }
