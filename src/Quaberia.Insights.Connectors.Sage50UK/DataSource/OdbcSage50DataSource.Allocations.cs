@@ -73,7 +73,7 @@ public sealed partial class OdbcSage50DataSource
                 Cross: reader.GetInt32(3),
                 Date: DateOnly.FromDateTime(reader.GetDateTime(4)),
                 Amount: Dec(reader, 5),
-                Payout: Dec(reader, 6),
+                AmountBase: Dec(reader, 6),
                 Deleted: ReadInt(reader, 7) != 0,
                 Modified: reader.IsDBNull(8) ? (DateTime?)null : ToUtc(reader.GetDateTime(8))))
             .ConfigureAwait(false);
@@ -104,12 +104,12 @@ public sealed partial class OdbcSage50DataSource
 
             // Either the settling header is a known credit note, or it is a
             // payment/receipt described by its audit header.
-            string sourceIndex;
+            string sourceDocumentId;
             string? sourceDocumentType;
             string? sourceDocumentNumber;
             if (documentsByHeader.TryGetValue(sourceHeader, out var crediting))
             {
-                sourceIndex = crediting.Id;
+                sourceDocumentId = crediting.Id;
                 sourceDocumentType = "credit_note";
                 sourceDocumentNumber = crediting.Number;
             }
@@ -117,7 +117,7 @@ public sealed partial class OdbcSage50DataSource
             {
                 // Payments have no document id of their own, so they are identified by their audit
                 // header, for example "t:512".
-                sourceIndex = $"t:{sourceHeader}";
+                sourceDocumentId = $"t:{sourceHeader}";
                 sourceDocumentType = "payment";
                 // Without an audit header there is nothing to describe the payment by, so the
                 // number stays null rather than showing a bare header.
@@ -133,7 +133,7 @@ public sealed partial class OdbcSage50DataSource
                 EntityType: "audit_usage",
                 SourceId: row.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
                 Direction: document.Direction,
-                PaymentId: sourceIndex,
+                PaymentId: sourceDocumentId,
                 PaymentEntityType: sourceDocumentType,
                 PaymentLabel: sourceDocumentNumber,
                 DocumentId: document.Id,
@@ -146,7 +146,7 @@ public sealed partial class OdbcSage50DataSource
                 BaseCurrency: currency,
                 ExchangeRate: rate,
                 Amount: row.Amount,
-                AmountBase: row.Payout,
+                AmountBase: row.AmountBase,
                 Reversed: row.Deleted,
                 UpdatedUtc: row.Modified);
         }
