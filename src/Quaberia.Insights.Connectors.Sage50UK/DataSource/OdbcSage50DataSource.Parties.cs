@@ -6,7 +6,7 @@ namespace Quaberia.Insights.Connectors.Sage50UK.DataSource;
 
 public sealed partial class OdbcSage50DataSource
 {
-    // SDD §5.2 table bindings: customers from SALES_LEDGER, suppliers from
+    // Table bindings: customers from SALES_LEDGER, suppliers from
     // PURCHASE_LEDGER.
     private async IAsyncEnumerable<PartyProjection> GetPartiesAsync(
         DateTime? watermarkUtc, [EnumeratorCancellation] CancellationToken ct)
