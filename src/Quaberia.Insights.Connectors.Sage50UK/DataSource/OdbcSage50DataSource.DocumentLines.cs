@@ -18,7 +18,7 @@ namespace Quaberia.Insights.Connectors.Sage50UK.DataSource;
 
 /// <summary>
 /// The Sage 50 UK company adapter, read entirely through an ODBC connection
-/// with parameterised <see cref="OdbcConnection"/> queries.
+/// with <see cref="OdbcConnection"/> queries.
 /// </summary>
 public sealed partial class OdbcSage50DataSource :
     ICompanyDataSource,
@@ -159,8 +159,8 @@ public sealed partial class OdbcSage50DataSource :
                 "each",
                 charge.ForeignNet,
                 charge.Net,
-                (decimal?)null,
-                (decimal?)null,
+                null,
+                null,
                 charge.ForeignNet,
                 charge.Net,
                 charge.ForeignTax,
