@@ -16,7 +16,7 @@ namespace Quaberia.Insights.Connectors.Sage50UK.DataSource;
 /// </summary>
 public sealed partial class OdbcSage50DataSource : ICompanyDataSource, IPartiesDataSource, ICatalogDataSource, IDocumentsDataSource, IInventoryDataSource, IProcurementDataSource, ISalesOrdersDataSource
 {
-    /// <inheritdoc cref="ISalesOrderLinesDataSource.FetchSalesOrderLinesAsync"/>
+    /// <inheritdoc cref="ISalesOrdersDataSource.GetSalesOrderLinesModifiedSinceAsync"/>
     public async IAsyncEnumerable<SalesOrderLineProjection> FetchSalesOrderLinesAsync(DateTime? watermarkUtc, [EnumeratorCancellation] CancellationToken ct, DateTime? toUtcInclusive = null)
     {
         // Cheap pre-check: when neither the order header nor the line table changed since the
