@@ -3,7 +3,7 @@ using Quaberia.Insights.Connectors.Sdk.Catalog;
 namespace Quaberia.Insights.Connectors.Sdk;
 
 // Consumers resolve the right reader via IProjectionStore / ICompanyConnectionPicker and never branch on the
-// concrete connector type — v1.1's whole point. v1.0 both connectors implement the same transport.
+// concrete connector type; both connectors implement the same transport.
 public interface ICatalogProjectionReader
 {
     /// <summary>

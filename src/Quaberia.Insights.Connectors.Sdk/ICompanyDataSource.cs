@@ -6,7 +6,7 @@ using Quaberia.Insights.Connectors.Sdk.Parties;
 
 namespace Quaberia.Insights.Connectors.Sdk;
 
-// The per-connector backend counterpart, item 2 of (PHP) Company::get's "1. Read Operation" (goal 40 round 5).
+// The per-connector backend counterpart for the company read: its profile and base currency.
 public interface ICompanyDataSource
 {
     /// <summary>

@@ -2,7 +2,7 @@ using Quaberia.Insights.Contracts;
 
 namespace Quaberia.Insights.Connectors.Sdk;
 
-// Parallel to IProjectionStore: the backend's tenant/connection_config persistence, note-5 versioned
+// Parallel to IProjectionStore: the backend's tenant/connection_config persistence, versioned
 // payloads, no plaintext credentials after save — the agent's only other path to routing state.
 public interface IConnectionStore
 {

@@ -3,9 +3,9 @@ using Quaberia.Insights.Contracts;
 
 namespace Quaberia.Insights.Connectors.Sdk;
 
-// What the agent calls on the Plugin_{ConnectorType} LaneConnection. v1.0 plugin families are the curated
-// modules (catalog, countries, currencies, customers, suppliers); the method set grows additively in v1.1.
-// Gateway connectors (REST + webhooks) carry this too as a thin variant — v1.1/v2 gap.
+// What the agent calls on the Plugin_{ConnectorType} LaneConnection. The first plugin families are the curated
+// modules (catalog, countries, currencies, customers, suppliers); the method set grows additively.
+// Gateway connectors (REST + webhooks) carry this too as a thin variant.
 public interface IConnectorPlugin
 {
     /// <summary>
@@ -28,8 +28,8 @@ public interface IConnectorPlugin
     /// The connector's scheduled-projection pull/apply service — sync logic that's exactly as code-shaped as the
     /// data path next to it, delivered (like the plugin itself) as a per-tenant extension inside the connector's
     /// folder so it upgrades on its own cadence. MAY be a trivial no-op for connectors with nothing periodic to
-    /// pull. Replaces the old agent-side per-connector <c>IProjectionFeeder</c>: v1's "plugins are query-only,
-    /// hosting is one-shot" restriction no longer holds since we own the loader now.
+    /// pull. Replaces an agent-side per-connector feeder: the "plugins are query-only, hosting is one-shot"
+    /// restriction no longer holds since we own the loader now.
     /// </summary>
     IProjectionFetcher CreateFetcher(ConnectionConfig connection);
 }

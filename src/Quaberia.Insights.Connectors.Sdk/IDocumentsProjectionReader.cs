@@ -6,7 +6,7 @@ namespace Quaberia.Insights.Connectors.Sdk;
 // open-item allocations (document_allocation — Paid/Due + StockOnHand FIFO consumption). direction "PURCHASE"
 // | "SALES", symmetric. Header totals are the data agent write side's own signed amounts (they divide by the
 // company base currency's DecimalPlaces; there's no line-derived currency table to read back, unlike catalog)
-// plus a settlement-status triple carried additively from the goal 42's `document_settlement` control table.
+// plus a settlement-status triple carried additively from the `document_settlement` control table.
 public interface IDocumentsProjectionReader
 {
     /// <summary>

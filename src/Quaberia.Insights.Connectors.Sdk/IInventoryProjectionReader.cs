@@ -3,7 +3,7 @@ using Quaberia.Insights.Connectors.Sdk.Inventory;
 namespace Quaberia.Insights.Connectors.Sdk;
 
 // Parallel to ICatalogProjectionReader: consumers resolve the right reader via IProjectionStore (or the
-// agent's ICompanyConnectionPicker) and never branch on concrete connector type — v1.1's read-path-decoupled.
+// agent's ICompanyConnectionPicker) and never branch on concrete connector type — the read path is decoupled.
 public interface IInventoryProjectionReader
 {
     /// <summary>

@@ -3,8 +3,8 @@ using Quaberia.Insights.Contracts;
 namespace Quaberia.Insights.Connectors.Sdk;
 
 // ICompanyConnectionPicker's type-distinction mechanism WITHIN a single company: one dataset today, multiple
-// (master/test/history) reachable per the v1.1 commitment. GetReader(connectionId) is the seam — v1.0 binds
-// every connectionId to one shared per-company reader; v1.1 routes by config row.
+// (master/test/history) reachable later. GetReader(connectionId) is the seam — today it binds every
+// connectionId to one shared per-company reader; later it routes by config row.
 public interface IProjectionStore
 {
     /// <summary>
@@ -28,8 +28,8 @@ public interface IProjectionStore
     Task<IReadOnlyList<FamilySyncStatus>> GetSyncStatusAsync(string connectionId, CancellationToken ct);
 
     /// <summary>
-    /// The agent's connection_config.sync_interval_ms — the feeder host (see glue.md "Background hosting")
-    /// re-reads this each tick so a settings change takes effect without a backend restart; 5 minutes default.
+    /// The agent's connection_config.sync_interval_ms — the feeder host re-reads this each tick so a
+    /// settings change takes effect without a backend restart; 5 minutes default.
     /// </summary>
     TimeSpan SyncInterval(string connectionId);
 }

@@ -94,7 +94,7 @@ public static class CatalogQueryHandler
         var parentId = QueryArgs.RequiredString(args, "parent_product_id");
         var query = QueryArgs.OptionalString(args, "query");
         // An unknown parent is NOT_FOUND, distinct from a known parent with
-        // zero variants (which succeeds with an empty page, FR-014).
+        // zero variants (which succeeds with an empty page).
         if (products.All(p => p.Id != parentId))
         {
             throw ReferencePaging.NotFound("product", parentId, "catalog_list_products");

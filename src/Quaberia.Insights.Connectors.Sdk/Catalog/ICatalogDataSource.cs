@@ -3,9 +3,8 @@ using Quaberia.Insights.Connectors.Sdk.Documents;
 namespace Quaberia.Insights.Connectors.Sdk.Catalog;
 
 // The per-connector backend counterpart to the vendor's plugin query handler — direct vendor SQL, no agent
-// lane. What the real extraction SQL (the old stack's 011_OutgoingPriceChanges proc + 011_Prices
-// settings, 2026-09-08) plugs into; the transport tests use an in-memory mock. "Full refresh" is just a null
-// watermark — same code path.
+// lane. What the real extraction SQL for outgoing price changes and prices plugs into; the transport tests use
+// an in-memory mock. "Full refresh" is just a null watermark — same code path.
 public interface ICatalogDataSource
 {
     /// <summary>

@@ -1,8 +1,8 @@
 namespace Quaberia.Insights.Connectors.Sdk.Documents;
 
 // The per-connector backend counterparts to the agent plugin query handler's Documents_*/Allocations_*
-// directives — direct vendor SQL, no agent lane. What the real extraction SQL port-back (Connector process
-// notepad — the transport tests use an in-memory mock. "Full refresh" is just a null watermark — same code path.
+// directives — direct vendor SQL, no agent lane. What the real extraction SQL plugs into; the transport tests
+// use an in-memory mock. "Full refresh" is just a null watermark — same code path.
 public interface IDocumentsDataSource
 {
     /// <summary>

@@ -2,7 +2,7 @@ using Quaberia.Insights.Connectors.Sdk.Parties;
 
 namespace Quaberia.Insights.Connectors.Sdk.Parties;
 
-// Companies, persons, contacts — plus the systemic per-JOB_TYPE activity read (goal 40 round 3).
+// Companies, persons, contacts — plus the systemic per-JOB_TYPE activity read.
 public interface IPartiesDataSource
 {
     /// <summary>

@@ -3,7 +3,7 @@ namespace Quaberia.Insights.Connectors.Sdk.Procurement;
 // The per-connector backend counterpart to the vendor's purchase-orders/purchase-order-lines/goods-receipts
 // plugin query handler directives — direct vendor SQL, no agent lane. Range filters applied by the caller
 // (SQL_IdPurchaseOrder/SQL_IdGoodsReceipt) — null = no range restriction (agent-bootstrap path).
-// LINE-001, HAVING cancelled < (...), GROUP BY); per-obligation remaining quantity deferred at v1.
+// Per-obligation remaining quantity is not read.
 public interface IProcurementDataSource
 {
     /// <summary>

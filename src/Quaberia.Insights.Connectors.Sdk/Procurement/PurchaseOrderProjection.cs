@@ -1,7 +1,7 @@
 namespace Quaberia.Insights.Connectors.Sdk.Procurement;
 
 /// <summary>
-/// A purchase order (encomenda a fornecedor) with its commercial
+/// A purchase order (an order to a supplier) with its commercial
 /// totals and its currency, alongside the base-currency amounts and
 /// the exchange rate between them.
 /// <para>

@@ -1,8 +1,8 @@
 namespace Quaberia.Insights.Connectors.Sdk.SalesOrders;
 
 // The per-connector backend counterpart to the vendor's purchase-orders/sales-orders/quotations plugin query
-// handler directives — direct vendor SQL, no agent lane. Sales-order fulfillment_percent deferred at v1;
-// No observed third type. Range filters applied by the caller (SQL_IdSalesOrder/SQL_IdQuotation) — null =
+// handler directives — direct vendor SQL, no agent lane. Sales-order fulfillment_percent is not read;
+// no third type is observed. Range filters applied by the caller (SQL_IdSalesOrder/SQL_IdQuotation) — null =
 // no range restriction (agent-bootstrap path).
 public interface ISalesOrdersDataSource
 {
