@@ -10,7 +10,7 @@ namespace Quaberia.Insights.Connectors.Sdk.Inventory;
 /// <see cref="IInventoryProjectionReader"/>. Every handler pages deterministically, orders report rows
 /// by an allow-listed <c>order_by</c> with the dimension key as the default and tie-breaker,
 /// rejects invalid query arguments as <c>invalid_query_arguments</c>, and reports report-level
-/// caveats through <see cref="PluginQueryResult.Truncations"/>.
+/// caveats through <see cref="PluginQueryResult.Warnings"/>.
 /// </summary>
 /// <remarks>
 /// Quantities are reported in the projection's unit; report rows are grouped per unit.
