@@ -259,7 +259,7 @@ public static class DocumentsQueryHandler
         // currency, and currency leads the ordering.
         Func<AgedRow, IComparable> by = orderBy switch
         {
-            "party" => r => (IComparable)(r.PartyName ?? r.PartyId),
+            "party" => r => r.PartyName ?? r.PartyId,
             "current" => r => r.Buckets[0].Item1,
             "days_1_30" => r => r.Buckets[1].Item1,
             "days_31_60" => r => r.Buckets[2].Item1,
@@ -416,11 +416,11 @@ public static class DocumentsQueryHandler
         Func<(string Key, (decimal, decimal) Sums, TurnoverRow Row), IComparable> byRow =
             orderBy switch
             {
-                "net_invoiced" => r => (IComparable)r.Sums.Item1,
-                "tax" => r => (IComparable)r.Sums.Item2,
-                "gross_invoiced" => r => (IComparable)(r.Sums.Item1 + r.Sums.Item2),
-                "invoice_count" => r => (IComparable)r.Row.InvoiceCount,
-                "credit_note_count" => r => (IComparable)r.Row.CreditNoteCount,
+                "net_invoiced" => r => r.Sums.Item1,
+                "tax" => r => r.Sums.Item2,
+                "gross_invoiced" => r => r.Sums.Item1 + r.Sums.Item2,
+                "invoice_count" => r => r.Row.InvoiceCount,
+                "credit_note_count" => r => r.Row.CreditNoteCount,
                 _ => r => r.Key
             };
 

@@ -21,8 +21,7 @@ public sealed class InventoryProjectionFetcher : IProjectionFetcher
     {
         // The clock is read before any data is fetched, so rows changed while the fetch runs fall
         // after the new bookmark and are read again next sync rather than skipped.
-        DateTimeOffset now = _clock.GetUtcNow();
-        SyncCursor nextCursor = new SyncCursor(now.UtcDateTime.ToString("O", CultureInfo.InvariantCulture));
+        SyncCursor nextCursor = new SyncCursor(_clock.GetUtcNow().UtcDateTime.ToString("O", CultureInfo.InvariantCulture));
         List<ProjectionRecord> records;
         switch (projectionFamily)
         {
@@ -54,8 +53,7 @@ public sealed class InventoryProjectionFetcher : IProjectionFetcher
             default:
                 throw new PluginQueryException("query_not_supported", $"Unknown projection family '{projectionFamily}'.");
         }
-        ProjectionBatch item = new ProjectionBatch(projectionFamily, records, nextCursor);
         // Each call yields exactly one batch.
-        yield return item;
+        yield return new ProjectionBatch(projectionFamily, records, nextCursor);
     }
 }

@@ -62,7 +62,7 @@ public static class ProcurementQueryHandler
         var (payload, note) = await ExecuteAsync(toolId, connectionId, args, reader, ct);
         // A query note becomes a single-entry list of notes; with no note the list is empty.
         return new PluginQueryResult(
-            payload, baseCurrency, note is null ? [] : [(string)note], null, null);
+            payload, baseCurrency, note is null ? [] : [note], null, null);
     }
 
     // ------------------------------------------------------------------
