@@ -180,11 +180,11 @@ public static class InventoryQueryHandler
                     Quantity.Of(quantity, g.Key.Unit), Money.Of(value, g.Key.Currency), g.Key.ValuationMethod));
         }).ToList();
 
-        Func<(string Order, decimal Quantity, decimal Value, string P, string W, ValuationRow Row), IComparable> sortKey =
+        Func<(string Order, decimal Quantity, decimal Value, string ProductLabel, string WarehouseLabel, ValuationRow Row), IComparable> sortKey =
             orderBy switch
             {
-                "product" => r => r.P,
-                "warehouse" => r => r.W,
+                "product" => r => r.ProductLabel,
+                "warehouse" => r => r.WarehouseLabel,
                 "quantity" => r => r.Quantity,
                 "inventory_value" => r => r.Value,
                 "valuation_method" => r => r.Row.ValuationMethod!,

@@ -145,7 +145,7 @@ public static class PartiesQueryHandler
 
         // The raw "period" JSON goes to paging as text; when args is not an object or has no
         // period, null is passed.
-        var periodElement = args.ValueKind == JsonValueKind.Object && args.TryGetProperty("period", out var period)
+        var periodPin = args.ValueKind == JsonValueKind.Object && args.TryGetProperty("period", out var period)
             ? period.GetRawText()
             : null;
         var sorted = ReferencePaging.SortAndPage(
@@ -153,7 +153,7 @@ public static class PartiesQueryHandler
             activities,
             a => a.Id,
             a => a.UpdatedUtc,
-            periodElement);
+            periodPin);
 
         var items = new List<Activity>();
         items.AddRange(sorted.Rows.Select(a => ToActivity(connectionId, a, parties)));

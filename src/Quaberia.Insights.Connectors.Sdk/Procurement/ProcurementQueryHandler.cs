@@ -171,23 +171,23 @@ public static class ProcurementQueryHandler
             .GroupBy(x => (Dims: string.Join("|", CommitmentDimensions(groupBy, x.Line, x.Order).Select(d => d.Value)),
                            x.Order.SupplierId, Unit: x.Line.Unit, Currency: x.Order.Currency))
             .Select(g => {
-                var by = g.First();
+                var first = g.First();
                 var outstanding = g.Sum(x => x.Remaining);
                 // net was a line's total for the FULL ordered quantity, so scale it to the remaining part
                 var committedNet = MoneyRounding.Round(g.Sum(x => RemainingShare(x.Line.Net, x.Line.Ordered, x.Remaining)));
                 var committedNetBase = MoneyRounding.Round(g.Sum(x => RemainingShare(x.Line.NetBase, x.Line.Ordered, x.Remaining)));
-                var dims = CommitmentDimensions(groupBy, by.Line, by.Order)
+                var dims = CommitmentDimensions(groupBy, first.Line, first.Order)
                     .Concat([new DimensionValue("currency", g.Key.Currency, null)]).ToList();
                 // The key always leads with the supplier id and ends with unit and currency, which
                 // keeps it unique per group; it is also the final tiebreaker in ordering.
                 return (Key: $"{g.Key.SupplierId}|{g.Key.Dims}|{g.Key.Unit}|{g.Key.Currency}",
-                        Supplier: by.Order.SupplierName ?? g.Key.SupplierId,
+                        Supplier: first.Order.SupplierName ?? g.Key.SupplierId,
                         Outstanding: outstanding,
                         Committed: committedNet,
                         Row: new PurchaseCommitmentRow(
                             PeriodStart: null, PeriodEndExclusive: null, Dimensions: dims,
-                            Supplier: new EntityRef(g.Key.SupplierId, "party", by.Order.SupplierName),
-                            Currency: g.Key.Currency, BaseCurrency: by.Order.BaseCurrency,
+                            Supplier: new EntityRef(g.Key.SupplierId, "party", first.Order.SupplierName),
+                            Currency: g.Key.Currency, BaseCurrency: first.Order.BaseCurrency,
                             OutstandingQuantity: Quantity.Of(outstanding, g.Key.Unit),
                             CommittedNet: DualAmount.Of(committedNet, committedNetBase)));
             })

@@ -134,23 +134,23 @@ public static class SalesOrdersQueryHandler
         var lines = groupBy.Contains(SalesOrderDimensions.Product) ? (await reader.GetSalesOrderLinesAsync(ct)).ToLookup(l => l.OrderId) : null;
 
         var facts = new List<(
-            SalesOrderProjection Order, DateOnly P, DateOnly E, List<DimensionValue> Dimensions, decimal Net, decimal NetBase, decimal Tax, decimal TaxBase)>();
+            SalesOrderProjection Order, DateOnly Start, DateOnly End, List<DimensionValue> Dimensions, decimal Net, decimal NetBase, decimal Tax, decimal TaxBase)>();
         foreach (var o in orders)
         {
             // The bucket is chosen by order date and clamped to the requested period, so the
             // buckets add up to the period total.
-            var (p, e) = ReferencePaging.Bucket(o.OrderDate, grain, start, end);
+            var (bucketStart, bucketEnd) = ReferencePaging.Bucket(o.OrderDate, grain, start, end);
             // An empty lookup entry yields an empty list, not null, so line-less orders still go
             // through the residual path.
             var parts = lines is null ? null : lines[o.Id].ToList();
             if (parts is null)
             {
-                facts.Add((o, p, e, SummaryDimensions(groupBy, o, null, null), o.Net, o.NetBase, o.Tax, o.TaxBase));
+                facts.Add((o, bucketStart, bucketEnd, SummaryDimensions(groupBy, o, null, null), o.Net, o.NetBase, o.Tax, o.TaxBase));
                 continue;
             }
 
             foreach (var l in parts)
-                facts.Add((o, p, e, SummaryDimensions(groupBy, o, l.ProductId, l.ProductLabel), l.Net, l.NetBase, l.Tax, l.TaxBase));
+                facts.Add((o, bucketStart, bucketEnd, SummaryDimensions(groupBy, o, l.ProductId, l.ProductLabel), l.Net, l.NetBase, l.Tax, l.TaxBase));
 
             // Whatever the order's lines do not account for: shipping on a line-less order, or
             // the components a partial line projection left out. Carrying the residual keeps
@@ -162,13 +162,13 @@ public static class SalesOrdersQueryHandler
             // residual then equals the order figure. For example, order net 100 with lines summing
             // to 90 adds a 10 net fact with an empty product key.
             if (parts.Count == 0 || rNet != 0 || rNetBase != 0 || rTax != 0 || rTaxBase != 0)
-                facts.Add((o, p, e, SummaryDimensions(groupBy, o, null, null), rNet, rNetBase, rTax, rTaxBase));
+                facts.Add((o, bucketStart, bucketEnd, SummaryDimensions(groupBy, o, null, null), rNet, rNetBase, rTax, rTaxBase));
         }
 
         // Currency is part of the key, so amounts in different currencies are never summed into
         // one row. The base currency is read from the first fact of the group.
         var rows = facts
-            .GroupBy(f => (f.P,
+            .GroupBy(f => (f.Start,
                 Key: string.Join("|", f.Dimensions.Select(v => v.Value)), Currency: f.Order.Currency))
             .Select(g =>
             {
@@ -176,13 +176,13 @@ public static class SalesOrdersQueryHandler
                 var (net, netBase, tax, taxBase) =
                     (g.Sum(f => f.Net), g.Sum(f => f.NetBase), g.Sum(f => f.Tax), g.Sum(f => f.TaxBase));
                 var row = new OrderSummaryRow(
-                    ReferencePaging.Iso(first.P), ReferencePaging.Iso(first.E),
+                    ReferencePaging.Iso(first.Start), ReferencePaging.Iso(first.End),
                     [.. first.Dimensions, new DimensionValue(SalesOrderDimensions.Currency, g.Key.Currency)],
                     g.Key.Currency, first.Order.BaseCurrency, g.Select(f => f.Order.Id).Distinct().Count(),
                     DualAmount.Of(net, netBase), DualAmount.Of(tax, taxBase), DualAmount.Of(net + tax, netBase + taxBase));
                 // The key always starts with the ISO period start, so the default sort is
                 // chronological before it is dimensional.
-                return (key: $"{ReferencePaging.Iso(first.P)}|{g.Key.Key}|{g.Key.Currency}", net, tax, row);
+                return (key: $"{ReferencePaging.Iso(first.Start)}|{g.Key.Key}|{g.Key.Currency}", net, tax, row);
             })
             .ToList();
 
