@@ -32,7 +32,7 @@ namespace Quaberia.Insights.Connectors.Sdk.Documents
     /// </para>
     /// </summary>
     /// <param name="EntityType">"document".</param>
-    /// <param name="Direction">"sales" or "purchase". Drop-down filter default.</param>
+    /// <param name="Direction">"receivable" or "payable". Drop-down filter default.</param>
     /// <param name="Number">Source-system document number, e.g. "INV-2025-001".</param>
     /// <param name="PartyId">FK to <c>PartyProjection.Id</c>.</param>
     /// <param name="PartyName">

@@ -261,7 +261,7 @@ public static class ProcurementQueryHandler
                 .Where(d => d is not null).ToList();
             // Expected date is the earliest across the receipt's lines, where each line uses its
             // own date or falls back to the order's. A receipt with no lines uses the order's
-            // date. If every line has lines but none resolves to a date, the result is null, and
+            // date. If the receipt has lines but none resolves to a date, the result is null, and
             // that receipt counts toward the total but not toward the on-time figures.
             rows.Add((r, o, lineDates.Count > 0 ? lineDates.Min() : (r.Lines.Count == 0 ? o.ExpectedDate : null)));
         }

@@ -8,7 +8,7 @@ namespace Quaberia.Insights.Connectors.Sdk.SalesOrders;
 /// projections.
 ///
 /// Change-detection is overlap-and-dedupe, NOT cursor-threshold. The cursor value
-/// the harness echoes back in ProjectionBatch.Cursor is a textual echo ONLY —
+/// the harness echoes back in ProjectionBatch.NextCursor is a textual echo ONLY —
 /// this fetcher derives its overlap-backed read window from cursor.Value on the
 /// next fetch, uses the current clock for the next cursor, and ignores
 /// ProjectionParameters.SinceCursor and ProjectionParameters.IncludeHistory — an
