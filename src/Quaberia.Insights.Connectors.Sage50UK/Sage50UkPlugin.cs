@@ -78,7 +78,7 @@ public sealed class Sage50UkPlugin : IGatewayConnectorPlugin
       .. ToolCatalogue.SupportedQueries.Where(q => q != "catalog_list_variants" && q != "inventory_list_lots"),
       "platform_get_data_health",
     ],
-    ProjectionFamilies: [.. ProjectionFamilies.All.Where(f => f != "lots")])
+    ProjectionFamilies: [.. ProjectionFamilies.All.Where(f => f != ProjectionFamilies.Lots)])
   {
     Restrictions = [
       .. QueryArgs.WarehouseRestrictions("Sage 50", new[] { "inventory", "procurement" }),

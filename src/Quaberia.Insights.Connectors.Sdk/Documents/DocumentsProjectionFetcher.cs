@@ -59,7 +59,7 @@ public sealed class DocumentsProjectionFetcher : IProjectionFetcher
 
         switch (projectionFamily)
         {
-            case "documents":
+            case ProjectionFamilies.Documents:
                 await foreach (var doc in _source
                     .GetDocumentsModifiedSinceAsync(modifiedSince, ct))
                 {
@@ -67,7 +67,7 @@ public sealed class DocumentsProjectionFetcher : IProjectionFetcher
                 }
                 break;
 
-            case "document_lines":
+            case ProjectionFamilies.DocumentLines:
                 await foreach (var line in _source
                     .GetDocumentLinesModifiedSinceAsync(modifiedSince, ct))
                 {
@@ -75,7 +75,7 @@ public sealed class DocumentsProjectionFetcher : IProjectionFetcher
                 }
                 break;
 
-            case "document_allocations":
+            case ProjectionFamilies.DocumentAllocations:
                 await foreach (var alloc in _source
                     .GetAllocationsModifiedSinceAsync(modifiedSince, ct))
                 {

@@ -26,19 +26,19 @@ public sealed class InventoryProjectionFetcher : IProjectionFetcher
         switch (projectionFamily)
         {
             // Stock items and lots ignore the cursor and are always returned in full.
-            case "stock_items":
+            case ProjectionFamilies.StockItems:
             {
                 IReadOnlyList<StockItemProjection> stockItems = await _source.GetStockItemsAsync(ct);
                 records = stockItems.ToList<ProjectionRecord>();
                 break;
             }
-            case "lots":
+            case ProjectionFamilies.Lots:
             {
                 IReadOnlyList<LotProjection> lots = await _source.GetLotsAsync(ct);
                 records = lots.ToList<ProjectionRecord>();
                 break;
             }
-            case "stock_movements":
+            case ProjectionFamilies.StockMovements:
             {
                 // Movements are re-read from five minutes before the bookmark, so rows near the
                 // boundary may come back twice; a null cursor reads all movements.

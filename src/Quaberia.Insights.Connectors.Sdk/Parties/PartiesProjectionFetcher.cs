@@ -38,11 +38,11 @@ public sealed class PartiesProjectionFetcher : IProjectionFetcher
         var rows = new List<ProjectionRecord>();
         switch (projectionFamily)
         {
-            case "parties":
+            case ProjectionFamilies.Parties:
                 await using (var e = source.GetPartiesModifiedSinceAsync(since, ct).GetAsyncEnumerator())
                     while (await e.MoveNextAsync()) rows.Add(e.Current);
                 break;
-            case "party_activities":
+            case ProjectionFamilies.PartyActivities:
                 await using (var e = source.GetActivitiesModifiedSinceAsync(since, ct).GetAsyncEnumerator())
                     while (await e.MoveNextAsync()) rows.Add(e.Current);
                 break;

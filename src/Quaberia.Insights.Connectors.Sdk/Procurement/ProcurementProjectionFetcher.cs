@@ -41,21 +41,21 @@ public sealed class ProcurementProjectionFetcher : IProjectionFetcher
         var records = new List<ProjectionRecord>();
         switch (projectionFamily)
         {
-            case "purchase_orders":
+            case ProjectionFamilies.PurchaseOrders:
                 await foreach (var row in source.GetPurchaseOrdersModifiedSinceAsync(since, ct))
                 {
                     records.Add(row);
                 }
 
                 break;
-            case "purchase_order_lines":
+            case ProjectionFamilies.PurchaseOrderLines:
                 await foreach (var row in source.GetPurchaseOrderLinesModifiedSinceAsync(since, ct))
                 {
                     records.Add(row);
                 }
 
                 break;
-            case "goods_receipts":
+            case ProjectionFamilies.GoodsReceipts:
                 await foreach (var row in source.GetGoodsReceiptsModifiedSinceAsync(since, ct))
                 {
                     records.Add(row);

@@ -54,21 +54,21 @@ public sealed class SalesOrdersProjectionFetcher : IProjectionFetcher
         // this batch.
         switch (projectionFamily)
         {
-            case "sales_orders":
+            case ProjectionFamilies.SalesOrders:
                 await foreach (var row in _source.GetSalesOrdersModifiedSinceAsync(fromUtc, ct))
                 {
                     batch.Add(row);
                 }
 
                 break;
-            case "sales_order_lines":
+            case ProjectionFamilies.SalesOrderLines:
                 await foreach (var row in _source.GetSalesOrderLinesModifiedSinceAsync(fromUtc, ct))
                 {
                     batch.Add(row);
                 }
 
                 break;
-            case "sales_quotes":
+            case ProjectionFamilies.SalesQuotes:
                 await foreach (var row in _source.GetQuotesModifiedSinceAsync(fromUtc, ct))
                 {
                     batch.Add(row);
